@@ -1,0 +1,11 @@
+namespace QuaveRia.Core.Enums
+{
+    /// <summary>
+    /// Tells whether a notification number is a time or a percent.
+    /// </summary>
+    public enum NotificationMessageType
+    {
+        Time,
+        Percent
+    }
+}

@@ -1,0 +1,14 @@
+namespace QuaveRia.Core.Enums
+{
+    /// <summary>
+    /// Total values reported by the sensor, including good-posture hours, steps, distance and
+    /// calories.
+    /// </summary>
+    public enum SensorProperty
+    {
+        TotalGoodPostureHours,
+        TotalSteps,
+        TotalDistance,
+        TotalCalories
+    }
+}
