@@ -26,3 +26,6 @@ using System.Runtime.InteropServices;
 //      Build Number
 //      Revision
 [assembly: AssemblyVersion("1.0.*")]
+// The tests and the dongle stand-in reach the internal Manager, Monitor and Serial.OpenPort.
+[assembly: InternalsVisibleTo("Peldera.Tests")]
+[assembly: InternalsVisibleTo("Dongle")]

@@ -167,6 +167,10 @@ namespace Peldera.BgLib
 		}
 	}
 
+}
+
+namespace Peldera
+{
 	public class ByteFormatter {
 		public static string Format(byte[] data, string separator = " ") {
 			StringBuilder bldr = new StringBuilder();

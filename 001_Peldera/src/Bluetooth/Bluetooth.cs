@@ -138,7 +138,7 @@ namespace Peldera.Bluetooth {
             }
 
             // otherwise, print out a string format
-            return ByteFormatter.Format(_data, "");
+            return ByteFormatter.Format(ReversedData(), "");
         }
     }
 

@@ -82,7 +82,7 @@ namespace Peldera.Bluetooth
             _peripherals = new List<Peripheral>();
             _bgApi = new BgApi();
             _dispatch = new Dispatch();
-            _serial = new Serial();
+            _serial = new Serial(_dispatcher);
             // Serial errors power the manager off, marking every peripheral disconnected and
             // closing the port.
             _serial.SerialErrorEventHandler += SerialError;

@@ -135,7 +135,7 @@ this.disposed = true;
             Uuid clientControlUuid = _profile.CustomUuid((uint)Profile.Characteristic.PelderaControl);
             Uuid clientDataUuid = _profile.CustomUuid((uint)Profile.Characteristic.PelderaData);
             Uuid clientDataMtuUuid = _profile.CustomUuid((uint)Profile.Characteristic.PelderaDataMtu);
-            foreach (IService service in peripheral.services)
+            foreach (Bluetooth.IService service in peripheral.services)
             {
                 foreach (ICharacteristic characteristic in service.characteristics)
                 {

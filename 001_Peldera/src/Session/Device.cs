@@ -72,6 +72,20 @@ namespace Peldera.Session
         const byte property_echo = 30;
 
         /// <summary>
+        /// Capability bit of the version property: the device reports update status through
+        /// StatusF1 (the V2 update metadata) instead of Status.
+        /// </summary>
+        internal enum Capability : uint
+        {
+            StatusF1 = 0x2,
+        }
+        internal enum Property : byte
+        {
+            Status = property_updateMetadata,
+            StatusF1 = property_updateMetadataV2,
+        }
+
+        /// <summary>
         /// Type byte that follows the CRC in a complete upload page.
         /// </summary>
         const UInt16 upload_sensing = 1;

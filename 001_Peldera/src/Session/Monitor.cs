@@ -78,7 +78,7 @@ namespace Peldera.Session
 		#endregion
 
 		public Monitor()
-			: this(Factory.newDefaultManager())
+			: this(Bluetooth.Factory.newDefaultManager())
 		{
 		}
 

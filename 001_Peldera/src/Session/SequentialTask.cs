@@ -1,7 +1,7 @@
 using System;
 using System.Timers;
 
-using Peldera.Executor;
+using static Peldera.Session.Executor;
 
 namespace Peldera.Session
 {
@@ -191,7 +191,7 @@ namespace Peldera.Session
 			Logging.Debug(
 				SequentialTask.LoggingCategory,
 				string.Format("{0} device echo {1}", GetType().Name, value));
-			if (TaskState.Running == state)
+			if (TaskState.Ready == state)
 			{
 				// Only echoes whose upper 24 bits match the current _unique count. Echoes from
 				// other tasks, or from before the last resume, are ignored.
