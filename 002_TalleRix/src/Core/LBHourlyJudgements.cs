@@ -220,6 +220,7 @@ namespace TalleRix.Core
         public enum HourlyJudgementConstant
         {
             NO_DATA = 0,
+            NA = NO_DATA,
             POSTURE_BAD,
             POSTURE_GOOD,
             POSTURE_EXCELLENT,

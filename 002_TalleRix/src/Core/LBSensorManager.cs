@@ -36,7 +36,16 @@ namespace TalleRix.Core
 			Unsupported,
 			Unauthorized,
 			PoweredOff,
-			PoweredOn
+			PoweredOn,
+			DongleConnectionStateSuccess = PoweredOn,
+			DongleIsNotConnected = PoweredOff,
+			DongleNotSupported = Unsupported,
+			BadDongleConnectionState = Unusable,
+			DongleNeedsFirmwareUpdate,
+			ErrorIncorrectKeySet,
+			ErrorKeyNotSet,
+			ErrorIncorrectFirmware,
+			ErrorUnknownDongleType
 		}
 		
 		private static LBSensorManager sensorMgr = null;

@@ -328,7 +328,8 @@ namespace TalleRix.Core
         }
 
         public enum State {
-            Closing, Closed, ClosedOnFirmwareUpdate, Opening, Open
+            Closing, Closed, ClosedOnFirmwareUpdate, Opening, Open,
+            Connected = Open, Disconnected = Closed, Warning, Wearing, Gone
         }
 
         /// <summary>
