@@ -254,7 +254,6 @@ namespace TalleRix.Core
                 {
                     goodPostureTimeinCurrentTimeslot++;
                 }
-                prevTInSeconds = 0;
                 long ltime = LBKitUtil.GetNowInSeconds();
                 // Gives the position inside the current 5-minute slot; a smaller value than before
                 // means a new slot began, which clears the counters.

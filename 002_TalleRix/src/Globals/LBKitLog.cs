@@ -67,13 +67,13 @@ namespace TalleRix.Globals
 
             Level setLevel;
 
-            // A message is printed only when the module's level is not Off and is at least the
-            // message's level. A module set to Fatal prints every level; one set to Debug prints
-            // only Debug.
+            // A message is printed only when the module's level is not Off and the message's level
+            // is at least the module's. A module set to Debug prints every level; one set to Fatal
+            // prints only Fatal.
             if (logLevels.ContainsKey(module) &&
                 logLevels.TryGetValue(module, out setLevel) &&
                 setLevel != Level.Off &&
-                setLevel >= level)
+                level >= setLevel)
             {
                 // The message and args are joined with no separator.
                 Console.WriteLine(message + args);

@@ -358,8 +358,7 @@ namespace TalleRix.DataModel.ClientData
                 {
                     ret = dataSource.RequestDailyGoals(year, month, dayOfMonth, StepsOrbGoalDelegate);
 
-                    // Here a null handler is registered too, because only the ticket is checked.
-                    if (ret != LBClientDataSource.TicketError)
+                    if (h != null && ret != LBClientDataSource.TicketError)
                     {
                         registeredHandlers.TryAdd(ret, h);
                     }
@@ -389,7 +388,7 @@ namespace TalleRix.DataModel.ClientData
                 {
                     ret = dataSource.RequestDailyGoals(year, month, dayOfMonth, PostureOrbGoalDelegate);
 
-                    if (ret != LBClientDataSource.TicketError)
+                    if (h != null && ret != LBClientDataSource.TicketError)
                     {
                         registeredHandlers.TryAdd(ret, h);
                     }

@@ -731,7 +731,7 @@ namespace TalleRix.DataModel.DataSource
             {
                 int timeStart = LBDataSourceUtils.GetFirstBlockTimeOfDay(year, month, dom);                
                 int tLocal = Convert.ToInt32(actManager.FetchParameter(LBParamsDatabase.KeyLastGoalSync));
-                if(LBDataSourceUtils.ToUnixTimestamp(DateTime.Now)-tLocal>CloudGoalMergeInterval)
+                if(LBDataSourceUtils.ToUnixTimestamp(DateTime.UtcNow)-tLocal>CloudGoalMergeInterval)
                 {
                     MergeGoalsAsync();
                 }

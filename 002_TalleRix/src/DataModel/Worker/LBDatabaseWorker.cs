@@ -88,8 +88,8 @@ namespace TalleRix.DataModel.Worker
         }
 
         /// <summary>
-        /// Runs until the queue is empty. An exception thrown by a task or callback is not caught
-        /// here and ends the thread, leaving any jobs after it still queued.
+        /// Runs until the queue is empty. A task that throws counts as failed: its callback gets
+        /// false and the next job runs.
         /// </summary>
         private void ExecuteJobs()
         {
@@ -102,7 +102,16 @@ namespace TalleRix.DataModel.Worker
                     if (job.Task != null)
                     {
                         Stopwatch sw = Stopwatch.StartNew();
-                        var taskResult = job.Task(job.Args);
+                        bool taskResult;
+                        try
+                        {
+                            taskResult = job.Task(job.Args);
+                        }
+                        catch (Exception e)
+                        {
+                            log4net.LogManager.GetLogger(typeof(LBDatabaseWorker)).Error(e.Message, e);
+                            taskResult = false;
+                        }
                         if (job.TaskCallback != null)
                         {
                             job.TaskCallback(taskResult);
