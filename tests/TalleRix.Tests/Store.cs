@@ -39,7 +39,9 @@ namespace TalleRix.Tests
             LBCloud.BaseAddress = "http://localhost:9/";
             Manager = (LBSensorManager)FormatterServices.GetUninitializedObject(typeof(LBSensorManager));
             Manager.Init("LB0100-4", false).Wait();
-            Open();
+            Manager.InitDataSource(Owner, "secret", "sensor-1");
+            actDB = LBActDatabase.Instance;
+            aggregateDB = LBAggregateDatabase.Instance;
         }
 
         public string Folder
@@ -60,13 +62,6 @@ namespace TalleRix.Tests
         public SQLiteConnection AggregateConnection
         {
             get { return aggregateDB.DBConnection; }
-        }
-
-        public void Open()
-        {
-            Manager.InitDataSource(Owner, "secret", "sensor-1");
-            actDB = LBActDatabase.Instance;
-            aggregateDB = LBAggregateDatabase.Instance;
         }
 
         /// <summary>
@@ -125,6 +120,15 @@ namespace TalleRix.Tests
         public long Count(SQLiteConnection connection, string sql)
         {
             return Convert.ToInt64(new SQLiteCommand(sql, connection).ExecuteScalar());
+        }
+
+        public static long CountInFile(string path, string sql)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + path + ";Read Only=True"))
+            {
+                connection.Open();
+                return Convert.ToInt64(new SQLiteCommand(sql, connection).ExecuteScalar());
+            }
         }
     }
 

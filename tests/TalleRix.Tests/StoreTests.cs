@@ -124,9 +124,8 @@ namespace TalleRix.Tests
                     Store.Act(Store.Slot(9, 5), "SG", 10), Store.Act(Store.Slot(9, 10), "SG", 20) }), null);
                 store.Close();
 
-                store.Open();
-                Assert.Equal(2, store.Count(store.ActConnection, "select count(*) from act"));
-                Assert.Equal(2, store.Count(store.AggregateConnection, "select count(*) from aggregate"));
+                Assert.Equal(2, Store.CountInFile(Path.Combine(store.Folder, "TalleRix.ActStorage"), "select count(*) from act"));
+                Assert.Equal(2, Store.CountInFile(Path.Combine(store.Folder, "TalleRix.AggregateStorage"), "select count(*) from aggregate"));
             }
         }
     }
