@@ -65,8 +65,8 @@ namespace TalleRix.Tests
         }
 
         /// <summary>
-        /// Terminates the data source and waits until both databases are closed and the next
-        /// InitDataSource gets a new data source.
+        /// Terminates the data source and waits until both databases are closed, then a moment
+        /// more for the terminator thread to drop the closed singletons.
         /// </summary>
         public void Close()
         {
@@ -117,7 +117,7 @@ namespace TalleRix.Tests
             Assert.True(written.Value);
         }
 
-        public long Count(SQLiteConnection connection, string sql)
+        public static long Count(SQLiteConnection connection, string sql)
         {
             return Convert.ToInt64(new SQLiteCommand(sql, connection).ExecuteScalar());
         }

@@ -21,8 +21,8 @@ namespace TalleRix.Tests
             {
                 Assert.True(File.Exists(Path.Combine(store.Folder, "TalleRix.ActStorage")));
                 Assert.True(File.Exists(Path.Combine(store.Folder, "TalleRix.AggregateStorage")));
-                Assert.Equal(4, store.Count(store.ActConnection, "select count(*) from sqlite_master where type='table' and name in ('act','diag','params','version')"));
-                Assert.Equal(3, store.Count(store.AggregateConnection, "select count(*) from sqlite_master where type='table' and name in ('aggregate','goals','version')"));
+                Assert.Equal(4, Store.Count(store.ActConnection, "select count(*) from sqlite_master where type='table' and name in ('act','diag','params','version')"));
+                Assert.Equal(3, Store.Count(store.AggregateConnection, "select count(*) from sqlite_master where type='table' and name in ('aggregate','goals','version')"));
                 Store.Until(() => LBActDatabaseManager.Instance.FetchParameter(LBParamsDatabase.KeyLastSeenSensorId) != null);
                 Assert.Equal(store.Owner, LBActDatabaseManager.Instance.FetchParameter(LBParamsDatabase.KeyLastSeenOwner));
                 Assert.Equal("sensor-1", LBActDatabaseManager.Instance.FetchParameter(LBParamsDatabase.KeyLastSeenSensorId));
@@ -38,11 +38,11 @@ namespace TalleRix.Tests
                 store.Ingest(Store.Act(slot, "SG", 60), Store.Act(slot, "C_STEPS", 120), Store.Act(slot + 300, "SG", 40));
                 store.Ingest(Store.Act(slot, "SG", 60));
 
-                Assert.Equal(3, store.Count(store.ActConnection, "select count(*) from act where sensorid = 'sensor-1'"));
-                Store.Until(() => store.Count(store.AggregateConnection, "select count(*) from aggregate") == 2);
-                Assert.Equal(60, store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + slot));
-                Assert.Equal(120, store.Count(store.AggregateConnection, "select total_steps from aggregate where tlocal = " + slot));
-                Assert.Equal(40, store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + (slot + 300)));
+                Assert.Equal(3, Store.Count(store.ActConnection, "select count(*) from act where sensorid = 'sensor-1'"));
+                Store.Until(() => Store.Count(store.AggregateConnection, "select count(*) from aggregate") == 2);
+                Assert.Equal(60, Store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + slot));
+                Assert.Equal(120, Store.Count(store.AggregateConnection, "select total_steps from aggregate where tlocal = " + slot));
+                Assert.Equal(40, Store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + (slot + 300)));
             }
         }
 
@@ -83,7 +83,7 @@ namespace TalleRix.Tests
                     Store.Act(Store.Slot(10, 10), "C_CALS", 5), Store.Act(Store.Slot(10, 10), "C_BGSEC", 600),
                     Store.Act(Store.Slot(14, 5), "SG", 70), Store.Act(Store.Slot(14, 5), "C_STEPS", 200),
                     Store.Act(Store.Slot(14, 5), "C_CALS", 20), Store.Act(Store.Slot(14, 5), "C_BGSEC", 200));
-                Store.Until(() => store.Count(store.AggregateConnection, "select count(*) from aggregate") == 3);
+                Store.Until(() => Store.Count(store.AggregateConnection, "select count(*) from aggregate") == 3);
                 var client = store.Client;
                 var answers = new Answers();
 
