@@ -116,7 +116,7 @@ namespace Peldera.Bluetooth {
 
         /// <summary>
         /// Sixteen bytes print as 8-4-4-4-12 hex digit groups in stored byte order. Any other
-        /// length goes to ByteFormatter.Format.
+        /// length prints in stored order too, e.g. "2902", so new Uuid(string) reads it back.
         /// </summary>
         public override string ToString()
         {
