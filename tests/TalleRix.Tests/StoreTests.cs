@@ -35,10 +35,11 @@ namespace TalleRix.Tests
             using (var store = new Store())
             {
                 int slot = Store.Slot(10, 5);
-                store.Ingest(Store.Act(slot, "SG", 60), Store.Act(slot, "C_STEPS", 120), Store.Act(slot + 300, "SG", 40));
+                store.Ingest(Store.Act(slot, "SG", 60), Store.Act(slot, "C_STEPS", 120), Store.Act(slot + 300, "SG", 40), Store.Act(slot + 600, "XX", 5));
                 store.Ingest(Store.Act(slot, "SG", 60));
 
-                Assert.Equal(3, Store.Count(store.ActConnection, "select count(*) from act where sensorid = 'sensor-1'"));
+                // Every new act is kept, but one whose code has no column makes no aggregate row.
+                Assert.Equal(4, Store.Count(store.ActConnection, "select count(*) from act where sensorid = 'sensor-1'"));
                 Store.Until(() => Store.Count(store.AggregateConnection, "select count(*) from aggregate") == 2);
                 Assert.Equal(60, Store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + slot));
                 Assert.Equal(120, Store.Count(store.AggregateConnection, "select total_steps from aggregate where tlocal = " + slot));
@@ -95,6 +96,7 @@ namespace TalleRix.Tests
 
                 var upto = (LinkedList<LBAggregateData>)answers[client.RequestDailyDataUptoLastFullHour(answers, 2024, 3, 5, 14)];
                 Assert.Equal(150, upto.Single().TotalSteps);
+                Assert.Null(answers[client.RequestDailyDataUptoLastFullHour(answers, 2024, 3, 5, 0)]);
 
                 var day = ((LinkedList<LBAggregateData>)answers[client.RequestRangeData(answers, new DateTime(2024, 3, 5), new DateTime(2024, 3, 6))]).Single();
                 Assert.Equal(350, day.TotalSteps);
