@@ -118,6 +118,27 @@ namespace TalleRix.Tests
         }
 
         [Fact]
+        public void AFailedWriteIsRolledBackAndLaterWritesStillLand()
+        {
+            using (var store = new Store())
+            {
+                // A derived total is no column of the aggregate table, so its insert fails.
+                var bad = new LBAggregateData();
+                bad[LBAggregateDatabase.AggColumnTimestamp] = Store.Slot(8, 5);
+                bad.TotalAdjustedCalories = 1;
+                bool? written = null;
+                LBAggregateDatabaseManager.Instance.InsertAggregateData(new LinkedList<LBAggregateData>(new[] { bad }), ok => written = ok);
+                Store.Until(() => written.HasValue);
+                Assert.False(written.Value);
+
+                store.Ingest(Store.Act(Store.Slot(9, 5), "SG", 10));
+                Store.Until(() => Store.Count(store.AggregateConnection, "select count(*) from aggregate") == 1);
+                store.Close();
+                Assert.Equal(1, Store.CountInFile(Path.Combine(store.Folder, "TalleRix.AggregateStorage"), "select count(*) from aggregate"));
+            }
+        }
+
+        [Fact]
         public void TeardownRunsQueuedWritesThenClosesBothDatabases()
         {
             using (var store = new Store())
