@@ -30,6 +30,11 @@ namespace TalleRix.Tests
                 Assert.Equal(Judgement.ACTIVENESS_GOOD, judgements.GetActivityJudgementForCurrentHour(1100, 500, 6, 500, 1500));
                 Assert.Equal(Judgement.ACTIVENESS_EXCELLENT, judgements.GetActivityJudgementForCurrentHour(2000, 500, 6, 500, 1500));
 
+                // With the sensor's own hour count, a count not yet known gives no judgement.
+                sensor.SensorProperties.HasStepsUntilLastFullHour = true;
+                sensor.SensorProperties.NewestStepsTLocal = TalleRix.Globals.LBKitUtil.GetNowInSeconds();
+                Assert.Equal(Judgement.NO_DATA, judgements.GetActivityJudgementForCurrentHour(2000, 500, 6, 500, 1500));
+
                 judgements.UpdatePostureForSensor("not_worn", 0);
                 Assert.Equal(Judgement.NO_DATA, judgements.GetPostureJudgementForCurrentHour());
                 Assert.Equal(Judgement.NO_DATA, judgements.GetActivityJudgementForCurrentHour(2000, 500, 6, 500, 1500));
