@@ -229,28 +229,26 @@ namespace TalleRix.DataModel.Manager
             LinkedList<LBActData> data = (LinkedList<LBActData>)args[1];
 
             // Disposing the transaction rolls it back if a statement fails before the commit.
-            using (SQLiteTransaction dbTransaction = conn.BeginTransaction())
+            using SQLiteTransaction dbTransaction = conn.BeginTransaction();
+
+            foreach (LBActData row in data)
             {
+                // The hash is computed here and also written back onto the caller's row object.
+                row.Md5Act = LBKitUtil.MD5Hash(row.Json);
 
-                foreach (LBActData row in data)
-                {
-                    // The hash is computed here and also written back onto the caller's row object.
-                    row.Md5Act = LBKitUtil.MD5Hash(row.Json);
-
-                    // "insert or ignore" skips any row that would break a unique constraint, so
-                    // resending the same readings does not add duplicates.
-                    String Sql = "insert or ignore into act (sensorid, time_stamp, json, md5act) " +
-                        "values (@sensorid, @timestamp, @json, @md5act)";
-                    SQLiteCommand command = new SQLiteCommand(Sql, conn);
-                    command.Parameters.AddWithValue("@sensorid", row.SensorID);
-                    command.Parameters.AddWithValue("@timestamp", row.Timestamp);
-                    command.Parameters.AddWithValue("@json", row.Json);
-                    command.Parameters.AddWithValue("@md5act", row.Md5Act);
-                    command.ExecuteNonQuery();
-                }
-
-                dbTransaction.Commit();
+                // "insert or ignore" skips any row that would break a unique constraint, so
+                // resending the same readings does not add duplicates.
+                String Sql = "insert or ignore into act (sensorid, time_stamp, json, md5act) " +
+                    "values (@sensorid, @timestamp, @json, @md5act)";
+                SQLiteCommand command = new SQLiteCommand(Sql, conn);
+                command.Parameters.AddWithValue("@sensorid", row.SensorID);
+                command.Parameters.AddWithValue("@timestamp", row.Timestamp);
+                command.Parameters.AddWithValue("@json", row.Json);
+                command.Parameters.AddWithValue("@md5act", row.Md5Act);
+                command.ExecuteNonQuery();
             }
+
+            dbTransaction.Commit();
 
             return true;
         }

@@ -430,30 +430,28 @@ namespace TalleRix.DataModel.Manager
             LinkedList<LBGoalData> goalData = (LinkedList<LBGoalData>)args[1];
 
             // Disposing the transaction rolls it back if a statement fails before the commit.
-            using (SQLiteTransaction dbTransaction = conn.BeginTransaction())
+            using SQLiteTransaction dbTransaction = conn.BeginTransaction();
+
+            foreach (LBGoalData goalRow in goalData)
             {
+                string sql = @"
+                    insert or replace into goals
+                        (tlocal, t, good_posture_seconds, steps)
+                    values
+                        (@tlocal, @t, @good_posture_seconds, @steps);
+                ";
 
-                foreach (LBGoalData goalRow in goalData)
-                {
-                    string sql = @"
-                        insert or replace into goals
-                            (tlocal, t, good_posture_seconds, steps)
-                        values
-                            (@tlocal, @t, @good_posture_seconds, @steps);
-                    ";
+                SQLiteCommand command = new SQLiteCommand(sql, conn);
 
-                    SQLiteCommand command = new SQLiteCommand(sql, conn);
+                command.Parameters.AddWithValue("@tlocal", goalRow.TLocal);
+                command.Parameters.AddWithValue("@t", goalRow.T);
+                command.Parameters.AddWithValue("@good_posture_seconds", goalRow.GoodPostureSecondsGoal);
+                command.Parameters.AddWithValue("@steps", goalRow.StepsGoal);
 
-                    command.Parameters.AddWithValue("@tlocal", goalRow.TLocal);
-                    command.Parameters.AddWithValue("@t", goalRow.T);
-                    command.Parameters.AddWithValue("@good_posture_seconds", goalRow.GoodPostureSecondsGoal);
-                    command.Parameters.AddWithValue("@steps", goalRow.StepsGoal);
-
-                    command.ExecuteNonQuery();
-                }
-
-                dbTransaction.Commit();
+                command.ExecuteNonQuery();
             }
+
+            dbTransaction.Commit();
 
             return true;
         }
@@ -464,41 +462,39 @@ namespace TalleRix.DataModel.Manager
             LinkedList<LBAggregateData> data = (LinkedList<LBAggregateData>)args[1];
 
             // Disposing the transaction rolls it back if a statement fails before the commit.
-            using (SQLiteTransaction dbTransaction = conn.BeginTransaction())
+            using SQLiteTransaction dbTransaction = conn.BeginTransaction();
+
+            string Sql = "";
+
+            foreach (LBAggregateData row in data)
             {
-
-                string Sql = "";
-
-                foreach (LBAggregateData row in data)
+                // A row with no columns is skipped, since the insert would then hold sensorid
+                // alone.
+                if (row.ColumnNames.Length > 0)
                 {
-                    // A row with no columns is skipped, since the insert would then hold sensorid
-                    // alone.
-                    if (row.ColumnNames.Length > 0)
+                    String[] quotedCols = new String[row.ColumnNames.Length];
+                    String[] paramNames = new String[row.ColumnNames.Length];
+                    for (int i = 0; i < row.ColumnNames.Length; i++)
                     {
-                        String[] quotedCols = new String[row.ColumnNames.Length];
-                        String[] paramNames = new String[row.ColumnNames.Length];
-                        for (int i = 0; i < row.ColumnNames.Length; i++)
-                        {
-                            quotedCols[i] = QuoteIdentifier(row.ColumnNames[i]);
-                            paramNames[i] = "@p" + i;
-                        }
-
-                        // "insert or ignore" drops rows that break a unique constraint, so resending
-                        // summaries does not add duplicates.
-                        Sql = "insert or ignore into aggregate (sensorid, " + String.Join(", ", quotedCols) + ")" +
-                            "values (@sensorid, " + String.Join(", ", paramNames) + ");";
-                        SQLiteCommand command = new SQLiteCommand(Sql, conn);
-                        command.Parameters.AddWithValue("@sensorid", row.SensorID);
-                        for (int i = 0; i < row.ColumnNames.Length; i++)
-                        {
-                            command.Parameters.AddWithValue(paramNames[i], row.ColumnValues[i]);
-                        }
-                        command.ExecuteNonQuery();
+                        quotedCols[i] = QuoteIdentifier(row.ColumnNames[i]);
+                        paramNames[i] = "@p" + i;
                     }
-                }
 
-                dbTransaction.Commit();
+                    // "insert or ignore" drops rows that break a unique constraint, so resending
+                    // summaries does not add duplicates.
+                    Sql = "insert or ignore into aggregate (sensorid, " + String.Join(", ", quotedCols) + ")" +
+                        "values (@sensorid, " + String.Join(", ", paramNames) + ");";
+                    SQLiteCommand command = new SQLiteCommand(Sql, conn);
+                    command.Parameters.AddWithValue("@sensorid", row.SensorID);
+                    for (int i = 0; i < row.ColumnNames.Length; i++)
+                    {
+                        command.Parameters.AddWithValue(paramNames[i], row.ColumnValues[i]);
+                    }
+                    command.ExecuteNonQuery();
+                }
             }
+
+            dbTransaction.Commit();
 
             return true;
         }
