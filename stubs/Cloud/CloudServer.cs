@@ -85,6 +85,19 @@ namespace Cloud
             lock (this) acts.AddRange(records.Select(r => new Act { Owner = owner, TUpload = tUpload, Json = r }));
         }
 
+        /// <summary>The owner JSON document stored under label, or null.</summary>
+        public string Document(string label)
+        {
+            Tuple<int, string> document;
+            lock (this) return documents.TryGetValue(label, out document) ? document.Item2 : null;
+        }
+
+        /// <summary>Stores an owner JSON document under label, as of now.</summary>
+        public void StoreDocument(string label, string json)
+        {
+            lock (this) documents[label] = Tuple.Create(Now, json);
+        }
+
         public static int Now { get { return (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; } }
 
         void Handle(HttpListenerContext context)
@@ -189,7 +202,7 @@ namespace Cloud
                         return "error: bad_label";
                     if (endpoint == "store_owner_json") {
                         JToken.Parse(body);
-                        documents[label] = Tuple.Create(Now, body);
+                        StoreDocument(label, body);
                         return "ok";
                     }
                     Tuple<int, string> document;

@@ -10,63 +10,58 @@ using System.Threading.Tasks;
 namespace TalleRix.Core
 {
     /// <summary>
-    /// Plain HTTP helper for the kit cloud. Endpoint names are resolved against BaseAddress,
-    /// which comes from the appSetting "KitCloudBaseAddress" and defaults to the kit cloud host;
-    /// absolute URLs on that host are sent to BaseAddress too, so the setting can point every
-    /// call at another machine.
+    /// Plain HTTP helper for the kit cloud. Endpoint names are resolved against BaseAddress, which
+    /// comes from the appSetting "KitCloudBaseAddress" and defaults to the kit cloud host. One
+    /// client serves every call, so the session cookie the cloud sets on a signed-in call goes
+    /// with the later ones (the act upload carries no login of its own).
     /// </summary>
     public class LBCloud
     {
         public enum RequestType { GET, POST }
 
-        public const string DefaultBaseAddress = "https://kit-api.example/";
-
-        public static string BaseAddress = ConfigurationManager.AppSettings["KitCloudBaseAddress"] ?? DefaultBaseAddress;
+        public static string BaseAddress = ConfigurationManager.AppSettings["KitCloudBaseAddress"] ?? "https://kit-api.example";
 
         private static readonly HttpClient client = new HttpClient();
 
         /// <summary>
-        /// Sends the parameters as a form for POST and as the query for GET; returns the reply body.
+        /// Sends the parameters as a form for POST (or body, when given) and as the query for GET;
+        /// returns the reply body.
         /// </summary>
         public static async Task<string> SendWebRequestAsync(RequestType type, string url, Dictionary<string, string> parameters, string body)
         {
-            if (url.StartsWith(DefaultBaseAddress) && BaseAddress != DefaultBaseAddress)
+            if (type == RequestType.GET)
             {
-                url = BaseAddress.TrimEnd('/') + "/" + url.Substring(DefaultBaseAddress.Length);
+                return await Send(new HttpRequestMessage(HttpMethod.Get, url + "?" + Form(parameters)));
             }
-            HttpRequestMessage request;
-            if (type == RequestType.POST)
-            {
-                request = new HttpRequestMessage(HttpMethod.Post, url);
-                request.Content = body != null
-                    ? new StringContent(body, Encoding.UTF8, "application/x-www-form-urlencoded")
-                    : new FormUrlEncodedContent(parameters ?? new Dictionary<string, string>());
-            }
-            else
-            {
-                request = new HttpRequestMessage(HttpMethod.Get, url + Query(parameters));
-            }
+            var request = new HttpRequestMessage(HttpMethod.Post, url);
+            request.Content = new StringContent(body ?? Form(parameters), Encoding.UTF8, "application/x-www-form-urlencoded");
             return await Send(request);
         }
 
         /// <summary>
-        /// Posts body to the named endpoint with the form arguments in the query. The body is sent
-        /// as JSON when jsonBody is set, otherwise as form data.
+        /// Posts to the named endpoint. With jsonBody the form arguments go in the query and body is
+        /// sent as JSON; otherwise the form arguments and body (already form text) make up the form.
         /// </summary>
         public static async Task<string> SendJsonPostRequestAsync(string endpoint, Dictionary<string, string> formArgs, string body, bool jsonBody)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, BaseAddress.TrimEnd('/') + "/" + endpoint + Query(formArgs));
-            request.Content = new StringContent(body ?? "", Encoding.UTF8, jsonBody ? "application/json" : "application/x-www-form-urlencoded");
-            return await Send(request);
+            string url = BaseAddress.TrimEnd('/') + "/" + endpoint;
+            if (jsonBody)
+            {
+                var request = new HttpRequestMessage(HttpMethod.Post, url + "?" + Form(formArgs));
+                request.Content = new StringContent(body ?? "", Encoding.UTF8, "application/json");
+                return await Send(request);
+            }
+            string form = string.Join("&", new[] { Form(formArgs), body }.Where(s => !string.IsNullOrEmpty(s)));
+            return await SendWebRequestAsync(RequestType.POST, url, null, form);
         }
 
-        private static string Query(Dictionary<string, string> args)
+        private static string Form(Dictionary<string, string> args)
         {
-            if (args == null || args.Count == 0)
+            if (args == null)
             {
                 return "";
             }
-            return "?" + string.Join("&", args.Select(a => WebUtility.UrlEncode(a.Key) + "=" + WebUtility.UrlEncode(a.Value)));
+            return string.Join("&", args.Select(a => WebUtility.UrlEncode(a.Key) + "=" + WebUtility.UrlEncode(a.Value ?? "")));
         }
 
         private static async Task<string> Send(HttpRequestMessage request)

@@ -510,7 +510,7 @@ namespace TalleRix.Core
 			// send http request to "/check_app_id"
 			var sb = new StringBuilder();
 
-			sb = sb.Append ("https://").Append("kit-api.example").Append("/check_app_id");
+			sb = sb.Append (LBCloud.BaseAddress.TrimEnd('/')).Append("/check_app_id");
 			var parameters = new Dictionary<string, string> ();
 			parameters.Add ("app_id", appId);
 
@@ -816,8 +816,8 @@ namespace TalleRix.Core
 			CloudMgr.GetDefaultPostureAndActivityThresholds (delegate(LBConstants.StatusCodes statusCode, Dictionary<LBConstants.DefaultThresholds, string> thresholds) {
 
 				if(thresholds != null){
-					DefaultPostureLowerThreshold = Convert.ToDouble(thresholds[LBConstants.DefaultThresholds.DefaultPostureLowerThreshold]);
-					DefaultPostureUpperThreshold = Convert.ToDouble(thresholds[LBConstants.DefaultThresholds.DefaultPostureUpperThreshold]);
+					DefaultPostureLowerThreshold = Convert.ToDouble(thresholds[LBConstants.DefaultThresholds.DefaultPostureLowerThreshold], System.Globalization.CultureInfo.InvariantCulture);
+					DefaultPostureUpperThreshold = Convert.ToDouble(thresholds[LBConstants.DefaultThresholds.DefaultPostureUpperThreshold], System.Globalization.CultureInfo.InvariantCulture);
 					DefaultStepsLowerThreshold = Convert.ToInt32(thresholds[LBConstants.DefaultThresholds.DefaultStepsLowerThreshold]);
 					DefaultStepsUpperThreshold = Convert.ToInt32(thresholds[LBConstants.DefaultThresholds.DefaultStepsUpperThreshold]);
 				}
@@ -1071,7 +1071,7 @@ namespace TalleRix.Core
                         var parameters = new Dictionary<string, string>();
 
                         parameters.Add("login", currentSensor.SensorProperties.SensorOwner);
-                        parameters.Add("passwd", currentSensor.SensorProperties.SensorPassword);
+                        parameters.Add("passwd", LBKitUtil.MD5Hash(currentSensor.SensorProperties.SensorPassword));
                         parameters.Add("app_id", "YOUR_APP_ID");
                         parameters.Add("app_version", "1.0");
                         parameters.Add("platform", currentSensor.SensorProperties.SensorPlatform);
@@ -1105,7 +1105,7 @@ namespace TalleRix.Core
 		private void DataRecoveryComplete(bool result)
 		{
 			if (this.appCallbackForDataRecoveryCompletion != null) {
-				this.appCallbackForDataRecoveryCompletion(true);
+				this.appCallbackForDataRecoveryCompletion(result);
 			}
 
 			if (currentSensor != null) {

@@ -330,7 +330,7 @@ namespace TalleRix.DataModel.DataSource
         }
 
         /// <summary>End historical activity recovery on the LBDataSource instance.
-        /// Also sends completionMessage to business logic saying that task completed successfully.</summary>
+        /// Also tells business logic that recovery ended before it was complete.</summary>
         public void EndCloudActRecovery()
         {
             if (cloudActRecoveryTimer != null)
@@ -338,10 +338,10 @@ namespace TalleRix.DataModel.DataSource
                 cloudActRecoveryTimer.Dispose();
                 cloudActRecoveryTimer = null;
                 
-                // Notify SensorManager(i.e. Business Logic) that this recovery instance has completed successfully
+                // Notify SensorManager(i.e. Business Logic) that this recovery instance was cut short
                 if (onDataRecoveryCompletion != null)
                 {
-                    onDataRecoveryCompletion(true);
+                    onDataRecoveryCompletion(false);
                     onDataRecoveryCompletion = null;
                     DBLogger.Info("Ending Data Recovery. Sending notifications to client");
                 }                 
@@ -965,7 +965,7 @@ namespace TalleRix.DataModel.DataSource
                     {
                         if (onDataRecoveryCompletion != null)
                         {
-                            onDataRecoveryCompletion(true);                            
+                            onDataRecoveryCompletion(downloader == -1);
                         }
                         cloudActRecoveryTimer.Dispose();
                         cloudActRecoveryTimer = null;
@@ -1327,7 +1327,8 @@ namespace TalleRix.DataModel.DataSource
             return pushresult;
         }
 
-        /// <summary>Common method to recover data from Cloud - Used by DataRecoveryTask and CloudSyncTask</summary>
+        /// <summary>Common method to recover data from Cloud - Used by DataRecoveryTask and CloudSyncTask.
+        /// Returns the tlocal to go on from, -1 once the cloud has no more, -2 on an error.</summary>
         private async Task<int> CloudDownloadAsync(string endpointName, Dictionary<String, String> endpointArgs, string continueKey)
         {
             int tl = 0;
@@ -1369,6 +1370,7 @@ namespace TalleRix.DataModel.DataSource
                 else
                 {
                     DBLogger.ErrorFormat(" {0} Recovery Error: {1}",endpointName, s);
+                    return -2;
                 }
 
                 if(over==1)
@@ -1380,16 +1382,16 @@ namespace TalleRix.DataModel.DataSource
             catch (WebException )
             {
                 DBLogger.ErrorFormat("Web Exception During Recovery from endpoint: {0}", endpointName);
-                return -1;
+                return -2;
             }
             catch (HttpRequestException )
             {
                 DBLogger.ErrorFormat("HttpRequestException During Recovery from endpoint: {0}", endpointName);
-                return -1;
+                return -2;
             }
             catch (Newtonsoft.Json.JsonReaderException) {
                 DBLogger.ErrorFormat("JsonReaderException During Recovery from endpoint: {0}", endpointName);
-                return -1;
+                return -2;
             }
            
         }
