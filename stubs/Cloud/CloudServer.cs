@@ -114,11 +114,15 @@ namespace Cloud
             } catch (Exception e) {
                 reply = "ERROR: " + e.Message;
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(reply);
-            context.Response.ContentType = "text/plain; charset=utf-8";
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try {
+                byte[] bytes = Encoding.UTF8.GetBytes(reply);
+                context.Response.ContentType = "text/plain; charset=utf-8";
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            } catch (Exception) {
+                // the client went away or the server was stopped
+            }
         }
 
         static Dictionary<string, string> ParseForm(string text)
