@@ -39,7 +39,9 @@ namespace TalleRix.Tests
             LBCloud.BaseAddress = "http://localhost:9/";
             Manager = (LBSensorManager)FormatterServices.GetUninitializedObject(typeof(LBSensorManager));
             Manager.Init("LB0100-4", false).Wait();
-            Open();
+            Manager.InitDataSource(Owner, "secret", "sensor-1");
+            actDB = LBActDatabase.Instance;
+            aggregateDB = LBAggregateDatabase.Instance;
         }
 
         public string Folder
@@ -62,16 +64,9 @@ namespace TalleRix.Tests
             get { return aggregateDB.DBConnection; }
         }
 
-        public void Open()
-        {
-            Manager.InitDataSource(Owner, "secret", "sensor-1");
-            actDB = LBActDatabase.Instance;
-            aggregateDB = LBAggregateDatabase.Instance;
-        }
-
         /// <summary>
-        /// Terminates the data source and waits until both databases are closed and the next
-        /// InitDataSource gets a new data source.
+        /// Terminates the data source and waits until both databases are closed, then a moment
+        /// more for the terminator thread to drop the closed singletons.
         /// </summary>
         public void Close()
         {
@@ -122,9 +117,18 @@ namespace TalleRix.Tests
             Assert.True(written.Value);
         }
 
-        public long Count(SQLiteConnection connection, string sql)
+        public static long Count(SQLiteConnection connection, string sql)
         {
             return Convert.ToInt64(new SQLiteCommand(sql, connection).ExecuteScalar());
+        }
+
+        public static long CountInFile(string path, string sql)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + path + ";Read Only=True"))
+            {
+                connection.Open();
+                return Convert.ToInt64(new SQLiteCommand(sql, connection).ExecuteScalar());
+            }
         }
     }
 
