@@ -1,5 +1,4 @@
 using System;
-using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Collections.Generic;
@@ -73,7 +72,7 @@ namespace TalleRix.Tests
 
         public long Slots(string where = "1")
         {
-            return Convert.ToInt64(new SQLiteCommand("select count(*) from aggregate where " + where, LBAggregateDatabase.Instance.DBConnection).ExecuteScalar());
+            return Store.Count(LBAggregateDatabase.Instance.DBConnection, "select count(*) from aggregate where " + where);
         }
 
         /// <summary>The operating system's word that the network went down or came back.</summary>
