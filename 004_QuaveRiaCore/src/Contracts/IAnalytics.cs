@@ -26,11 +26,11 @@ namespace QuaveRia.Core.Contracts
         /// Track takes the action enum, while Page and Screen take the page enum.
         /// </summary>
         void Track(AnalyticsTrackEventsType trackEventTypeTracked,
-            Dictionary<string, object> propertiesDictionary);
+            Dictionary<string, object> propertiesDictionary = null);
         void Page(AnalyticsPageEventsType pageEventTypeTracked,
-            Dictionary<string, object> propertiesDictionary);
+            Dictionary<string, object> propertiesDictionary = null);
         void Screen(AnalyticsPageEventsType pageEventTypeTracked,
-            Dictionary<string, object> propertiesDictionary);
+            Dictionary<string, object> propertiesDictionary = null);
 
         /// <summary>
         /// Flush is separate from Dispose, so callers can send queued data without ending the

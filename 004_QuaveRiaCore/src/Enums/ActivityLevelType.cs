@@ -10,6 +10,13 @@ namespace QuaveRia.Core.Enums
         NoData,
         AtRest,
         Active,
-        SuperActive
+        SuperActive,
+        Sit,
+        Walk,
+        Cycle,
+        Run,
+        Unknown,
+        Initializing = HoldOn,
+        Resting = AtRest
     }
 }

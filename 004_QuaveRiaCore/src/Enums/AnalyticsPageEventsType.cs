@@ -122,6 +122,72 @@ namespace QuaveRia.Core.Enums
         /// This differs from OB_CV_Main, the page shown during onboarding.
         /// </summary>
         [Description("CV_Main")]
-        CoachVibrationMainScreen
+        CoachVibrationMainScreen,
+        [Description("OB_FinalTouches")]
+        OnboardingFinalTouches,
+        /// <summary>
+        /// The LEARN_ prefix groups the learn window's pages.
+        /// </summary>
+        [Description("LEARN_Sit")]
+        LearnSit,
+        [Description("LEARN_Hydrate")]
+        LearnHydrate,
+        [Description("LEARN_Stand")]
+        LearnStand,
+        [Description("LEARN_Reminders")]
+        LearnReminders,
+        [Description("LEARN_MoveAround")]
+        LearnMoveAround,
+        [Description("LEARN_AfternoonSlump")]
+        LearnAfternoonSlump,
+        [Description("LEARN_Tracking")]
+        LearnTracking,
+        [Description("LEARN_Coach")]
+        LearnCoach,
+        [Description("LEARN_Challenge")]
+        LearnChallenge,
+        /// <summary>
+        /// The names the window code uses for the pages above; each carries its page's text.
+        /// </summary>
+        [Description("OB_Welcome")]
+        OnboardInitPage = OnboardingInit,
+        [Description("OB_SignUp")]
+        OnboardCreateAccount = OnboardingCreateAccount,
+        [Description("OB_SignIn")]
+        OnboardSignIn = OnboardingLogin,
+        [Description("OB_Personalize")]
+        PersonalizeScreen = OnboardingPersonalize,
+        [Description("OB_Personalize")]
+        OnboardingPersonalizeScreen = OnboardingPersonalize,
+        [Description("OB_WakeUp")]
+        Pairing1 = OnboardingWakeUp,
+        [Description("OB_Link")]
+        Pairing2 = OnboardingLink,
+        [Description("OB_LinkSuccess")]
+        Pairing3 = OnboardingLinkSuccess,
+        [Description("OB_CV_Intro")]
+        OnboardingCoachVibration = OnboardingCoachVibrationsIntro,
+        [Description("OB_CV_Intro_Buzz")]
+        OnboardingCoachVibrationsDemo = OnboardingCoachVibrationsIntroBuzz,
+        [Description("OB_CV_Main")]
+        OnboardingCoachVibrationCustomize = OnboardingCoachVibrationsMain,
+        [Description("OB_CV_TestDelay")]
+        OnboardingCoachVibrationTest = OnboardingCoachVibrationsTestDelay,
+        [Description("OB_ToggleVib")]
+        OnboardingVibrationsOnOff = OnboardingToggleVibrations,
+        [Description("OB_Realign")]
+        OnboardingISeeMyOrbsNow = OnboardingRealign,
+        [Description("ORBS_Today")]
+        Today = OrbsToday,
+        [Description("ORBS_Hist")]
+        PrevDay = OrbsHistorical,
+        [Description("COACH_Instructions")]
+        CoachInfo = CoachInstructions,
+        [Description("COACH_Main")]
+        CoachStart = CoachMain,
+        [Description("ALIGN_Main")]
+        Calibration = AlignPopup,
+        [Description("SUPPORT_Main")]
+        SupportLiftSoftwareLinkClicked = Support
     }
 }

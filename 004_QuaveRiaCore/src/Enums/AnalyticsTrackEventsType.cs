@@ -47,6 +47,29 @@ namespace QuaveRia.Core.Enums
 		[Description("ExistingUserSignIn")]
 		ExistingUserSignIn,
         [Description("ReferAFriend")]
-        ReferAFriend
+        ReferAFriend,
+        [Description("Skipped Personalization")]
+        PersonalizationDoneSkipped,
+        [Description("Finished Personalization")]
+        PersonalizationDoneWithInformation,
+        /// <summary>
+        /// The names the window code uses for the events above; each carries its event's text.
+        /// </summary>
+        [Description("Tapped Orb")]
+        ClickToChangeView = OrbPressed,
+        [Description("Changed Coaching Time")]
+        CoachChange = CoachingTimeChanged,
+        [Description("Finished Onboarding")]
+        OnboardingCompleted = OnboardingFinished,
+        [Description("Aligned")]
+        Calibrated = Aligned,
+        [Description("Aligned")]
+        OnboardingAlignmentSuccess = Aligned,
+        [Description("NewUserSignIn")]
+        CreateAccount = NewUserSignIn,
+        [Description("ExistingUserSignIn")]
+        SignIn = ExistingUserSignIn,
+        [Description("ReferAFriend")]
+        LiftPromotionViewed = ReferAFriend
     }
 }

@@ -6,6 +6,9 @@ namespace QuaveRia.Core.Enums
     public enum NotificationMessageType
     {
         Time,
-        Percent
+        Percent,
+        InsightsReady,
+        RemainingTime = Time,
+        Percentage = Percent
     }
 }

@@ -9,6 +9,7 @@ namespace QuaveRia.Core.Enums
         NoData,
         Slouchy,
         Good,
-        Remarkable
+        Remarkable,
+        Initializing = HoldOn
     }
 }

@@ -9,6 +9,10 @@ namespace QuaveRia.Core.Enums
         TotalGoodPostureHours,
         TotalSteps,
         TotalDistance,
-        TotalCalories
+        TotalCalories,
+        GoodPostureHours = TotalGoodPostureHours,
+        StepsCount = TotalSteps,
+        Distance = TotalDistance,
+        Calories = TotalCalories
     }
 }

@@ -17,16 +17,16 @@ namespace QuaveRia.Core.Helpers
 
             year -= dob.Year;
             month -= dob.Month;
-            if (month < 1)
+            if (month < 0)
             {
                 year--;
                 month += 12;
             }
-            day -= today.Day;
-            if (day < 1)
+            day -= dob.Day;
+            if (day < 0)
             {
                 month--;
-                if (month < 1)
+                if (month < 0)
                 {
                     year--;
                 }

@@ -14,7 +14,7 @@ namespace QuaveRia.Core.Helpers
             {
                 using (var client = new WebClient())
                 {
-                    using (client.OpenRead("http://www.google.com"))
+                    using (client.OpenRead(HostSettings.ConnectivityProbeUrl))
                     {
                         return true;
                     }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using TalleRix;
-using TalleRix.Core.LBSensor;
+using static TalleRix.Core.LBSensor;
 using QuaveRia.Core.Contracts;
 using QuaveRia.Core.Enums;
 using QuaveRia.Core.Models;
@@ -129,6 +129,11 @@ namespace QuaveRia.Core.Impls
             if (CoachingPostureNotification != null)
             {
                 CoachingPostureNotification.Invoke(this, GetRandomGoodPostureText());
+            }
+
+            if (_switchTextTimer != null)
+            {
+                _switchTextTimer.Dispose();
             }
 
             _switchTextTimer = new Timer(state =>

@@ -115,6 +115,12 @@ namespace QuaveRia.Core.Impls
 
         private CoachMessage GetRandomText(IList<CoachMessage> coachMessages, CoachMessage previousMessage)
         {
+            // With fewer than two texts there is nothing to pick from: the only one, or none.
+            if (coachMessages.Count < 2)
+            {
+                return coachMessages.FirstOrDefault();
+            }
+
             if (previousMessage != null)
             {
                 coachMessages.Remove(previousMessage);

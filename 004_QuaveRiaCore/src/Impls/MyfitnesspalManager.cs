@@ -10,10 +10,6 @@ namespace QuaveRia.Core.Impls
 {
     public class MyfitnesspalManager : IMyfitnesspalManager
     {
-        #region Constants
-        private const string CheckMfpConnectionUrl = "https://api.posture-coach.example/app/mfp/check_link/?email={0}";
-        private const string RevokeMfpConnectionUrl = "https://api.posture-coach.example/app/mfp/revoke/?email={0}";
-        #endregion Constants
         #region Private Members
         private readonly ILog _log;
         #endregion Private Members
@@ -38,7 +34,7 @@ namespace QuaveRia.Core.Impls
                 return;
             }
 
-            GetStringFromWebService(string.Format(CheckMfpConnectionUrl, Uri.EscapeDataString(email)),
+            GetStringFromWebService(string.Format(HostSettings.MfpCheckLinkUrl, Uri.EscapeDataString(email)),
                 result =>
                 {
                     bool isEmailConnectedToMfp;
@@ -71,7 +67,7 @@ namespace QuaveRia.Core.Impls
                 return;
             }
 
-            GetStringFromWebService(string.Format(RevokeMfpConnectionUrl, Uri.EscapeDataString(email)),
+            GetStringFromWebService(string.Format(HostSettings.MfpRevokeUrl, Uri.EscapeDataString(email)),
                 result =>
                 {
                     if (!result.Contains("success"))

@@ -134,18 +134,13 @@ namespace QuaveRia.Core.Impls
             #region Init Handle Callback for DataRecovery
 
             // If recovery is still running, the history and today's totals are requested again
-            // once it completes, because the first request may have seen partial data.
+            // once it completes, because the first request may have seen partial data. Each
+            // handler is attached once, however often Init runs.
             if (!_sensorManager.IsRecoveryComplete)
-                _sensorManager.DataRecoveryCompleted += (sender, args) =>
-                    {
-                        _log.DebugFormat("DataRecoveryCompleted, now Requesting Historical orbs again!");
-
-                        ChangeHistoricalNumberMonthsLoadedValue(0);
-                        //Get historical orbs
-                        RequestRangeDataSafe(DateTime.Now.AddMonths(-1), DateTime.Now);
-                        //Get Saved values after sync
-                        TodayOrbs.RequestQuantitativeValues();
-                    };
+            {
+                _sensorManager.DataRecoveryCompleted -= DataRecoveryCompleted;
+                _sensorManager.DataRecoveryCompleted += DataRecoveryCompleted;
+            }
 
             #endregion
 
@@ -153,16 +148,32 @@ namespace QuaveRia.Core.Impls
             // The progress handler is attached only when a sync is still pending. If the sync is
             // already complete, progress messages and the reload on completion are never wired up.
             if (!_sensorManager.IsDataSyncComplete)
+            {
                 #region Init Handle Callback for DataSync
 
-                _sensorManager.DataSyncProgressUpdated += (sender, tuple) =>
-                    {
-                        DataSyncResponseDelegate(tuple.Item1, tuple.Item2);
-                    };
+                _sensorManager.DataSyncProgressUpdated -= DataSyncProgressUpdated;
+                _sensorManager.DataSyncProgressUpdated += DataSyncProgressUpdated;
 
-            #endregion
+                #endregion
+            }
 
             InitGoals();
+        }
+
+        private void DataRecoveryCompleted(object sender, EventArgs args)
+        {
+            _log.DebugFormat("DataRecoveryCompleted, now Requesting Historical orbs again!");
+
+            ChangeHistoricalNumberMonthsLoadedValue(0);
+            //Get historical orbs
+            RequestRangeDataSafe(DateTime.Now.AddMonths(-1), DateTime.Now);
+            //Get Saved values after sync
+            TodayOrbs.RequestQuantitativeValues();
+        }
+
+        private void DataSyncProgressUpdated(object sender, Tuple<LBSensor.DataSyncProgress, int> tuple)
+        {
+            DataSyncResponseDelegate(tuple.Item1, tuple.Item2);
         }
 
         public void RefreshAllData()
@@ -305,7 +316,7 @@ namespace QuaveRia.Core.Impls
 
                     _appDownloader.DownloadLatestVersion(filePath =>
                         {
-                            if (InstallNewApplication != null)
+                            if (filePath != null && InstallNewApplication != null)
                                 InstallNewApplication(this, filePath);
                         });
                 });

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using QuaveRia.Core.Contracts;
+using QuaveRia.Core.Helpers;
 using log4net;
 using System.Collections;
 using System.Xml;
@@ -20,7 +21,6 @@ namespace QuaveRia.Core.Impls
 
         private const string AppPrefix = "windows_lift_client_";
 
-        private const string Host = "s3-us-west-2.amazonaws.com";
         private const string RequestMethod = "GET";
         private const string LocalFilename = "QuaveRiaSetup.exe";
 
@@ -95,7 +95,7 @@ namespace QuaveRia.Core.Impls
             }
 
             // build the AWS S3 request url for the file
-            var requestUrl = _s3Download.BuildS3RequestURL(true, Host, BucketName, _keyNameToDownload, string.Empty);
+            var requestUrl = _s3Download.BuildS3RequestURL(S3Endpoint.Scheme == Uri.UriSchemeHttps, S3Endpoint.Authority, BucketName, _keyNameToDownload, string.Empty);
 
             // clean the file to be downloaded
             _keyNameToDownload = string.Empty;
@@ -212,7 +212,7 @@ namespace QuaveRia.Core.Impls
         {
             var keyNames = new List<string>();
             var s3ListBucket = new ListBucket();
-            var success = s3ListBucket.ListBucket(true, Host, BucketName, string.Empty, AppPrefix, AccessKey, SecretKey);
+            var success = s3ListBucket.ListBucket(S3Endpoint.Scheme == Uri.UriSchemeHttps, S3Endpoint.Authority, BucketName, string.Empty, AppPrefix, AccessKey, SecretKey);
 
         
             if (success)
@@ -225,9 +225,24 @@ namespace QuaveRia.Core.Impls
                 _log.ErrorFormat("S3AppDownloader.ListBucketItems logData: {0}", s3ListBucket.LogData);
             }
 
-            keyNames.Sort();
+            // Ordered by the version in the key name, compared as numbers (1.10.0 after 1.9.0).
+            return keyNames.OrderBy(KeyVersion).ThenBy(keyName => keyName, StringComparer.Ordinal).ToList();
+        }
 
-            return keyNames;
+        /// <summary>
+        /// The version in a key name, or null when it is not three whole numbers.
+        /// </summary>
+        private static Version KeyVersion(string keyName)
+        {
+            int major, minor, revision;
+            var components = keyName.Replace(AppPrefix, string.Empty).Split('.');
+            if (components.Length != 3 ||
+                !int.TryParse(components[0], out major) ||
+                !int.TryParse(components[1], out minor) ||
+                !int.TryParse(components[2], out revision))
+                return null;
+
+            return new Version(major, minor, revision);
         }
 
         private static void DeletePreviousFile(string filePath)
@@ -236,6 +251,11 @@ namespace QuaveRia.Core.Impls
             {
                 File.Delete(filePath);
             }
+        }
+
+        private static Uri S3Endpoint
+        {
+            get { return new Uri(HostSettings.S3Endpoint); }
         }
 
         private static string GetLocalFilePath(string fileName)

@@ -306,8 +306,8 @@ namespace QuaveRia.Core.Impls
             // All of the "today" requests use local time, cut at the current hour. For example, at
             // 14:37 on 2024-03-05 this passes 2024, 3, 5, 14.
             var now = DateTime.Now;
-            _sensorManager.ClientDataSource.RequestDailyDataUptoLastFullHour(clientDataHandler, now.Year, now.Month,
-                now.Day, now.Hour);
+            ReleaseIfNoTicket(_sensorManager.ClientDataSource?.RequestDailyDataUptoLastFullHour(clientDataHandler, now.Year, now.Month,
+                now.Day, now.Hour));
         }
 
         /// <summary>
@@ -357,7 +357,7 @@ namespace QuaveRia.Core.Impls
             _callbacksMonitor.IncrementCallbackCalls();
 
             var now = DateTime.Now;
-            _sensorManager.ClientDataSource.RequestHourPostureOrbData(clientDataHandler,now.Year, now.Month, now.Day, now.Hour);
+            ReleaseIfNoTicket(_sensorManager.ClientDataSource?.RequestHourPostureOrbData(clientDataHandler,now.Year, now.Month, now.Day, now.Hour));
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace QuaveRia.Core.Impls
             _callbacksMonitor.IncrementCallbackCalls();
 
             var now = DateTime.Now;
-            _sensorManager.ClientDataSource.RequestHourStepsOrbData(clientDataHandler, now.Year, now.Month, now.Day, now.Hour);
+            ReleaseIfNoTicket(_sensorManager.ClientDataSource?.RequestHourStepsOrbData(clientDataHandler, now.Year, now.Month, now.Day, now.Hour));
         }
 
         public void RegisterForCalibrationStatusUpdate(LBSensor.CalibrationResponseDelegate calibrationResponseDelegate)
@@ -661,7 +661,7 @@ namespace QuaveRia.Core.Impls
             if (_callbacksMonitor.IsTerminatedCalled) { return; }
             _callbacksMonitor.IncrementCallbackCalls();
 
-            _sensorManager.ClientDataSource.RequestRangeData(clientDataHandler, startTime, endTime);
+            ReleaseIfNoTicket(_sensorManager.ClientDataSource?.RequestRangeData(clientDataHandler, startTime, endTime));
         }
 
         public LBSensorProperties GetSensorProperties()
@@ -710,7 +710,7 @@ namespace QuaveRia.Core.Impls
             if (_callbacksMonitor.IsTerminatedCalled) { return; }
             _callbacksMonitor.IncrementCallbackCalls();
 
-            _sensorManager.ClientDataSource.RequestDailyHourlyData(lbClientDataHandler, date.Year, date.Month, date.Day);
+            ReleaseIfNoTicket(_sensorManager.ClientDataSource?.RequestDailyHourlyData(lbClientDataHandler, date.Year, date.Month, date.Day));
         }
 
         public void RegisterForDataRecoveryNotification()
@@ -746,6 +746,18 @@ namespace QuaveRia.Core.Impls
 
         private bool _allCallbacksReturned;
         private Action _dataSourceTerminatedCallback;
+
+        /// <summary>
+        /// A request that got no ticket (no data source, or none initialized) never calls back, so
+        /// it is taken off the monitor again.
+        /// </summary>
+        private void ReleaseIfNoTicket(int? ticket)
+        {
+            if (ticket == null || ticket == LBClientDataSource.TicketError)
+            {
+                _callbacksMonitor.DecrementCallbackCalls();
+            }
+        }
 
         /// <summary>
         /// Sets IsTerminatedCalled first so that the Request methods stop issuing new data
