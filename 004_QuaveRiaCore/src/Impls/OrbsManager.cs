@@ -634,11 +634,9 @@ namespace QuaveRia.Core.Impls
 
         public void RequestDailyHourlyDataForCurrentOrbs(OrbsGroup.HourlyFeedDelegate hourlyFeedCallback)
         {
+            // Called directly: the calling thread's own dispatcher would only have run it inline.
             if (hourlyFeedCallback != null)
-                Dispatcher.CurrentDispatcher.Invoke(() =>
-                    {
-                        CurrentOrbs.RequestDailyHourlyData(hourlyFeedCallback);
-                    });
+                CurrentOrbs.RequestDailyHourlyData(hourlyFeedCallback);
         }
 
         public void SetCustomGoals(int postureHoursGoal, int stepsGoal, Action goalsSetCallback)

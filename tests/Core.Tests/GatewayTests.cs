@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using TalleRix.DataModel.Data;
+using Xunit;
+using static TalleRix.Globals.LBConstants;
+
+namespace Core.Tests
+{
+    public class GatewayTests
+    {
+        [Fact]
+        public void C1_InitAnswersDataRequestsAndTerminateWaitsForOutstandingCallbacks()
+        {
+            using (var program = new Program())
+            {
+                Assert.Equal(StatusCodes.AlreadyInit, program.Sensor.InitAsync(false).Result);
+                var yesterday = DateTime.Today.AddDays(-1);
+                program.Ingest(Program.Act(yesterday.AddHours(10).AddMinutes(5), "C_STEPS", 700));
+
+                var handler = new HeldHandler(program.Monitor);
+                program.Sensor.RequestRangeData(DateTime.Now.AddDays(-3), DateTime.Now, handler);
+                Program.Until(() => handler.Arrived);
+
+                var terminated = false;
+                program.Sensor.ClientDataSourceTerminate(() => terminated = true);
+                Thread.Sleep(200);
+                Assert.False(terminated);
+
+                handler.Release.Set();
+                Program.Until(() => terminated);
+                var day = ((LinkedList<LBAggregateData>)handler.Answers.Single()).Single(d => d.Date.Date == yesterday);
+                Assert.Equal(700, day.TotalSteps);
+            }
+        }
+
+        [Fact]
+        public void C14_MonitorCountsOutstandingRequestsAndReportsAllReturned()
+        {
+            using (var program = new Program())
+            {
+                var changes = new List<bool>();
+                program.Monitor.AllCallbacksReturnedChanged += (sender, allReturned) => changes.Add(allReturned);
+                var first = new HeldHandler(program.Monitor);
+                var second = new HeldHandler(program.Monitor);
+                program.Sensor.RequestDailyHourlyData(first, DateTime.Today);
+                program.Sensor.RequestRangeData(DateTime.Now.AddDays(-1), DateTime.Now, second);
+                Program.Until(() => first.Arrived);
+
+                Assert.False(program.Monitor.HaveAllCallbacksReturned);
+                first.Release.Set();
+                Program.Until(() => first.Answers.Count == 1);
+                Assert.False(program.Monitor.HaveAllCallbacksReturned);
+                second.Release.Set();
+                Program.Until(() => program.Monitor.HaveAllCallbacksReturned);
+                Assert.Equal(new[] { false, true }, changes);
+            }
+        }
+
+        [Fact]
+        public void RequestsThatGetNoTicketAreNotLeftOutstanding()
+        {
+            using (var program = new Program(openStore: false))
+            {
+                var handler = new HeldHandler(program.Monitor, held: false);
+                program.Sensor.RequestRangeData(DateTime.Now.AddDays(-1), DateTime.Now, handler);
+                program.Sensor.RequestDailyHourlyData(handler, DateTime.Today);
+                program.Sensor.RequestQuantitativePostureForToday(handler);
+                program.Sensor.RequestQualitativePostureForToday(handler);
+                program.Sensor.RequestQualitativeStepsForToday(handler);
+
+                Assert.True(program.Monitor.HaveAllCallbacksReturned);
+                var terminated = false;
+                program.Sensor.ClientDataSourceTerminate(() => terminated = true);
+                Assert.True(terminated);
+            }
+        }
+    }
+}
