@@ -92,8 +92,10 @@ namespace SprightlySoftAWS.S3
                 {
                     using (response)
                     using (var reader = new StreamReader(response.GetResponseStream()))
+                    {
                         ResponseString = reader.ReadToEnd();
-                    LogData += (int)response.StatusCode + " " + response.StatusDescription + "\n" + ResponseString;
+                        LogData += (int)response.StatusCode + " " + response.StatusDescription + "\n" + ResponseString;
+                    }
                 }
                 return false;
             }
