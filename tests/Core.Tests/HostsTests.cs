@@ -76,7 +76,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void AFailedDownloadIsNotOfferedForInstall()
+        public void AFailedDownloadCallsBackWithoutAFileAndIsNotOfferedForInstall()
         {
             using (var program = new Program(openStore: false))
             {
@@ -94,6 +94,38 @@ namespace Core.Tests
                 Assert.Null(path);
                 Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "QuaveRiaSetup.exe")));
             }
+
+            using (var program = new Program())
+            {
+                PointHostsAtStandIn();
+                var failing = new FailingDownloader();
+                program.Ioc.Unregister<IAppDownloader>();
+                program.Ioc.Register<IAppDownloader>(() => failing);
+                var orbs = program.Get<IOrbsManager>();
+                var offered = false;
+                orbs.InstallNewApplication += (sender, file) => offered = true;
+
+                orbs.Init();
+
+                Assert.True(failing.CalledBack.WaitOne(10000));
+                Assert.False(offered);
+                program.HistoryLoaded();
+            }
+        }
+
+        private class FailingDownloader : IAppDownloader
+        {
+            public readonly ManualResetEvent CalledBack = new ManualResetEvent(false);
+
+            public bool IsLatestVersion(Version currentVersion) { return false; }
+
+            public void DownloadLatestVersion(Action<string> appDownloadedCallback)
+            {
+                appDownloadedCallback(null);
+                CalledBack.Set();
+            }
+
+            public void AbortDownload(object sender, EventArgs e) { }
         }
 
         [Fact]
