@@ -42,19 +42,18 @@ namespace Core.Tests
             {
                 var changes = new List<bool>();
                 program.Monitor.AllCallbacksReturnedChanged += (sender, allReturned) => changes.Add(allReturned);
-                var first = new HeldHandler(program.Monitor);
-                var second = new HeldHandler(program.Monitor);
-                program.Sensor.RequestDailyHourlyData(first, DateTime.Today);
-                program.Sensor.RequestRangeData(DateTime.Now.AddDays(-1), DateTime.Now, second);
-                Program.Until(() => first.Arrived);
+                var held = new HeldHandler(program.Monitor);
+                program.Sensor.RequestDailyHourlyData(held, DateTime.Today);
+                Program.Until(() => held.Arrived);
+                Assert.False(program.Monitor.HaveAllCallbacksReturned);
 
-                Assert.False(program.Monitor.HaveAllCallbacksReturned);
-                first.Release.Set();
-                Program.Until(() => first.Answers.Count == 1);
-                Assert.False(program.Monitor.HaveAllCallbacksReturned);
-                second.Release.Set();
+                held.Release.Set();
                 Program.Until(() => program.Monitor.HaveAllCallbacksReturned);
-                Assert.Equal(new[] { false, true }, changes);
+                var free = new HeldHandler(program.Monitor, held: false);
+                program.Sensor.RequestRangeData(DateTime.Now.AddDays(-1), DateTime.Now, free);
+                program.Sensor.RequestQuantitativePostureForToday(free);
+                Program.Until(() => free.Answers.Count == 2 && program.Monitor.HaveAllCallbacksReturned);
+                Assert.Equal(new[] { false, true, false, true }, changes);
             }
         }
 
@@ -71,9 +70,6 @@ namespace Core.Tests
                 program.Sensor.RequestQualitativeStepsForToday(handler);
 
                 Assert.True(program.Monitor.HaveAllCallbacksReturned);
-                var terminated = false;
-                program.Sensor.ClientDataSourceTerminate(() => terminated = true);
-                Assert.True(terminated);
             }
         }
     }

@@ -23,11 +23,16 @@ namespace Core.Tests
         public HostsTests()
         {
             Directory.CreateDirectory(Path.Combine(_buckets, Bucket));
+            _hosts = new CoreHostsServer(FreePort(), _buckets);
+        }
+
+        public static int FreePort()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            _hosts = new CoreHostsServer(port, _buckets);
+            return port;
         }
 
         private void PointHostsAtStandIn()

@@ -113,12 +113,12 @@ namespace Core.Tests
             Thread.Sleep(100);
         }
 
-        public static void Until(Func<bool> condition, int seconds = 10)
+        public static void Until(Func<bool> condition, int seconds = 10, string what = "")
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
             {
-                Assert.True(DateTime.Now < end, "timed out");
+                Assert.True(DateTime.Now < end, "timed out " + what);
                 Thread.Sleep(20);
             }
         }
@@ -132,10 +132,10 @@ namespace Core.Tests
                 {
                     var terminated = false;
                     Sensor.ClientDataSourceTerminate(() => terminated = true);
-                    Until(() => terminated);
+                    Until(() => terminated, what: "terminate callback");
                 }
                 var dataSource = typeof(LBDataSource).GetField("dataSource", BindingFlags.NonPublic | BindingFlags.Static);
-                Until(() => dataSource.GetValue(null) == null);
+                Until(() => dataSource.GetValue(null) == null, what: "store closed");
             }
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
