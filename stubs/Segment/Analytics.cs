@@ -64,7 +64,6 @@ namespace Segment
 
         private void Enqueue(string type, string userId, string name, Dict values)
         {
-            if (string.IsNullOrEmpty(userId)) throw new ArgumentException("userId must be set", "userId");
             lock (_lock)
                 _messages.Add(new Message { Type = type, UserId = userId, Name = name, Values = new Dict(values ?? new Dict()), Timestamp = DateTime.UtcNow });
         }

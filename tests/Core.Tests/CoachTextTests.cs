@@ -39,7 +39,7 @@ namespace Core.Tests
 
             Assert.Equal("Only one", texts.GetRandomGoodPostureText().Text);
             Assert.Equal("Only one", texts.GetRandomGoodPostureText().Text);
-            Assert.Null(texts.GetRandomBadPostureText());
+            Assert.Equal(string.Empty, texts.GetRandomBadPostureText().Text);
         }
     }
 }

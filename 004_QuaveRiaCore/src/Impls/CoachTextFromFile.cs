@@ -115,10 +115,10 @@ namespace QuaveRia.Core.Impls
 
         private CoachMessage GetRandomText(IList<CoachMessage> coachMessages, CoachMessage previousMessage)
         {
-            // With fewer than two texts there is nothing to pick from: the only one, or none.
+            // With fewer than two texts there is nothing to pick from: the only one, or a blank one.
             if (coachMessages.Count < 2)
             {
-                return coachMessages.FirstOrDefault();
+                return coachMessages.FirstOrDefault() ?? new CoachMessage { Text = string.Empty };
             }
 
             if (previousMessage != null)
