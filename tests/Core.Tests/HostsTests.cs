@@ -72,6 +72,7 @@ namespace Core.Tests
 
                 Program.Until(() => installer != null);
                 Assert.Equal("newer setup", File.ReadAllText(installer));
+                File.Delete(installer);
                 program.HistoryLoaded();
                 var downloader = program.Get<IAppDownloader>();
                 Assert.False(downloader.IsLatestVersion(new Version(1, 9, 9)));
