@@ -41,6 +41,41 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void C2_TodaysOrbsFollowTheSensorsLivePropertiesAndRecordArrivals()
+        {
+            using (var program = new Program())
+            using (var sensor = new SensorStandIn())
+            {
+                var orbs = program.Get<IOrbsManager>();
+                var values = new List<SensorPropertyInfo>();
+                var battery = -1;
+                DateTime? synced = null;
+                orbs.SensorPropertyValueChanged += (sender, info) => { lock (values) values.Add(info); };
+                orbs.BatteryValueChanged += (sender, percent) => battery = percent;
+                orbs.LastSyncedTimeChanged += (sender, date) => synced = date;
+                orbs.RegisterSensor();
+
+                sensor.Raise("propertyUpdateHandler", "TotalSteps", 4321);
+                sensor.Raise("propertyUpdateHandler", "TotalGoodPostureHours", -1);
+                sensor.Raise("propertyUpdateHandler", "BatteryCharge", 0.874);
+                sensor.Raise("propertyUpdateHandler", "StepsUntilLastFullHour", 4000);
+                sensor.Raise("propertyUpdateHandler", "LastSynced", DateTime.Today.AddHours(8));
+                Assert.Equal(SensorProperty.StepsCount, values[0].SensorProperty);
+                Assert.Equal(4321, values[0].Value);
+                Assert.Equal(0, values[1].Value);
+                Assert.Equal(87, battery);
+                Assert.Equal(87, orbs.BatteryValue);
+                Assert.Equal(4000, orbs.TodayOrbs.StepsUntilLastFullHour);
+                Assert.Equal(DateTime.Today.AddHours(8), synced);
+
+                orbs.StopTodayOrbs();
+                sensor.Raise("recArrivalHandler");
+                Program.Until(() => orbs.TodayOrbs.PostureOrb.PostureLevelType == PostureLevelType.NoData
+                    && orbs.TodayOrbs.ActivityOrb.ActivityLevelType == ActivityLevelType.NoData && program.Monitor.HaveAllCallbacksReturned);
+            }
+        }
+
+        [Fact]
         public void C3_HistoryPagesByDayWithLevelsAgainstEachDaysGoals()
         {
             using (var program = new Program())
