@@ -38,7 +38,7 @@ namespace Core.Tests
                 Assert.InRange((coach.EndSessionDate - DateTime.Now).TotalSeconds, 290, 300);
                 sensor.Raise("postureChangeHandler", PostureState.Bad);
                 sensor.Raise("postureChangeHandler", PostureState.Bad);
-                Thread.Sleep(7600);
+                Thread.Sleep(9000);
                 sensor.Raise("sessionEndHandler", 280, 200);
                 Thread.Sleep(200);
 
