@@ -89,9 +89,15 @@ namespace Core.Tests
                 acts.Add(Program.Act(threeDaysAgo.AddHours(9).AddMinutes(5), "C_BGSEC", 3000));
                 acts.Add(Program.Act(threeDaysAgo.AddHours(10).AddMinutes(5), "C_STEPS", 6000));
                 program.Ingest(acts.ToArray());
+                var twoDaysAgo = DateTime.Today.AddDays(-2);
+                TalleRix.Core.LBSensorManager.GetInstance().ClientDataSource.UpdateDailyGoal(twoDaysAgo.Year, twoDaysAgo.Month, twoDaysAgo.Day, 8 * 3600, 20000);
+                Program.Until(() => program.Sensor.RequestGoals().Any());
 
+                // As on a reconnect: the goals read by the first Init rate the days loaded again.
                 var orbs = program.Get<IOrbsManager>();
                 orbs.Init();
+                program.HistoryLoaded();
+                orbs.RefreshAllData();
                 program.HistoryLoaded();
                 Assert.True(orbs.IsPreviousOrbAvailable);
                 Assert.False(orbs.IsNextOrbAvailable);
@@ -100,14 +106,16 @@ namespace Core.Tests
                 Assert.Equal(yesterday, day.Date);
                 Assert.True(day.PostureOrb.Date == yesterday && !day.PostureOrb.IsTodayOrb);
                 Assert.Equal(4, day.PostureOrb.GoodPostureHours);
-                Assert.Equal(PostureLevelType.Remarkable, day.PostureOrb.PostureLevelType);
+                Assert.Equal(8, day.PostureOrb.GoalPostureHours);
+                Assert.Equal(PostureLevelType.Good, day.PostureOrb.PostureLevelType);
                 Assert.Equal(12000, day.ActivityOrb.StepsCount);
-                Assert.Equal(ActivityLevelType.SuperActive, day.ActivityOrb.ActivityLevelType);
-                Assert.Equal(100, day.PostureOrb.GoalPercentage);
+                Assert.Equal(ActivityLevelType.Active, day.ActivityOrb.ActivityLevelType);
+                Assert.Equal(50, day.PostureOrb.GoalPercentage);
                 Assert.True(orbs.IsNextOrbAvailable);
 
                 day = orbs.GetPreviousOrbsGroup();
                 Assert.Equal(threeDaysAgo, day.Date);
+                Assert.Equal(4, day.PostureOrb.GoalPostureHours);
                 Assert.Equal(PostureLevelType.Slouchy, day.PostureOrb.PostureLevelType);
                 Assert.Equal(ActivityLevelType.Active, day.ActivityOrb.ActivityLevelType);
                 Assert.False(orbs.IsPreviousOrbAvailable);
