@@ -3,7 +3,13 @@
 // client sends), owner profiles and images, owner JSON documents by label, uploaded acts served back by tlocal,
 // default thresholds and firmware check answers. It is not the real service; its replies are what TalleRix's
 // callers read. /check_app_id always refuses (INACTIVE): the app-id check is a licence check and stays in force.
-// Start by hand: mono stubs/Cloud/bin/Debug/net48/Cloud.exe [port]; tests start CloudServer in-process.
+// On the same port it also stands in for the other hosts the code names (QuaveRia.Core's HostSettings point them
+// here): the connectivity probe (GET / answers 200), the MyFitnessPal link service (/app/mfp/check_link/?email=
+// and /app/mfp/revoke/?email=, over in-memory linked e-mails) and a path-style S3 endpoint for the bucket folders
+// under BucketsFolder (GET /<bucket>/?prefix=&marker= lists a folder, GET /<bucket>/<key> serves a file; requests
+// without an S3 Authorization header are refused).
+// Start by hand: mono stubs/Cloud/bin/Debug/net48/Cloud.exe [port [buckets folder [linked e-mail ...]]];
+// tests start CloudServer in-process.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,6 +17,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -29,6 +36,7 @@ namespace Cloud
         readonly Dictionary<string, Tuple<int, string>> documents = new Dictionary<string, Tuple<int, string>>();
         readonly Dictionary<string, string> sessions = new Dictionary<string, string>();
         readonly List<Act> acts = new List<Act>();
+        readonly HashSet<string> linkedEmails = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Default classification thresholds handed to every app.</summary>
         public readonly Dictionary<string, string> Thresholds = new Dictionary<string, string> {
@@ -41,17 +49,22 @@ namespace Cloud
         public int Port { get; private set; }
         public string BaseAddress { get { return "http://127.0.0.1:" + Port; } }
 
-        public CloudServer(int port)
+        /// <summary>Folder whose subfolders are served as S3 buckets, or null for none.</summary>
+        public string BucketsFolder { get; private set; }
+
+        public CloudServer(int port, string bucketsFolder = null)
         {
             Port = port;
+            BucketsFolder = bucketsFolder;
             listener.Prefixes.Add(BaseAddress + "/");
         }
 
         public static void Main(string[] args)
         {
-            var server = new CloudServer(args.Length > 0 ? int.Parse(args[0]) : 8642);
+            var server = new CloudServer(args.Length > 0 ? int.Parse(args[0]) : 8642, args.Length > 1 ? args[1] : null);
+            for (int i = 2; i < args.Length; i++) server.Link(args[i]);
             server.Start();
-            Console.WriteLine("kit cloud stand-in listening on " + server.BaseAddress + "/ (Ctrl-C ends it)");
+            Console.WriteLine("cloud stand-in listening on " + server.BaseAddress + "/ (Ctrl-C ends it)");
             Thread.Sleep(Timeout.Infinite);
         }
 
@@ -98,19 +111,33 @@ namespace Cloud
             lock (this) documents[label] = Tuple.Create(Now, json);
         }
 
+        /// <summary>Links an e-mail to MyFitnessPal, as if its owner had connected it.</summary>
+        public void Link(string email)
+        {
+            lock (this) linkedEmails.Add(email);
+        }
+
+        public bool IsLinked(string email)
+        {
+            lock (this) return linkedEmails.Contains(email);
+        }
+
         public static int Now { get { return (int)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds; } }
 
         void Handle(HttpListenerContext context)
         {
             string reply;
             try {
+                string path = context.Request.Url.AbsolutePath.Trim('/');
+                if (ServeBucket(path, context))
+                    return;
                 string body;
                 using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
                 var fields = ParseForm(context.Request.Url.Query.TrimStart('?'));
                 if ((context.Request.ContentType ?? "").StartsWith("application/x-www-form-urlencoded"))
                     foreach (var field in ParseForm(body)) fields[field.Key] = field.Value;
                 Cookie session = context.Request.Cookies["session"];
-                lock (this) reply = Answer(context.Request.Url.AbsolutePath.Trim('/'), fields, body, session == null ? null : session.Value, context.Response);
+                lock (this) reply = Answer(path, fields, body, session == null ? null : session.Value, context.Response);
             } catch (Exception e) {
                 reply = "ERROR: " + e.Message;
             }
@@ -123,6 +150,48 @@ namespace Cloud
             } catch (Exception) {
                 // the client went away or the server was stopped
             }
+        }
+
+        /// <summary>Answers GET /bucket/?prefix=&amp;marker= and GET /bucket/key for a folder under BucketsFolder.</summary>
+        bool ServeBucket(string path, HttpListenerContext context)
+        {
+            string[] segments = path.Split(new[] { '/' }, 2);
+            string bucket = BucketsFolder == null || segments[0].Length == 0 ? null : Path.Combine(BucketsFolder, segments[0]);
+            if (bucket == null || !Directory.Exists(bucket))
+                return false;
+            var request = context.Request;
+            XNamespace s3 = "http://s3.amazonaws.com/doc/2006-03-01/";
+            string file = segments.Length > 1 ? Path.Combine(bucket, Uri.UnescapeDataString(segments[1])) : null;
+            int status = 200;
+            byte[] bytes;
+            if (!(request.Headers["Authorization"] ?? "").StartsWith("AWS ")) {
+                status = 403;
+                bytes = S3Error("AccessDenied", "Access Denied");
+            } else if (file == null) {
+                string prefix = request.QueryString["prefix"] ?? "", marker = request.QueryString["marker"] ?? "";
+                var keys = Directory.GetFiles(bucket).Select(Path.GetFileName)
+                    .Where(key => key.StartsWith(prefix, StringComparison.Ordinal) && string.CompareOrdinal(key, marker) > 0)
+                    .OrderBy(key => key, StringComparer.Ordinal);
+                bytes = Encoding.UTF8.GetBytes(new XElement(s3 + "ListBucketResult", new XElement(s3 + "Name", segments[0]),
+                    new XElement(s3 + "Prefix", prefix), new XElement(s3 + "IsTruncated", "false"),
+                    keys.Select(key => new XElement(s3 + "Contents", new XElement(s3 + "Key", key),
+                        new XElement(s3 + "Size", new FileInfo(Path.Combine(bucket, key)).Length)))).ToString());
+            } else if (!File.Exists(file)) {
+                status = 404;
+                bytes = S3Error("NoSuchKey", "The specified key does not exist.");
+            } else {
+                bytes = File.ReadAllBytes(file);
+            }
+            context.Response.StatusCode = status;
+            context.Response.ContentLength64 = bytes.Length;
+            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            context.Response.Close();
+            return true;
+        }
+
+        static byte[] S3Error(string code, string message)
+        {
+            return Encoding.UTF8.GetBytes(new XElement("Error", new XElement("Code", code), new XElement("Message", message)).ToString());
         }
 
         static Dictionary<string, string> ParseForm(string text)
@@ -141,10 +210,18 @@ namespace Cloud
             f.TryGetValue("login", out login);
             f.TryGetValue("passwd", out passwd);
             login = login ?? "";
+            string email;
+            f.TryGetValue("email", out email);
             Account account;
             accounts.TryGetValue(login, out account);
 
             switch (endpoint) {
+                case "":
+                    return "OK"; // the connectivity probe
+                case "app/mfp/check_link":
+                    return "{\"is_linked\":" + (linkedEmails.Contains(email ?? "") ? 1 : 0) + "}";
+                case "app/mfp/revoke":
+                    return "{\"result\":\"" + (linkedEmails.Remove(email ?? "") ? "success" : "not_linked") + "\"}";
                 case "check_app_id":
                     return "INACTIVE";
                 case "default_thresholds":

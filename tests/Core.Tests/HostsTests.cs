@@ -3,7 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using CoreHosts;
+using Cloud;
 using QuaveRia.Core.Contracts;
 using QuaveRia.Core.Helpers;
 using Xunit;
@@ -11,19 +11,20 @@ using Xunit;
 namespace Core.Tests
 {
     /// <summary>
-    /// The update check and the MyFitnessPal link against the CoreHosts stand-in, the settings
+    /// The update check and the MyFitnessPal link against the cloud stand-in, the settings
     /// pointing the hosts the code names at it.
     /// </summary>
     public class HostsTests : IDisposable
     {
         private const string Bucket = "sample-binaries-bucket";
         private readonly string _buckets = Path.Combine(Path.GetTempPath(), "core-hosts-" + Guid.NewGuid().ToString("N"));
-        private readonly CoreHostsServer _hosts;
+        private readonly CloudServer _hosts;
 
         public HostsTests()
         {
             Directory.CreateDirectory(Path.Combine(_buckets, Bucket));
-            _hosts = new CoreHostsServer(FreePort(), _buckets);
+            _hosts = new CloudServer(FreePort(), _buckets);
+            _hosts.Start();
         }
 
         public static int FreePort()
@@ -37,10 +38,10 @@ namespace Core.Tests
 
         private void PointHostsAtStandIn()
         {
-            HostSettings.ConnectivityProbeUrl = _hosts.Url;
-            HostSettings.MfpCheckLinkUrl = _hosts.Url + "app/mfp/check_link/?email={0}";
-            HostSettings.MfpRevokeUrl = _hosts.Url + "app/mfp/revoke/?email={0}";
-            HostSettings.S3Endpoint = _hosts.Url.TrimEnd('/');
+            HostSettings.ConnectivityProbeUrl = _hosts.BaseAddress + "/";
+            HostSettings.MfpCheckLinkUrl = _hosts.BaseAddress + "/app/mfp/check_link/?email={0}";
+            HostSettings.MfpRevokeUrl = _hosts.BaseAddress + "/app/mfp/revoke/?email={0}";
+            HostSettings.S3Endpoint = _hosts.BaseAddress;
         }
 
         private void Upload(string key, string content)
