@@ -233,9 +233,9 @@ namespace Peldera.Bluetooth {
                 // note: we do this in a dispatched call to prevent hangs in the serial port monitor loop
                 // this path is rare
                 Logging.Log(DongleLoggingCategory, Logging.Level.Debug, "dongle serial port found when dongle monitor started");
-                // Invoke is synchronous. It runs inline when Start is called on the dispatcher
-                // thread.
-                _dispatcher.Invoke(() => SerialPortCreationHandlerOnMainThread());
+                // Queued with a priority, the one form Mono's Dispatcher implements, so the handler
+                // runs on the dispatcher after Start returns.
+                _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => SerialPortCreationHandlerOnMainThread()));
             }
         }
 
@@ -322,8 +322,8 @@ namespace Peldera.Bluetooth {
 
         private void SerialPortCreationHandler(object sender, EventArrivedEventArgs e)
         {
-            // Runs on a WMI thread. Invoke blocks it until the dispatcher has run the handler.
-            _dispatcher.Invoke(() => SerialPortCreationHandlerOnMainThread());
+            // Runs on a WMI thread; the handler is queued to the dispatcher.
+            _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => SerialPortCreationHandlerOnMainThread()));
         }
 
         private void SerialPortDeletionHandlerOnMainThread()
@@ -372,7 +372,7 @@ namespace Peldera.Bluetooth {
 
         private void SerialPortDeletionHandler(object sender, EventArrivedEventArgs e)
         {
-            _dispatcher.Invoke(() => SerialPortDeletionHandlerOnMainThread());
+            _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => SerialPortDeletionHandlerOnMainThread()));
         }
 
         internal bool disposed; // to detect multiple calls to dispose

@@ -63,7 +63,7 @@ namespace Peldera.Bluetooth
                 {
                     byte[] bytes = new byte[count];
                     Array.Copy(buffer, bytes, count);
-                    _dispatcher.BeginInvoke((Action)(() =>
+                    _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
                     {
                         if (_stream == stream) _gateway.DataReceived(bytes);
                     }));
@@ -74,7 +74,7 @@ namespace Peldera.Bluetooth
                 Logging.Log(Manager.SerialPortLoggingCategory, Logging.Level.Debug, "serial port read ended: " + e.Message);
             }
             // The port ended without Close being called: it has failed or gone.
-            _dispatcher.BeginInvoke((Action)(() => Failed(stream)));
+            _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => Failed(stream)));
         }
 
         void Failed(Stream stream)
@@ -96,7 +96,7 @@ namespace Peldera.Bluetooth
             catch (Exception e)
             {
                 Logging.Log(Manager.SerialPortLoggingCategory, Logging.Level.Warning, "serial port write failed: " + e.Message);
-                _dispatcher.BeginInvoke((Action)(() => Failed(stream)));
+                _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => Failed(stream)));
             }
         }
 
