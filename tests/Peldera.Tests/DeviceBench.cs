@@ -23,6 +23,9 @@ namespace Peldera.Tests {
 
         public override IMessage Invoke(IMessage msg) {
             var call = (IMethodCallMessage)msg;
+            // Observers are compared when they are removed.
+            if (call.MethodName == "Equals") return new ReturnMessage(ReferenceEquals(GetTransparentProxy(), call.InArgs[0]), null, 0, call.LogicalCallContext, call);
+            if (call.MethodName == "GetHashCode") return new ReturnMessage(GetHashCode(), null, 0, call.LogicalCallContext, call);
             lock (list) list.Add(new KeyValuePair<string, object[]>(call.MethodName, call.InArgs));
             return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
         }
@@ -60,6 +63,7 @@ namespace Peldera.Tests {
             foreach (var sensor in sensors) dongle.Add(sensor);
             var started = new ManualResetEvent(false);
             Dispatcher dispatcher = null;
+            if (Environment.GetEnvironmentVariable("PELDERA_LOG") != null && _ports == 1) log4net.Config.BasicConfigurator.Configure();
             var thread = new Thread(() => { dispatcher = Dispatcher.CurrentDispatcher; started.Set(); Dispatcher.Run(); });
             thread.IsBackground = true;
             thread.Start();

@@ -502,7 +502,7 @@ namespace Peldera.Bluetooth
                 peripheral._identifier = msg.sender.ToString();
                 peripheral._addressType = msg.address_type;
                 peripheral._address = msg.sender;
-                peripheral._rssi = msg.rssi.value; // is this just 0 for now?
+                peripheral._rssi = (sbyte)msg.rssi.value; // signed dBm
                 peripheral._advertisementData = advertisementData;
                 peripheral._serviceUuids = advParser.serviceUuids;
                 peripheral._name = advParser.name;
@@ -520,7 +520,7 @@ namespace Peldera.Bluetooth
 
             } else {
 
-                peripheral._rssi = msg.rssi.value; // is this just 0 for now?
+                peripheral._rssi = (sbyte)msg.rssi.value; // signed dBm
                 peripheral._advertisementData = advertisementData;
                 peripheral._name = advParser.name;
             }
@@ -535,7 +535,7 @@ namespace Peldera.Bluetooth
             Peripheral peripheral = GetPeripheralForConnection(msg.connection);
             if (peripheral == null) return;
 
-            peripheral._rssi = msg.rssi.value;
+            peripheral._rssi = (sbyte)msg.rssi.value;
 
             if (peripheral._client != null) peripheral._client.PeripheralDidUpdateRSSI(peripheral, null);
         }
