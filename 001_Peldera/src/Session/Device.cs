@@ -2100,7 +2100,6 @@ namespace Peldera.Session
             packet.Start(tx_setProperty);
             packet.PutUInt8(type);
             packet.PutUInt8(flags);
-            packet.PutBool(value);
             packet.Complete();
             TxPacket(packet);
         }
