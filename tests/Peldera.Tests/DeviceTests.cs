@@ -205,6 +205,149 @@ namespace Peldera.Tests {
                 Assert.Equal(3, sensor.Communication);
             }
         }
+
+        [Fact]
+        public void P9_SelfTestsResetCauseEchoAndRadioTest() {
+            var sensor = new StandInSensor("Peldera", 1);
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                var device = bench.Open(sensor);
+                var selfTest = bench.Ask<AccelerometerSelfTest>(device, d => d.TxGetProperty(new byte[] { 18, 19, 25 }), "DeviceAccelerometerSelfTest");
+                Assert.Equal(new[] { 300, -300, 2648, 0, 0, 2048 }, new[] { selfTest.sx, selfTest.sy, selfTest.sz, selfTest.ax, selfTest.ay, selfTest.az }.Select(v => (int)v));
+                Assert.Equal(32768u, bench.deviceCalls.Last<uint>("DeviceRTCSelfTest"));
+                Assert.Equal(1u, bench.deviceCalls.Last<Reset>("DeviceReset").cause);
+                Assert.Equal(0xdeadbeefu, bench.Ask<uint>(device, d => d.TxEcho(0xdeadbeef), "DeviceEcho"));
+                var report = bench.Ask<BluetoothTestReport>(device, d => {
+                    d.TxBluetoothTest(2.0, 128 | 39, 148 | 2);
+                    d.TxGetProperty(new byte[] { 12 });
+                }, "DeviceBluetoothTestReport");
+                Assert.Equal(3200, report.packetCount);
+            }
+        }
+
+        [Fact]
+        public void P10_MotorLedRestartAndStorageModeReachTheDevice() {
+            var sensor = new StandInSensor("Peldera", 1);
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                var device = bench.Open(sensor);
+                bench.Ask<uint>(device, d => {
+                    d.TxMotorOn(1.5, 80, true);
+                    d.TxIndicatorOn(2.0, Constants.LED_STYLE_BREATHE, 255, 128, 0, 500u);
+                    d.TxEcho(1);
+                }, "DeviceEcho");
+                Assert.Equal(new double[] { 1.5, 80, 1 }, sensor.LastMotor);
+                Assert.Equal(new double[] { 2.0, 2, 255, 128, 0, 500 }, sensor.LastIndicator);
+
+                bench.Do(() => device.TxRestart(RestartMode.Fault));
+                bench.Until(() => device.state == DeviceState.Closed);
+                Assert.Equal(RestartMode.Fault, sensor.LastRestart);
+
+                bench.Do(() => device.Open());
+                bench.Until(() => device.state == DeviceState.Open);
+                bench.Do(() => device.TxEnterStorageMode());
+                bench.Until(() => device.state == DeviceState.Closed);
+                Assert.True(sensor.StorageMode);
+            }
+        }
+
+        [Fact]
+        public void P11_LoggedPagesUploadAsSensingAndDiagnosticsAndAreAcknowledged() {
+            var sensor = new StandInSensor("Peldera", 1);
+            for (short i = 0; i < 20; ++i) sensor.LogSensing(800000000 + i, i, (short)-i, 2048);
+            sensor.LogDiagnostic(800000000, 1, new byte[] { 0, 0, 0, 2, 0x2f, 0xaf, 0x08, 0x00 });
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                bench.Open(sensor);
+                bench.Until(() => bench.deviceCalls.Of("DeviceDiagnostic").Length == 1);
+                Assert.Equal(new[] { 18, 2 }, bench.deviceCalls.Of("DeviceSensingUpload").Select(c => ((Sensing[])c[1]).Length));
+                var sensing = bench.deviceCalls.Of("DeviceSensing").Select(c => (Sensing)c[1]).ToArray();
+                Assert.Equal(20, sensing.Length);
+                Assert.Equal(-19, sensing[19].y);
+                Assert.Equal(800000019, sensing[19].time, 3);
+                var diagnostic = bench.deviceCalls.Last<Diagnostic>("DeviceDiagnostic");
+                Assert.Contains("\"_type\": \"reset\"", diagnostic.json);
+                Assert.Contains("\"cause\":2", diagnostic.json);
+                bench.Until(() => sensor.UploadedPages == 3);
+                Assert.Empty(sensor.SensingRecords);
+                Assert.Empty(sensor.DiagnosticRecords);
+            }
+        }
+
+        [Fact]
+        public void P12_JsonCommandGetsItsReply() {
+            var sensor = new StandInSensor("Peldera", 1);
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                var device = bench.Open(sensor);
+                var json = bench.Ask<JsonMessage>(device, d => d.TxJson("GET_LIVE"), "DeviceJsonMessage");
+                Assert.Equal("GET_LIVE", json.message["CMD"]);
+                Assert.Contains("\"HWID\":\"fedcba9876543210\"", json.jsonString);
+                Assert.Equal(new[] { "GET_LIVE" }, sensor.JsonCommands);
+            }
+        }
+
+        [Fact]
+        public void P13_OutOfDateFirmwareIsTransferredVerifiedAndCommitted() {
+            var sensor = new StandInSensor("Peldera", 1);
+            sensor.Metadatas[0].revision = 0;
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                var device = bench.Open(sensor);
+                Assert.True(bench.Do(() => device.baseOutOfDate));
+                bench.Until(() => bench.deviceCalls.Of("DeviceUpdateReady").Length == 1);
+                Assert.True(bench.Do(() => device.isUpdateReady));
+                var image = bench.Do(() => device.baseFirmware.data);
+                Assert.Equal(image, sensor.Storage.Take(image.Length));
+
+                bench.Do(() => device.SubmitUpdateCommit());
+                bench.Until(() => device.state == DeviceState.Closed);
+                Assert.Equal(1u, sensor.Metadatas[0].revision);
+                Assert.Equal(1u, bench.deviceCalls.Last<UpdateMetadata[]>("DeviceUpdateMetadataV2")[0].revision);
+            }
+        }
+
+        [Fact]
+        public void P15_RssiAndRadarPongOnceOpen() {
+            var sensor = new StandInSensor("Peldera", 1);
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                var device = bench.Open(sensor);
+                sensor.Rssi = -70;
+                bench.Do(() => device.StartRssi());
+                bench.Until(() => device.rssi == -70);
+                bench.Do(() => device.StopRssi());
+                bench.Until(() => ((Device)device)._pong != null, 7000);
+                var pong = bench.Do(() => ((Device)device)._pong);
+                Assert.Equal(1.0, pong.accelerationZ, 3);
+                Assert.True(pong.isPluginActive);
+                Assert.Equal(3.9, pong.batteryVoltage, 2);
+            }
+        }
+
+        class EchoTask : SequentialTask {
+            readonly List<string> _log;
+            public EchoTask(IDevice device, List<string> log) : base(device) { _log = log; }
+            protected override void Begin() { _log.Add("echo start"); TxStep(7); }
+            protected override void Restart() { _log.Add("echo resume"); TxStep(7); }
+            protected override void Step(byte step) { _log.Add("echo step " + step); Completed(); }
+        }
+
+        [Fact]
+        public void P16_TasksRunInOrderThroughTheExecutor() {
+            var sensor = new StandInSensor("Peldera", 1);
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                var device = bench.Open(sensor);
+                var log = new List<string>();
+                bench.Do(() => {
+                    device.executor.Submit(new EchoTask(device, log));
+                    device.executor.Submit(new BlockTask(device, "block", d => log.Add("block")) { priority = 5 });
+                });
+                bench.Until(() => device.executor.IsIdle());
+                Assert.Equal(new[] { "echo start", "block", "echo resume", "echo step 7" }, log);
+            }
+        }
     }
 
     [CollectionDefinition("stand-in dongle", DisableParallelization = true)]

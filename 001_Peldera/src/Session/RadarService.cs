@@ -149,6 +149,7 @@ namespace Peldera.Session
 
         public void DeviceOpened()
 		{
+            Start();
 		}
 
 		public void Unconfigure()
