@@ -76,12 +76,15 @@ namespace Peldera.Stubs
 
         #endregion
 
-        public StandInSensor(string name, byte lastAddressByte, bool mtu19 = false)
+        /// <summary>
+        /// A sensor whose firmware lacks the radar ping characteristic is built with ping false.
+        /// </summary>
+        public StandInSensor(string name, byte lastAddressByte, bool mtu19 = false, bool ping = true)
         {
             Name = name;
             Address = new byte[] { lastAddressByte, 0x5a, 0x4f, 0x00, 0x24, 0xc0 };
             Mtu19 = mtu19;
-            BuildGatt();
+            BuildGatt(ping);
         }
 
         object Sync { get { return (object)_dongle?._lock ?? this; } }
@@ -172,7 +175,7 @@ namespace Peldera.Stubs
 
         int ChunkLength { get { return Mtu19 ? 19 : 20; } }
 
-        void BuildGatt()
+        void BuildGatt(bool ping)
         {
             ushort mtu = (ushort)(Mtu19 ? 0x10 : 0);
             Service(0x0001, Char(0x1001, 20, true), Char(0x1002, 1, false));
@@ -181,7 +184,8 @@ namespace Peldera.Stubs
                 _hostData = Char((ushort)(Mtu19 ? Profile.Characteristic.HostDataMtu : Profile.Characteristic.HostData), ChunkLength, false),
                 _pelderaControl = Char((ushort)Profile.Characteristic.PelderaControl, 12, true),
                 _pelderaData = Char((ushort)(Mtu19 ? Profile.Characteristic.PelderaDataMtu : Profile.Characteristic.PelderaData), ChunkLength, true));
-            Service((ushort)(0x0003 + mtu), _ping = Char((ushort)(0x0301 + mtu), ChunkLength, true));
+            _ping = Char((ushort)(0x0301 + mtu), ChunkLength, true);
+            Service((ushort)(0x0003 + mtu), ping ? new[] { _ping } : new Characteristic[0]);
         }
 
         Characteristic Char(ushort id, int maxLength, bool notify)

@@ -348,6 +348,66 @@ namespace Peldera.Tests {
                 Assert.Equal(new[] { "echo start", "block", "echo resume", "echo step 7" }, log);
             }
         }
+
+        [Fact]
+        public void RefusedAndTimedOutConnectsAreReportedAndClose() {
+            var away = new StandInSensor("Away", 1);
+            var near = new StandInSensor("Near", 2);
+            using (var bench = new DeviceBench(null, away, near)) {
+                bench.Start();
+                var first = bench.Discovered(away);
+                var second = bench.Discovered(near);
+                bench.dongle.Remove(away);
+                bench.Do(() => {
+                    ((Manager)bench.monitor.manager)._connectTimeout = TimeSpan.FromMilliseconds(300);
+                    first.Open();
+                    second.Open(); // refused: the dongle is still connecting the first
+                });
+                bench.Until(() => second.state == DeviceState.Closed);
+                Assert.Equal(DeviceState.Opening, bench.Do(() => first.state));
+                bench.Until(() => first.state == DeviceState.Closed);
+                Assert.Contains(new KeyValuePair<byte, byte>(6, 4), bench.dongle.Commands); // end_procedure
+                bench.Do(() => second.Open());
+                bench.Until(() => second.state == DeviceState.Open);
+            }
+        }
+
+        [Fact]
+        public void StopScanEndsDiscovery() {
+            var sensor = new StandInSensor("Peldera", 1);
+            using (var bench = new DeviceBench(null)) {
+                bench.Start();
+                bench.Until(() => bench.dongle.IsDiscovering);
+                bench.Do(() => bench.monitor.manager.StopScan());
+                bench.Until(() => !bench.dongle.IsDiscovering);
+                bench.dongle.Add(sensor);
+                Thread.Sleep(200);
+                Assert.Empty(bench.monitorCalls.Of("MonitorDiscoveredDevice"));
+            }
+        }
+
+        [Fact]
+        public void SensorWith19ByteCharacteristicsOpens() {
+            var sensor = new StandInSensor("Peldera", 1, mtu19: true);
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                var device = bench.Open(sensor);
+                Assert.Equal(0x1234u, bench.Ask<uint>(device, d => d.TxEcho(0x1234), "DeviceEcho"));
+            }
+        }
+
+        [Fact]
+        public void SensorLackingACharacteristicIsClosed() {
+            var sensor = new StandInSensor("Peldera", 1, ping: false);
+            using (var bench = new DeviceBench(null, sensor)) {
+                bench.Start();
+                var device = bench.Discovered(sensor);
+                bench.Do(() => device.Open());
+                bench.Until(() => bench.deviceCalls.Of("DeviceStateChanged").Length == 3);
+                Assert.Equal(new[] { DeviceState.Opening, DeviceState.Closing, DeviceState.Closed }, bench.deviceCalls.Of("DeviceStateChanged").Select(c => (DeviceState)c[1]).ToArray());
+                Assert.False(sensor.IsConnected);
+            }
+        }
     }
 
     [CollectionDefinition("stand-in dongle", DisableParallelization = true)]

@@ -78,11 +78,11 @@ namespace Peldera.BgLib
 				if (arg is byte) {
 					encoder.PutUInt8((byte)arg);
 				} else if (arg is sbyte) {
-					encoder.PutUInt8((byte)arg);
+					encoder.PutUInt8((byte)(sbyte)arg);
 				} else if (arg is ushort) {
 					encoder.PutUInt16((ushort)arg);
 				} else if (arg is short) {
-					encoder.PutUInt16((ushort)arg);
+					encoder.PutUInt16((ushort)(short)arg);
 				} else if (arg is uint) {
 					encoder.PutUInt32((uint)arg);
 				} else if (arg is byte[]) {
@@ -96,7 +96,7 @@ namespace Peldera.BgLib
 				} else if (arg is DBM) {
 					encoder.PutDBM((DBM)arg);
 				} else {
-					new ArgumentException("Parameter cannot be of class " + arg.GetType().FullName, "args");
+					throw new ArgumentException("Parameter cannot be " + (arg == null ? "null" : "of class " + arg.GetType().FullName), "args");
 				}
 			}
 			// The first byte is 0, so the type bit is clear and marks the frame as a command. The

@@ -30,6 +30,13 @@ namespace Peldera.Bluetooth
         internal Dongle _dongle;
         internal ServicesCache _servicesCache;
 
+        // Connect requests wait for their connect_direct responses in order; an accepted one then
+        // waits for its connection until the timeout.
+        internal Queue<Peripheral> _connectRequests = new Queue<Peripheral>();
+        internal Peripheral _connectingPeripheral;
+        internal TimeSpan _connectTimeout = TimeSpan.FromSeconds(10);
+        DispatcherTimer _connectTimer;
+
         public IDongle dongle { get { return _dongle; } }
 
         #region IManager implementation
@@ -178,6 +185,7 @@ namespace Peldera.Bluetooth
             {
                 DisconnectPeripheral(peripheral);
             }
+            _connectRequests.Clear();
             _serial.Close();
         }
 
@@ -236,7 +244,7 @@ namespace Peldera.Bluetooth
         public void StopScan()
         {
             CheckPoweredOnState();
-            _bgApi.ble_cmd_gap_discover(0);
+            _bgApi.ble_cmd_gap_end_procedure();
         }
 
         public void Connect(IPeripheral iPeripheral)
@@ -252,7 +260,8 @@ namespace Peldera.Bluetooth
 
             Logging.Log(LoggingCategory, Logging.Level.Debug, "connecting...");
             // Completion arrives later through ble_evt_connection_status, which marks the
-            // peripheral connected. Nothing changes here.
+            // peripheral connected; a refused or timed out attempt is reported as a failure.
+            _connectRequests.Enqueue(peripheral);
             _bgApi.ble_cmd_gap_connect_direct(peripheral._address, peripheral._addressType, connection_interval, latency, timeout, maxEvents);
         }
 
@@ -261,6 +270,12 @@ namespace Peldera.Bluetooth
             CheckPoweredOnState();
 
             var peripheral = (Peripheral)iPeripheral;
+
+            // A peripheral still being connected has no connection yet: the attempt is ended.
+            if (peripheral == _connectingPeripheral) {
+                EndConnect("connection canceled");
+                return;
+            }
 
             // The peripheral is marked disconnected only when ble_evt_connection_disconnected
             // arrives.
@@ -290,8 +305,43 @@ namespace Peldera.Bluetooth
             return null;
         }
 
+        public override void ble_rsp_gap_connect_direct(ble_msg_gap_connect_direct_rsp_t msg)
+        {
+            if (_connectRequests.Count == 0) return;
+            var peripheral = _connectRequests.Dequeue();
+            if (!msg.result.IsSuccess()) {
+                ConnectFailed(peripheral, new Error(ErrorDomain, (int)msg.result.value, msg.result.ToString()));
+                return;
+            }
+            _connectingPeripheral = peripheral;
+            _connectTimer = new DispatcherTimer(DispatcherPriority.Normal, _dispatcher) { Interval = _connectTimeout };
+            _connectTimer.Tick += (sender, e) => EndConnect("connection timed out");
+            _connectTimer.Start();
+        }
+
+        // Ends the pending connection attempt; the dongle is told only while it is powered on.
+        void EndConnect(string description)
+        {
+            if (_state == ManagerState.PoweredOn) _bgApi.ble_cmd_gap_end_procedure();
+            ConnectFailed(_connectingPeripheral, new Error(ErrorDomain, 0, description));
+        }
+
+        void ConnectFailed(Peripheral peripheral, Error error)
+        {
+            if (peripheral == _connectingPeripheral) {
+                _connectTimer.Stop();
+                _connectingPeripheral = null;
+            }
+            Logging.Log(LoggingCategory, Logging.Level.Debug, string.Format("failed to connect {0} {1}", peripheral, error));
+            if (_client != null) _client.BluetoothManagerDidFailToConnectPeripheral(this, peripheral, error);
+        }
+
         void ConnectPeripheral(Peripheral peripheral, Connection connection)
         {
+            if (peripheral == _connectingPeripheral) {
+                _connectTimer.Stop();
+                _connectingPeripheral = null;
+            }
             // Connection status also arrives when parameters are updated. The guard keeps those
             // repeats from notifying again or replacing the stored handle.
             if (!peripheral._connected) {

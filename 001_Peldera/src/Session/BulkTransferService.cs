@@ -186,7 +186,8 @@ this.disposed = true;
         {
             if(_device._pelderaService.optionsCharacteristic != null)
             {
-                _chunkLength = _device._pelderaService.mtu;
+                // The mtu never widens the 19-byte chunks of the Mtu characteristics.
+                _chunkLength = Math.Min(_chunkLength, _device._pelderaService.mtu);
             }
             // Caps a single transfer at 14 chunks; with 20-byte chunks that is 280 bytes. This
             // must run after Configure, which sets the default chunk length, and any reported mtu

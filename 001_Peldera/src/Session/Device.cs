@@ -580,7 +580,17 @@ namespace Peldera.Session
                 {
                     Logging.Debug(LoggingCategory, String.Format("configuring service {0}", service.GetType().Name));
 
-                    service.Configure();
+                    // A service the peripheral lacks a characteristic for cannot open the device.
+                    try
+                    {
+                        service.Configure();
+                    }
+                    catch (Exception e)
+                    {
+                        Logging.LogException(LoggingCategory, e);
+                        Close();
+                        return;
+                    }
                 }
 
                 if (service.configured)
@@ -1581,9 +1591,9 @@ namespace Peldera.Session
                         }
                         else
                         {
-                            // This was not a frame start after all. Scanning resumes after the 'Z'
-                            // that was taken as a prefix.
-                            index = mark + 1;
+                            // This was not a frame start after all. Scanning resumes at the byte
+                            // after the 'Z' that was taken as a prefix (the loop steps onto it).
+                            index = mark;
                             i = 0;
                             Logging.Log(LoggingCategory, Logging.Level.Warning, "malformed prefix");
                         }
@@ -1606,7 +1616,7 @@ namespace Peldera.Session
                         // a frame start, and the search restarts past that 'Z'.
                         if (length > 500)
                         {
-                            index = mark + 1;
+                            index = mark;
                             i = 0;
                             Logging.Log(LoggingCategory, Logging.Level.Warning, "packet unexpected length");
                         }

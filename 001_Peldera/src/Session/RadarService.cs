@@ -142,8 +142,8 @@ namespace Peldera.Session
         {
             if (_device._pelderaService.optionsCharacteristic != null)
             {
-                // already read capabilities
-                _chunkLength = (int)_device._pelderaService.mtu;
+                // already read capabilities; the mtu never widens the 19-byte ping
+                _chunkLength = Math.Min(_chunkLength, (int)_device._pelderaService.mtu);
             }
         }
 
