@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Peldera.BgLib;
 using Peldera.Bluetooth;
 using Peldera.Session;
 using Peldera.Stubs;
@@ -407,6 +408,37 @@ namespace Peldera.Tests {
                 Assert.Equal(new[] { DeviceState.Opening, DeviceState.Closing, DeviceState.Closed }, bench.deviceCalls.Of("DeviceStateChanged").Select(c => (DeviceState)c[1]).ToArray());
                 Assert.False(sensor.IsConnected);
             }
+        }
+
+        [Fact]
+        public void FrameRightAfterAStrayZIsKept() {
+            var calls = new Calls(typeof(DeviceClientObservable));
+            var device = new Device(new Session.Monitor(), new Peripheral { _identifier = "06:05:04:03:02:01" });
+            device.observable.AddObserver(calls.As<IDeviceClient>());
+            var echo = new Packet();
+            echo.Start(1);
+            echo.PutUInt8(30);
+            echo.PutUInt32(5);
+            echo.Complete();
+            device.BulkTransferSuccess(new[] { (byte)'Z' }.Concat(echo.data).ToArray());
+            Assert.Equal(5u, calls.Last<uint>("DeviceEcho"));
+        }
+
+        class Wire : ISerial {
+            public byte[] written;
+            public event EventHandler SerialErrorEventHandler { add { } remove { } }
+            public void SerialWrite(byte[] data) { written = data; }
+        }
+
+        [Fact]
+        public void GatewayPacksSignedArgumentsAndRefusesOthers() {
+            var wire = new Wire();
+            var gateway = new Gateway();
+            gateway.Initialize(null, wire);
+            gateway.SendCommand(1, 2, (sbyte)-1, (short)-2);
+            Assert.Equal(new byte[] { 0, 3, 1, 2, 0xff, 0xfe, 0xff }, wire.written);
+            Assert.Throws<ArgumentException>(() => gateway.SendCommand(3, 0, (object)null));
+            Assert.Throws<ArgumentException>(() => gateway.SendCommand(3, 0, 1.5));
         }
     }
 
