@@ -16,7 +16,8 @@ namespace Peldera.Stubs
         {
             lock (_dongles)
             {
-                if (_openPort == null)
+                Func<string, Stream> open = Open;
+                if (!open.Equals(Serial.OpenPort))
                 {
                     _openPort = Serial.OpenPort;
                     Serial.OpenPort = Open;

@@ -57,6 +57,8 @@ namespace Peldera.Tests {
         public readonly string cacheDirectory;
         public IMonitor monitor;
         readonly Dispatcher _dispatcher;
+        // Mono's Dispatcher.Run shares one frame between all dispatchers, so each pushes its own.
+        readonly DispatcherFrame _frame = new DispatcherFrame();
 
         public DeviceBench(string cacheDirectory = null, params StandInSensor[] sensors) {
             this.cacheDirectory = cacheDirectory ?? Path.Combine(Path.GetTempPath(), "peldera-" + Guid.NewGuid());
@@ -64,7 +66,7 @@ namespace Peldera.Tests {
             var started = new ManualResetEvent(false);
             Dispatcher dispatcher = null;
             if (Environment.GetEnvironmentVariable("PELDERA_LOG") != null && _ports == 1) log4net.Config.BasicConfigurator.Configure();
-            var thread = new Thread(() => { dispatcher = Dispatcher.CurrentDispatcher; started.Set(); Dispatcher.Run(); });
+            var thread = new Thread(() => { dispatcher = Dispatcher.CurrentDispatcher; started.Set(); Dispatcher.PushFrame(_frame); });
             thread.IsBackground = true;
             thread.Start();
             started.WaitOne();
@@ -133,9 +135,13 @@ namespace Peldera.Tests {
         }
 
         public void Dispose() {
-            Do(() => { if (monitor != null) { monitor.Stop(); monitor.Dispose(); } });
-            dongle.Dispose();
-            _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => _dispatcher.InvokeShutdown()));
+            try {
+                Do(() => { if (monitor != null) { monitor.Stop(); monitor.Dispose(); } });
+            } finally {
+                dongle.Dispose();
+                _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => _frame.Continue = false));
+                _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => { }));
+            }
         }
     }
 }
