@@ -53,7 +53,8 @@ namespace Peldera.Stubs
         /// <summary>
         /// Every command frame received, as class and command id, in order.
         /// </summary>
-        public List<KeyValuePair<byte, byte>> Commands { get; } = new List<KeyValuePair<byte, byte>>();
+        public KeyValuePair<byte, byte>[] Commands { get { lock (_lock) return _commands.ToArray(); } }
+        readonly List<KeyValuePair<byte, byte>> _commands = new List<KeyValuePair<byte, byte>>();
 
         /// <summary>
         /// Sensors within radio range of this dongle.
@@ -226,7 +227,7 @@ namespace Peldera.Stubs
 
         void Command(byte cls, byte command, Reader args)
         {
-            Commands.Add(new KeyValuePair<byte, byte>(cls, command));
+            _commands.Add(new KeyValuePair<byte, byte>(cls, command));
             switch ((cls << 8) | command)
             {
                 case 0x0006: // system get_connections

@@ -65,7 +65,6 @@ namespace Peldera.Tests {
             foreach (var sensor in sensors) dongle.Add(sensor);
             var started = new ManualResetEvent(false);
             Dispatcher dispatcher = null;
-            if (Environment.GetEnvironmentVariable("PELDERA_LOG") != null && _ports == 1) log4net.Config.BasicConfigurator.Configure();
             var thread = new Thread(() => { dispatcher = Dispatcher.CurrentDispatcher; started.Set(); Dispatcher.PushFrame(_frame); });
             thread.IsBackground = true;
             thread.Start();
