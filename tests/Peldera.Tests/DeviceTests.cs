@@ -56,6 +56,18 @@ namespace Peldera.Tests {
         }
 
         [Fact]
+        public void PortThatCannotBeOpenedLeavesTheManagerUnusable() {
+            using (var bench = new DeviceBench()) {
+                bench.dongle.Plug();
+                using (Serial.OpenPort(bench.dongle.PortName)) { // held by another program
+                    bench.Start(plug: false);
+                    bench.Until(() => bench.monitor.manager.state == ManagerState.Unusable);
+                    Assert.Contains("unplug and replug", bench.monitorCalls.Last<Error>("MonitorConnectivityChange").localizedDescription);
+                }
+            }
+        }
+
+        [Fact]
         public void P3_ScanDiscoversEachSensorOnceWithSignedRssiAndButtonPress() {
             var a = new StandInSensor("Peldera", 1) { Rssi = -61 };
             var b = new StandInSensor("Other", 2);
