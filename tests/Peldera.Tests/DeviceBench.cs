@@ -55,13 +55,15 @@ namespace Peldera.Tests {
         public readonly Calls monitorCalls = new Calls(typeof(IMonitorClient));
         public readonly Calls deviceCalls = new Calls(typeof(DeviceClientObservable));
         public readonly string cacheDirectory;
+        readonly bool _ownsCache;
         public IMonitor monitor;
         readonly Dispatcher _dispatcher;
         // Mono's Dispatcher.Run shares one frame between all dispatchers, so each pushes its own.
         readonly DispatcherFrame _frame = new DispatcherFrame();
 
         public DeviceBench(string cacheDirectory = null, params StandInSensor[] sensors) {
-            this.cacheDirectory = cacheDirectory ?? Path.Combine(Path.GetTempPath(), "peldera-" + Guid.NewGuid());
+            _ownsCache = cacheDirectory == null;
+            this.cacheDirectory = cacheDirectory ?? NewCacheDirectory();
             foreach (var sensor in sensors) dongle.Add(sensor);
             var started = new ManualResetEvent(false);
             Dispatcher dispatcher = null;
@@ -76,6 +78,8 @@ namespace Peldera.Tests {
         /// Runs on the dispatcher thread and waits (Mono's Dispatcher has BeginInvoke with a
         /// priority, not Invoke).
         /// </summary>
+        public static string NewCacheDirectory() { return Path.Combine(Path.GetTempPath(), "peldera-" + Guid.NewGuid()); }
+
         public T Do<T>(Func<T> f) {
             T result = default(T);
             Exception exception = null;
@@ -138,6 +142,7 @@ namespace Peldera.Tests {
                 Do(() => { if (monitor != null) { monitor.Stop(); monitor.Dispose(); } });
             } finally {
                 dongle.Dispose();
+                if (_ownsCache && Directory.Exists(cacheDirectory)) Directory.Delete(cacheDirectory, true);
                 _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => _frame.Continue = false));
                 _dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => { }));
             }

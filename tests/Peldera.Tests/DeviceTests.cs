@@ -116,13 +116,12 @@ namespace Peldera.Tests {
         [Fact]
         public void P4_SecondStartSkipsGattDiscoveryAndStillNotifies() {
             var sensor = new StandInSensor("Peldera", 1);
-            string cache;
-            using (var first = new DeviceBench(null, sensor)) {
+            string cache = DeviceBench.NewCacheDirectory();
+            using (var first = new DeviceBench(cache, sensor)) {
                 first.Start();
                 var device = first.Open(sensor);
                 first.Do(() => device.Close());
                 first.Until(() => device.state == DeviceState.Closed);
-                cache = first.cacheDirectory;
             }
             Assert.True(File.Exists(Path.Combine(cache, "BluetoothServicesCache.txt")));
             using (var second = new DeviceBench(cache, sensor)) {
@@ -130,6 +129,7 @@ namespace Peldera.Tests {
                 second.Open(sensor);
                 Assert.DoesNotContain(new KeyValuePair<byte, byte>(4, 1), second.dongle.Commands); // read_by_group_type
             }
+            Directory.Delete(cache, true);
         }
 
         [Fact]
