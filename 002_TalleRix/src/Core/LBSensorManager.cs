@@ -337,6 +337,9 @@ namespace TalleRix.Core
 		}
 
 		private void FlushOldState() {
+			if (deviceMonitor != null) {
+				deviceMonitor.Dispose();
+			}
 			deviceMonitor = null;
 
 			this.dataSource = null;
@@ -594,6 +597,9 @@ namespace TalleRix.Core
 		/// </summary>
 		public void StartListeningForAutoReconnect(string hardwareId, string username, string password, LBSensorManager.SensorBackInRangeDelegate handler)
 		{
+			if (deviceMonitor != null) {
+				deviceMonitor.Dispose();
+			}
 			deviceMonitor = null;
 
 			//clear old state if there was any
@@ -998,8 +1004,8 @@ namespace TalleRix.Core
 		{
 			this.applicationCallbackForConnect = applicationCallback;
 			// FlushOldState, called inside StartListening, does not reset this flag, so it
-			// survives into the new session.
-			Interlocked.Increment (ref this.autoConnectToSensor);
+			// survives into the new session; a repeated call raises it to 1 again.
+			Interlocked.Exchange (ref this.autoConnectToSensor, 1);
 			StartListening ();
 
             this.autoconnectThread = new Thread(() => {
@@ -1043,8 +1049,8 @@ namespace TalleRix.Core
 
 		/// <summary>
 		/// Results are reported through currentSensor's delegate, not through the sensor that
-		/// connected. Nothing is reported while currentSensor is null, and other results are
-		/// ignored.
+		/// connected. Nothing is reported while currentSensor is null, except the error results,
+		/// which go to the application's connect handler.
 		/// </summary>
 		private void ConnectPromiscuousResponseHandler(LBSensor.LBConnectionResult connectResult)
 		{
@@ -1095,6 +1101,11 @@ namespace TalleRix.Core
 						currentSensor.AutoConnectDelegate(connectResult);
 					}
 				}
+				break;
+				default:
+					if (this.applicationCallbackForConnect != null) {
+						this.applicationCallbackForConnect(connectResult);
+					}
 				break;
 			}
 		}
