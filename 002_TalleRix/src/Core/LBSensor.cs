@@ -720,7 +720,8 @@ namespace TalleRix.Core
             case "POSTURE":
                 PostureReceived(message);
                 if (this.postureChangeHandler != null) {
-                    this.postureChangeHandler((string)message["value"] == "good" ? PostureState.Good : PostureState.Bad);
+                    string posture = (string)message["value"];
+                    this.postureChangeHandler(posture == "good" ? PostureState.Good : posture == "bad" ? PostureState.Bad : PostureState.Unknown);
                 }
                 break;
             case "START_SESSION":
