@@ -150,7 +150,8 @@ namespace TalleRix.Core
         public AutoConnectResponseDelegate AutoConnectDelegate { get; set; }
 
         /// <summary>
-        /// Records are pulled once a data source is attached to a connected sensor.
+        /// Records are pulled once a data source is attached to a connected sensor. The replies
+        /// come on the device's dispatcher, so they follow the connect callbacks that attach it.
         /// </summary>
         public void attachDataSource(LBDataSource ds)
         {
@@ -437,7 +438,7 @@ namespace TalleRix.Core
             if (this.dispatcher.CheckAccess()) {
                 action(BluetoothDevice);
             } else {
-                this.dispatcher.BeginInvoke(action, BluetoothDevice);
+                this.dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => action(BluetoothDevice)));
             }
         }
 
@@ -479,8 +480,8 @@ namespace TalleRix.Core
                     return;
                 }
                 this.syncing = false;
-                handler(LBConnectionResult.ConnectSuccess);
                 SensorProperties.IsConnected = true;
+                handler(LBConnectionResult.ConnectSuccess);
                 ReportState(LBSensorProperties.State.Open);
                 SendCommandToSensor("GET_LIVE", null);
                 PullRecords();

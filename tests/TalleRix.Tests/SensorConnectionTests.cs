@@ -1,0 +1,116 @@
+using System.Collections.Concurrent;
+using System.Threading;
+using TalleRix.Core;
+using Xunit;
+using Result = TalleRix.Core.LBSensor.LBConnectionResult;
+using DongleState = TalleRix.Core.LBSensorManager.DongleConnectionState;
+using State = TalleRix.Core.LBSensorProperties.State;
+
+namespace TalleRix.Tests
+{
+    public class SensorConnectionTests
+    {
+        [Fact]
+        public void DonglePlugAndPullReachTheAppWithTheAdapterState()
+        {
+            using (var rig = new SensorRig())
+            {
+                var plugged = new BlockingCollection<bool>();
+                var adapter = new BlockingCollection<DongleState>();
+                rig.Manager.RegisterDongleConnectedStateHandler(connected => plugged.Add(connected));
+                rig.Manager.RegisterDongleConnectionStateHandler((state, description) => adapter.Add(state));
+                SensorRig.Do(() => rig.Manager.StartListening());
+                while (SensorRig.Next(adapter) != DongleState.PoweredOn) { }
+
+                SensorRig.Dongle.Pull();
+                Assert.False(SensorRig.Next(plugged));
+                Assert.Equal(DongleState.PoweredOff, SensorRig.Next(adapter));
+                Assert.Equal(DongleState.PoweredOff, rig.Manager.GetDongleState());
+
+                SensorRig.Dongle.Plug();
+                Assert.True(SensorRig.Next(plugged));
+                Assert.Equal(DongleState.PoweredOn, SensorRig.Next(adapter));
+                Assert.Equal(DongleState.DongleConnectionStateSuccess, rig.Manager.GetDongleState());
+            }
+        }
+
+        [Fact]
+        public void PairingWithASensorOwnedByAnotherGoesOnOnceItIsErased()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Sensor.Owner = "other@example.com";
+                rig.Pair();
+                Assert.Equal(Result.ErrorOwnerExclusivity, SensorRig.Next(rig.Results));
+                Assert.Equal("other@example.com", rig.Sensor.Owner);
+
+                rig.Current.EraseDataFromSensor();
+                Assert.Equal(Result.OkConnected, SensorRig.Next(rig.Results));
+                Assert.Equal(rig.User, rig.Sensor.Owner);
+                Assert.Equal(rig.HardwareId, rig.Current.SensorProperties.HardwareId);
+                Assert.Equal("fedcba9876543210", rig.Current.SensorProperties.SensorId.ToLowerInvariant());
+                Assert.Equal("1.2", rig.Current.SensorProperties.SensorPlatform);
+                Assert.Equal("1", rig.Current.SensorProperties.BaseFirmwareVersion);
+                Assert.True(rig.Current.SensorProperties.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void AutoConnectFindsTheKnownSensor()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Sensor.Owner = rig.User;
+                SensorRig.Do(() => rig.Manager.AutoConnectToSensor(rig.HardwareId, rig.User, SensorRig.Password, result => rig.Results.Add(result)));
+                Assert.Equal(Result.Searching, SensorRig.Next(rig.Results));
+                Assert.Equal(Result.Discovered, SensorRig.Next(rig.Results));
+                Assert.Equal(Result.Success, SensorRig.Next(rig.Results));
+                Assert.Equal(rig.HardwareId, rig.Current.SensorProperties.HardwareId);
+                Assert.True(rig.Sensor.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void AutoReconnectConnectsWhenTheSensorIsBackInRange()
+        {
+            using (var rig = new SensorRig(inRange: false))
+            {
+                rig.Sensor.Owner = rig.User;
+                var back = new ManualResetEventSlim();
+                SensorRig.Do(() => rig.Manager.StartListeningForAutoReconnect(rig.HardwareId, rig.User, SensorRig.Password, () => back.Set()));
+                SensorRig.Dongle.Add(rig.Sensor);
+                Assert.True(back.Wait(10000));
+                Assert.Equal(Result.Searching, SensorRig.Next(rig.Results));
+                Assert.Equal(Result.Success, SensorRig.Next(rig.Results));
+                Assert.True(rig.Sensor.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void SignOutStopAndDisposeLetTheSensorAndDongleGo()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Connect();
+                var states = new BlockingCollection<State>();
+                rig.Manager.RegisterForDeviceStateNotifications(state => states.Add(state));
+                rig.Manager.SignOut();
+                Assert.Equal(State.Closing, SensorRig.Next(states));
+                Assert.Equal(State.Disconnected, SensorRig.Next(states));
+                Assert.False(rig.Current.SensorProperties.IsConnected);
+                SensorRig.Until(() => !rig.Sensor.IsConnected);
+
+                SensorRig.Do(() => rig.Manager.Stop());
+                Assert.False(SensorRig.Dongle.IsDiscovering);
+
+                var plugged = new BlockingCollection<bool>();
+                rig.Manager.RegisterDongleConnectedStateHandler(connected => plugged.Add(connected));
+                SensorRig.Do(() => rig.Manager.Dispose());
+                SensorRig.ForgetManager();
+                SensorRig.Dongle.Pull();
+                SensorRig.Dongle.Plug();
+                Assert.False(plugged.TryTake(out _, 500));
+            }
+        }
+    }
+}
