@@ -12,7 +12,8 @@ namespace Peldera.Bluetooth
     /// <summary>
     /// The serial link to the dongle. Commands are written to the port; the bytes read from it are
     /// handed to the gateway on the manager's dispatcher, and a failing port raises
-    /// SerialErrorEventHandler there too.
+    /// SerialErrorEventHandler there too. (BeginInvoke takes a priority: Mono's Dispatcher lacks the
+    /// other overloads.)
     /// </summary>
     internal class Serial : ISerial, IDisposable
     {
