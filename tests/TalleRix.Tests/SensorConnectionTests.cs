@@ -56,6 +56,19 @@ namespace TalleRix.Tests
         }
 
         [Fact]
+        public void ALinkLostBeforeTheSensorIsClaimedReachesTheAppAsFailed()
+        {
+            using (var rig = new SensorRig())
+            {
+                rig.Pair();
+                SensorRig.Until(() => rig.Sensor.IsConnected);
+                SensorRig.Dongle.Remove(rig.Sensor);
+                Assert.Equal(Result.ConnectionFailed, SensorRig.Next(rig.Results));
+                Assert.Null(rig.Current);
+            }
+        }
+
+        [Fact]
         public void AutoConnectFindsTheKnownSensor()
         {
             using (var rig = new SensorRig())

@@ -101,7 +101,7 @@ namespace TalleRix.Tests
             while (!condition())
             {
                 Assert.True(DateTime.Now < end, "timed out");
-                Thread.Sleep(20);
+                Thread.Sleep(5);
             }
         }
 
