@@ -2,7 +2,7 @@
 // answered by an object whose "CMD" names the command), answered from the stand-in's own state: its
 // owner, the activity records the test lays out as a timeline, live values, the buzzer session and
 // mode, posture alert settings, coach-vibration length, calibration, posture changes and erase. It
-// also reports on its own as the sensor does: POSTURE, END_SESSION, REC.
+// also reports on its own as the sensor does: POSTURE when the wearer moves, REC when it logs records.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -161,9 +161,14 @@ namespace TalleRix.Core
             }
         }
 
+        /// <summary>
+        /// The totals shown are read again once the cloud history is in.
+        /// </summary>
         public void OnDataRecoveryComplete()
         {
-            SendCommandToSensor("GET_LIVE", null);
+            if (SensorProperties.IsConnected) {
+                SendCommandToSensor("GET_LIVE", null);
+            }
         }
 
         /// <summary>
@@ -479,7 +484,6 @@ namespace TalleRix.Core
                     handler(LBConnectionResult.ConnectSuccessOwnedByOther);
                     return;
                 }
-                this.syncing = false;
                 SensorProperties.IsConnected = true;
                 handler(LBConnectionResult.ConnectSuccess);
                 ReportState(LBSensorProperties.State.Open);
