@@ -86,9 +86,15 @@ namespace TalleRix.Tests
         [Fact]
         public void AutoReconnectConnectsWhenTheSensorIsBackInRange()
         {
-            using (var rig = new SensorRig(inRange: false))
+            using (var rig = new SensorRig())
             {
-                rig.Sensor.Owner = rig.User;
+                rig.Connect();
+                var states = new BlockingCollection<State>();
+                rig.Manager.RegisterForDeviceStateNotifications(state => states.Add(state));
+                SensorRig.Dongle.Remove(rig.Sensor);
+                Assert.Equal(State.Disconnected, SensorRig.Next(states));
+
+                // The app listens again right away; the earlier monitor gives up the dongle.
                 var back = new ManualResetEventSlim();
                 SensorRig.Do(() => rig.Manager.StartListeningForAutoReconnect(rig.HardwareId, rig.User, SensorRig.Password, () => back.Set()));
                 SensorRig.Dongle.Add(rig.Sensor);

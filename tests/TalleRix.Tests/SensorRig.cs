@@ -34,7 +34,7 @@ namespace TalleRix.Tests
         public readonly BlockingCollection<LBSensor.LBConnectionResult> Results = new BlockingCollection<LBSensor.LBConnectionResult>();
         public readonly PostureSensor Sensor;
 
-        public SensorRig(bool inRange = true)
+        public SensorRig()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
             LBCloud.BaseAddress = "http://localhost:9/";
@@ -42,7 +42,7 @@ namespace TalleRix.Tests
             Manager.Init("LB0100-4", false).Wait();
             Manager.RegisterSensorAutoConnectHandler(result => Results.Add(result));
             Sensor = new PostureSensor("Sensor", 0x11);
-            if (inRange) Dongle.Add(Sensor);
+            Dongle.Add(Sensor);
         }
 
         static Dispatcher StartDispatcher()
@@ -115,6 +115,7 @@ namespace TalleRix.Tests
             Assert.Equal(LBSensor.LBConnectionResult.Searching, Next(Results));
             Sensor.Pressed = true;
             Assert.Equal(LBSensor.LBConnectionResult.Discovered, Next(Results));
+            Sensor.Pressed = false;
         }
 
         public void Connect()
