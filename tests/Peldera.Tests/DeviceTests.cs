@@ -300,21 +300,29 @@ namespace Peldera.Tests {
             }
         }
 
+        class CommitWhenReady : DeviceClientObservable {
+            public override void DeviceUpdateReady(IDevice device) { device.SubmitUpdateCommit(); }
+        }
+
         [Fact]
         public void P13_OutOfDateFirmwareIsTransferredVerifiedAndCommitted() {
             var sensor = new StandInSensor("Peldera", 1);
             sensor.Metadatas[0].revision = 0;
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
-                var device = bench.Open(sensor);
-                Assert.True(bench.Do(() => device.baseOutOfDate));
+                var device = bench.Discovered(sensor);
+                var executorCalls = new Calls(typeof(Executor.ClientObservable));
+                bench.Do(() => {
+                    device.observable.AddObserver(new CommitWhenReady()); // as LBSensor commits
+                    device.executor.observable.AddObserver(executorCalls.As<Executor.IClient>());
+                    device.Open();
+                });
                 bench.Until(() => bench.deviceCalls.Of("DeviceUpdateReady").Length == 1);
-                Assert.True(bench.Do(() => device.isUpdateReady));
                 var image = bench.Do(() => device.baseFirmware.data);
                 Assert.Equal(image, sensor.Storage.Take(image.Length));
 
-                bench.Do(() => device.SubmitUpdateCommit());
                 bench.Until(() => device.state == DeviceState.Closed);
+                Assert.Empty(executorCalls.Of("ExecutorResuming")); // the finished transfer is not resumed
                 Assert.Equal(1u, sensor.Metadatas[0].revision);
                 Assert.Equal(1u, bench.deviceCalls.Last<UpdateMetadata[]>("DeviceUpdateMetadataV2")[0].revision);
             }
@@ -380,6 +388,8 @@ namespace Peldera.Tests {
                 Assert.Equal(DeviceState.Opening, bench.Do(() => first.state));
                 bench.Until(() => first.state == DeviceState.Closed);
                 Assert.Contains(new KeyValuePair<byte, byte>(6, 4), bench.dongle.Commands); // end_procedure
+                bench.Do(() => { second.Open(); second.Close(); }); // closed before connect_direct is answered
+                bench.Until(() => second.state == DeviceState.Closed);
                 bench.Do(() => second.Open());
                 bench.Until(() => second.state == DeviceState.Open);
             }

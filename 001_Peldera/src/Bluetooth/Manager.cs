@@ -34,6 +34,8 @@ namespace Peldera.Bluetooth
         // waits for its connection until the timeout.
         internal Queue<Peripheral> _connectRequests = new Queue<Peripheral>();
         internal Peripheral _connectingPeripheral;
+        // Requests closed before their response arrived; the attempt is ended when it does.
+        HashSet<Peripheral> _connectsCanceled = new HashSet<Peripheral>();
         internal TimeSpan _connectTimeout = TimeSpan.FromSeconds(10);
         DispatcherTimer _connectTimer;
 
@@ -186,6 +188,7 @@ namespace Peldera.Bluetooth
                 DisconnectPeripheral(peripheral);
             }
             _connectRequests.Clear();
+            _connectsCanceled.Clear();
             _serial.Close();
         }
 
@@ -276,6 +279,10 @@ namespace Peldera.Bluetooth
                 EndConnect("connection canceled");
                 return;
             }
+            if (_connectRequests.Contains(peripheral)) {
+                _connectsCanceled.Add(peripheral);
+                return;
+            }
 
             // The peripheral is marked disconnected only when ble_evt_connection_disconnected
             // arrives.
@@ -309,6 +316,7 @@ namespace Peldera.Bluetooth
         {
             if (_connectRequests.Count == 0) return;
             var peripheral = _connectRequests.Dequeue();
+            bool canceled = _connectsCanceled.Remove(peripheral);
             if (!msg.result.IsSuccess()) {
                 ConnectFailed(peripheral, new Error(ErrorDomain, (int)msg.result.value, msg.result.ToString()));
                 return;
@@ -317,6 +325,7 @@ namespace Peldera.Bluetooth
             _connectTimer = new DispatcherTimer(DispatcherPriority.Normal, _dispatcher) { Interval = _connectTimeout };
             _connectTimer.Tick += (sender, e) => EndConnect("connection timed out");
             _connectTimer.Start();
+            if (canceled) EndConnect("connection canceled");
         }
 
         // Ends the pending connection attempt; the dongle is told only while it is powered on.

@@ -94,8 +94,9 @@ namespace Peldera.Session
             Device device = (Device)_device;
             device._isUpdateReady = true;
             _result = true;
-            device.observable.GetNotifier().DeviceUpdateReady(device);
+            // Completes first, as an observer may submit the commit when told the update is ready.
             Completed();
+            device.observable.GetNotifier().DeviceUpdateReady(device);
         }
 
         void DoStep()
