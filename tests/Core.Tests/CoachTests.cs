@@ -7,6 +7,7 @@ using QuaveRia.Core.Enums;
 using QuaveRia.Core.Impls;
 using QuaveRia.Core.Models;
 using Segment;
+using TalleRix.Tests;
 using Xunit;
 using static TalleRix.Core.LBSensor;
 
@@ -18,8 +19,8 @@ namespace Core.Tests
         public void C6_ACoachingSessionStartedOnTheSensorGetsTextsEveryIntervalPostureSwitchesAndAnEnd()
         {
             using (var program = new Program(openStore: false))
-            using (var sensor = new SensorStandIn())
             {
+                program.Connect();
                 var user = new CurrentUser { Email = "coach@example.com" };
                 program.Get<ICurrentUserManager>().SetCurrentUser(user);
                 var analytics = program.Get<IAnalytics>();
@@ -32,14 +33,16 @@ namespace Core.Tests
                 coach.CoachingPostureNotification += (sender, message) => { lock (texts) texts.Add(message); };
                 coach.RegisterToSensor(duration => { });
 
-                sensor.Raise("sessionStartHandler", 300);
-                sensor.Raise("sessionStartHandler", 300);
+                program.Rig.Current.StartBuzzerSession(300, null);
+                program.Rig.Current.StartBuzzerSession(300, null);
+                Program.Until(() => sessions.Count == 2);
                 Assert.True(coach.IsCoachingSessionActive);
                 Assert.InRange((coach.EndSessionDate - DateTime.Now).TotalSeconds, 290, 300);
-                sensor.Raise("postureChangeHandler", PostureState.Bad);
-                sensor.Raise("postureChangeHandler", PostureState.Bad);
+                program.Rig.Sensor.ChangePosture("sit_bad", 60);
+                program.Rig.Sensor.ChangePosture("sit_bad", 50);
                 Thread.Sleep(9000);
-                sensor.Raise("sessionEndHandler", 280, 200);
+                program.Sensor.StopCoachingSession(posture => { });
+                Program.Until(() => !coach.IsCoachingSessionActive);
                 Thread.Sleep(200);
 
                 List<CoachMessage> shown;
@@ -48,11 +51,79 @@ namespace Core.Tests
                     shown.Select(m => m.CoachMessageColorType).ToArray());
                 Assert.NotEqual(shown[2].Text, shown[3].Text);
                 Assert.Equal(new[] { true, true, false }, sessions);
-                Assert.False(coach.IsCoachingSessionActive);
                 var tracked = Analytics.Client.Messages.Where(m => m.Type == "track").ToList();
                 Assert.Equal(new[] { "Started Coaching Session", "Started Coaching Session", "Ended Coaching Session" }, tracked.Select(m => m.Name));
                 Assert.Equal(5, tracked[0].Values["Length"]);
-                Assert.Equal(4, tracked[2].Values["Completed Length"]);
+                Assert.Equal(5, tracked[2].Values["Original Length"]);
+                Assert.Equal(0, tracked[2].Values["Completed Length"]);
+            }
+        }
+
+        [Fact]
+        public void C8_CoachVibrationsOnOffAndDelayAreSentToTheSensorAndReadBack()
+        {
+            using (var program = new Program(openStore: false))
+            {
+                program.Connect();
+                var user = new CurrentUser { Email = "coach@example.com" };
+                program.Get<ICurrentUserManager>().SetCurrentUser(user);
+                var vibrations = program.Get<ICoachVibrationsManager>();
+                var changes = new List<bool>();
+                vibrations.CoachVibrationsStartedOrEnded += (sender, on) => { lock (changes) changes.Add(on); };
+                var read = new ManualResetEventSlim();
+                vibrations.RegisterToSensor(read.Set);
+                Assert.True(read.Wait(10000));
+                Assert.Equal(program.Rig.Sensor.CoachLength, vibrations.SecondsBeforeVibrate);
+                vibrations.IsCoachVibrationsEnabled = true;
+                vibrations.SecondsBeforeVibrate = 25;
+                vibrations.SendCurrentValuesToSensor();
+                Program.Until(() => { lock (changes) return changes.Contains(true) && program.Rig.Sensor.CoachLength == 25; });
+
+                vibrations.IsCoachVibrationsEnabled = false;
+                vibrations.SecondsBeforeVibrate = 0;
+                read = new ManualResetEventSlim();
+                vibrations.RegisterToSensor(read.Set);
+                Assert.True(read.Wait(10000));
+                Assert.True(vibrations.IsCoachVibrationsEnabled && user.IsCoachVibrationsEnabled);
+                Assert.Equal(25, vibrations.SecondsBeforeVibrate);
+                Assert.Equal(25, user.CoachVibrationsDelay);
+                Assert.Equal((int)BuzzerMode.COACHING, program.Rig.Sensor.BuzzerMode);
+
+                vibrations.IsCoachVibrationsEnabled = false;
+                vibrations.SendCurrentValuesToSensor();
+                Program.Until(() => { lock (changes) return !changes.Last(); });
+                Assert.False(program.Rig.Sensor.InSession);
+            }
+        }
+
+        [Fact]
+        public void C9_PostureAlertSettingsAreSentToTheSensorAndReadBack()
+        {
+            using (var program = new Program(openStore: false))
+            {
+                program.Connect();
+                var alerts = program.Get<IPostureAlertManager>();
+                alerts.IsPostureAlertEnabled = true;
+                alerts.SecondsBeforeVibrate = 45;
+                alerts.StartTime = new TimeSpan(8, 30, 0);
+                alerts.EndTime = new TimeSpan(18, 0, 0);
+                alerts.SendCurrentValuesToSensor();
+                alerts.IsPostureAlertEnabled = false;
+                alerts.SecondsBeforeVibrate = 0;
+                alerts.StartTime = alerts.EndTime = TimeSpan.Zero;
+
+                alerts.GetValuesFromSensor();
+                Program.Until(() => alerts.EndTime != TimeSpan.Zero);
+                Thread.Sleep(100);
+                Assert.True(alerts.IsPostureAlertEnabled);
+                Assert.Equal(45, alerts.SecondsBeforeVibrate);
+                Assert.Equal(new TimeSpan(8, 30, 0), alerts.StartTime);
+
+                alerts.IsPostureAlertEnabled = false;
+                alerts.SecondsBeforeVibrate = 90;
+                alerts.SendCurrentValuesToSensor();
+                alerts.GetValuesFromSensor();
+                Program.Until(() => !alerts.IsPostureAlertEnabled && alerts.SecondsBeforeVibrate == 45);
             }
         }
     }

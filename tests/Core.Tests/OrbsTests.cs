@@ -5,6 +5,8 @@ using QuaveRia.Core.Contracts;
 using QuaveRia.Core.Enums;
 using QuaveRia.Core.Helpers;
 using QuaveRia.Core.Models;
+using Peldera.Stubs;
+using TalleRix.Core;
 using Xunit;
 
 namespace Core.Tests
@@ -43,8 +45,7 @@ namespace Core.Tests
         [Fact]
         public void C2_TodaysOrbsFollowTheSensorsLivePropertiesAndRecordArrivals()
         {
-            using (var program = new Program())
-            using (var sensor = new SensorStandIn())
+            using (var program = new Program(openStore: false))
             {
                 var orbs = program.Get<IOrbsManager>();
                 var values = new List<SensorPropertyInfo>();
@@ -53,23 +54,26 @@ namespace Core.Tests
                 orbs.SensorPropertyValueChanged += (sender, info) => { lock (values) values.Add(info); };
                 orbs.BatteryValueChanged += (sender, percent) => battery = percent;
                 orbs.LastSyncedTimeChanged += (sender, date) => synced = date;
-                orbs.RegisterSensor();
+                program.Rig.Sensor.Steps = 4321;
+                program.Rig.Sensor.GoodPostureHours = -1;
+                program.Rig.Sensor.StepsUntilLastFullHour = 4000;
+                program.Connect(result => { if (result == LBSensor.LBConnectionResult.OkConnected) orbs.RegisterSensor(); });
 
-                sensor.Raise("propertyUpdateHandler", "TotalSteps", 4321);
-                sensor.Raise("propertyUpdateHandler", "TotalGoodPostureHours", -1);
-                sensor.Raise("propertyUpdateHandler", "BatteryCharge", 0.874);
-                sensor.Raise("propertyUpdateHandler", "StepsUntilLastFullHour", 4000);
-                sensor.Raise("propertyUpdateHandler", "LastSynced", DateTime.Today.AddHours(8));
+                Program.Until(() => { lock (values) return values.Count == 2; });
                 Assert.Equal(SensorProperty.StepsCount, values[0].SensorProperty);
                 Assert.Equal(4321, values[0].Value);
                 Assert.Equal(0, values[1].Value);
+                program.Rig.Sensor.BatteryCharge = 0.874;
+                program.Sensor.GetBatteryState((charge, temperature, charging) => { });
+                Program.Until(() => battery != -1);
                 Assert.Equal(87, battery);
                 Assert.Equal(87, orbs.BatteryValue);
                 Assert.Equal(4000, orbs.TodayOrbs.StepsUntilLastFullHour);
-                Assert.Equal(DateTime.Today.AddHours(8), synced);
+                Assert.Equal(DateTime.Today, synced.Value.Date);
 
                 orbs.StopTodayOrbs();
-                sensor.Raise("recArrivalHandler");
+                program.Rig.Sensor.ChangePosture("not_worn", 0);
+                program.Rig.Sensor.Log(PostureSensor.Record(TalleRix.Globals.LBKitUtil.GetNowInSeconds() - 2 * 86400, 300, "C_STEPS", 10));
                 Program.Until(() => orbs.TodayOrbs.PostureOrb.PostureLevelType == PostureLevelType.NoData
                     && orbs.TodayOrbs.ActivityOrb.ActivityLevelType == ActivityLevelType.NoData && program.Monitor.HaveAllCallbacksReturned);
             }

@@ -3,16 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Threading;
 using GalaSoft.MvvmLight.Ioc;
-using log4net;
 using Newtonsoft.Json.Linq;
 using QuaveRia.Core.Contracts;
 using QuaveRia.Core.Helpers;
 using QuaveRia.Core.Impls;
 using TalleRix.Core;
 using TalleRix.DataModel.DataSource;
+using TalleRix.Tests;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,33 +20,20 @@ namespace Core.Tests
 {
     /// <summary>
     /// Core's managers joined the way the WPF ViewModelLocator joins them, in a container of their
-    /// own, over a fresh per-owner TalleRix store under a temporary application-data folder. The
-    /// window-side services (dialog, application version) are the small doubles below. The kit
-    /// cloud points at a closed local port. LBSensorManager is made without its constructor, which
-    /// only starts the USB dongle watch that Mono cannot run; the store and the managers use
-    /// neither.
+    /// own, over the real LBSensorManager as the sensor rig runs it (made on the app's dispatcher
+    /// thread, the stand-in dongle plugged, a stand-in sensor in range, the data under a temporary
+    /// application-data folder, the kit cloud at a closed local port). The window-side services
+    /// (dialog, application version) are the small doubles below.
     /// </summary>
     public class Program : IDisposable
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "core-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly SensorRig Rig = new SensorRig();
         public readonly string Owner = "owner-" + Guid.NewGuid().ToString("N") + "@example.com";
         public readonly SimpleIoc Ioc = new SimpleIoc();
         private readonly bool _storeOpened;
 
-        static Program()
-        {
-            var type = typeof(LBSensorManager);
-            var manager = FormatterServices.GetUninitializedObject(type);
-            type.GetField("KitLogger", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, LogManager.GetLogger(type));
-            type.GetField("DongleNotificationClient", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(manager, FormatterServices.GetUninitializedObject(type.GetNestedType("DongleNotification", BindingFlags.NonPublic)));
-            type.GetField("sensorMgr", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, manager);
-        }
-
         public Program(bool openStore = true)
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
-            LBCloud.BaseAddress = "http://localhost:9/";
             HostSettings.ConnectivityProbeUrl = "http://localhost:9/";
 
             Ioc.Register<ISensorManager, TalleRixSensorManager>();
@@ -123,6 +109,16 @@ namespace Core.Tests
             }
         }
 
+        /// <summary>
+        /// The stand-in sensor connected as onboarding connects it; the handler sees the result
+        /// first, on the dispatcher, as the app's connect handler does.
+        /// </summary>
+        public void Connect(Action<LBSensor.LBConnectionResult> handler = null)
+        {
+            Rig.Manager.RegisterSensorAutoConnectHandler(result => { if (handler != null) handler(result); Rig.Results.Add(result); });
+            Rig.Connect();
+        }
+
         /// <summary>Signs out as the program does and waits until the store is closed.</summary>
         public void Dispose()
         {
@@ -137,7 +133,7 @@ namespace Core.Tests
                 var dataSource = typeof(LBDataSource).GetField("dataSource", BindingFlags.NonPublic | BindingFlags.Static);
                 Until(() => dataSource.GetValue(null) == null, what: "store closed");
             }
-            try { Directory.Delete(Root, true); } catch (IOException) { }
+            Rig.Dispose();
         }
     }
 
