@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Cloud;
@@ -32,7 +31,7 @@ namespace TalleRix.Tests
         public readonly CloudServer Server;
         public readonly string Root = Path.Combine(Path.GetTempPath(), "tallerix-cloud-" + Guid.NewGuid().ToString("N"));
         public readonly string Owner = "owner-" + Guid.NewGuid().ToString("N") + "@example.com";
-        public readonly LBSensorManager Manager = (LBSensorManager)FormatterServices.GetUninitializedObject(typeof(LBSensorManager));
+        public readonly LBSensorManager Manager = SensorRig.Do(() => LBSensorManager.GetInstance());
 
         public CloudSession(string cloudPassword = "secret")
         {
@@ -52,8 +51,11 @@ namespace TalleRix.Tests
             get { return Manager.CloudMgr; }
         }
 
+        private bool opened;
+
         public void Open()
         {
+            opened = true;
             Manager.InitDataSource(Owner, "secret", "sensor-1");
         }
 
@@ -97,7 +99,7 @@ namespace TalleRix.Tests
         public void Dispose()
         {
             Server.Dispose();
-            if (Manager.ClientDataSource != null)
+            if (opened)
             {
                 LBDataSource.Instance.HasInternet = false;
                 Thread.Sleep(500);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
-using System.Runtime.Serialization;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using TalleRix.Core;
@@ -20,9 +19,8 @@ namespace TalleRix.Tests
     /// Opens a fresh per-owner store the way the program does (Init behind the app-id check, then
     /// InitDataSource) under a temporary application-data folder, and tears it down afterwards.
     /// The kit cloud address points at a closed port on this machine, so the cloud tasks the
-    /// store starts fail at once without leaving it. The sensor manager is made without its
-    /// constructor, which only starts the USB dongle watch (WMI, not served by Mono) and the
-    /// network-change listener; the store jobs use neither.
+    /// store starts fail at once without leaving it. The sensor manager is the program's one
+    /// instance, made on the rig's dispatcher thread as the app makes it on its UI thread.
     /// </summary>
     public class Store : IDisposable
     {
@@ -37,7 +35,7 @@ namespace TalleRix.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
             LBCloud.BaseAddress = "http://localhost:9/";
-            Manager = (LBSensorManager)FormatterServices.GetUninitializedObject(typeof(LBSensorManager));
+            Manager = SensorRig.Do(() => LBSensorManager.GetInstance());
             Manager.Init("LB0100-4", false).Wait();
             Manager.InitDataSource(Owner, "secret", "sensor-1");
             actDB = LBActDatabase.Instance;
@@ -85,6 +83,7 @@ namespace TalleRix.Tests
         public void Dispose()
         {
             Close();
+            Manager.CurrentSensor = null;
             Directory.Delete(Root, true);
         }
 
