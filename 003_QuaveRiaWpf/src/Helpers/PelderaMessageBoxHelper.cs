@@ -115,7 +115,7 @@ namespace QuaveRia.Wpf.Helpers
             var viewModelLocator = System.Windows.Application.Current.Resources[ "ViewModelLocator" ] as ViewModels.ViewModelLocator;
             if ( viewModelLocator == null )
                 return;
-            viewModelLocator.PelderaMessageBox.ShowConfirm(message, title, callback, message3);
+            viewModelLocator.PelderaMessageBox.ShowConfirm(message, title, callback, message2, message3);
             if (System.Windows.Application.Current == null)
             {
                 return;

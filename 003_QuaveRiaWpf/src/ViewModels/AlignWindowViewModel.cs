@@ -6,7 +6,7 @@ namespace QuaveRia.Wpf.ViewModels
     using Annotations;
     using Core.Contracts;
     using Wpf.Windows;
-    using TalleRix.Core.LBSensor;
+    using static TalleRix.Core.LBSensor;
     using QuaveRia.Core.Enums;
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace QuaveRia.Wpf.ViewModels
     using Wpf.Annotations;
     using Wpf.Enums;
     using Core.Contracts;
-    using TalleRix.Core.LBSensor;
+    using static TalleRix.Core.LBSensor;
     using QuaveRia.Core.Enums;
 
     /// <summary>

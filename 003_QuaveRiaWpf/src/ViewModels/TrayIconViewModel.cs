@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using TalleRix.Core;
-using TalleRix.Core.LBSensor;
+using static TalleRix.Core.LBSensor;
 using QuaveRia.Wpf.Annotations;
 using QuaveRia.Wpf.Enums;
 using QuaveRia.Wpf.Helpers;

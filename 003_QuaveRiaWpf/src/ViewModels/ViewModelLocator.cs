@@ -6,7 +6,7 @@ using QuaveRia.Core.Contracts;
 using QuaveRia.Core.Impls;
 using QuaveRia.Wpf.Helpers;
 using QuaveRia.Wpf.ViewModels.Onboarding;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace QuaveRia.Wpf.ViewModels
 {

@@ -4,7 +4,7 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
     using GalaSoft.MvvmLight.Command;
     using GalaSoft.MvvmLight.Messaging;
 
-    using TalleRix.Core.LBSensor;
+    using static TalleRix.Core.LBSensor;
 
     using QuaveRia.Core.Contracts;
     using QuaveRia.Core.Enums;

@@ -17,7 +17,6 @@ using QuaveRia.Core.Enums;
 using QuaveRia.Wpf.Enums;
 using QuaveRia.Wpf.Helpers;
 using QuaveRia.Wpf.Helpers.GeneratedObjects;
-using QuaveRia.Wpf.Views.Popups;
 using QuaveRia.Wpf.Views.Onboarding;
 using Timer = System.Threading.Timer;
 

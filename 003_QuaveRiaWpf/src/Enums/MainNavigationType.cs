@@ -1,0 +1,10 @@
+namespace QuaveRia.Wpf.Enums
+{
+    public enum MainNavigationType
+    {
+        Main,
+        Coach,
+        HourByHour,
+        CoachExplanation
+    }
+}

@@ -1,0 +1,10 @@
+namespace QuaveRia.Wpf.Enums
+{
+    public enum OrbArcAnimationType
+    {
+        NoAnimation,
+        Standard,
+        Fast,
+        SlowWithEase
+    }
+}

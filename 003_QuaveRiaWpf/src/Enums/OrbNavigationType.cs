@@ -1,0 +1,8 @@
+namespace QuaveRia.Wpf.Enums
+{
+    public enum OrbNavigationType
+    {
+        PreviousOrb,
+        NextOrb
+    }
+}

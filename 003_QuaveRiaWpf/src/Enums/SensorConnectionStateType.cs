@@ -1,0 +1,12 @@
+namespace QuaveRia.Wpf.Enums
+{
+    public enum SensorConnectionStateType
+    {
+        SensorConnecting,
+        SensorConnected,
+        SensorDisconnected,
+        SensorReconnecting,
+        SensorLowBattery,
+        DongleDisconnected
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuaveRia.Wpf.Enums
+{
+    public enum SensorStateType
+    {
+        Disconnected,
+        Connected,
+        GoodPosture
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuaveRia.Wpf.Enums
+{
+    public enum TransitionType
+    {
+        Slide,
+        SlideReverse,
+        SlideNoEasing
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuaveRia.Wpf.Helpers
+{
+    public class OrbSpinAnimationInfo
+    {
+        public bool StartAnimation { get; set; }
+    }
+}
