@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
-using TalleRix.Core.LBEventArguments;
 using static TalleRix.Core.LBSensor;
 using static TalleRix.Core.LBSensorManager;
 using static TalleRix.Core.LBSensorProperties;

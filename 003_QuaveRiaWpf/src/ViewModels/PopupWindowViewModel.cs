@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Threading;
 using GalaSoft.MvvmLight.Messaging;
 using TalleRix.Core;
-using TalleRix.Core.EventArgs;
 using TalleRix.Globals;
 using log4net;
 using QuaveRia.Core.Contracts;

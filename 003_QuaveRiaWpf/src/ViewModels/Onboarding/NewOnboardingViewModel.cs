@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;
 using log4net;
-using TalleRix.Core.LBMemoryParams;
 using QuaveRia.Wpf.Annotations;
 using QuaveRia.Wpf.Enums;
 using QuaveRia.Wpf.Helpers;
