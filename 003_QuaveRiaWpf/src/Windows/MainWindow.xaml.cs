@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Windows;
+using QuaveRia.Wpf.ViewModels;
 
 namespace QuaveRia.Wpf.Windows
 {
@@ -10,6 +12,20 @@ namespace QuaveRia.Wpf.Windows
         public MainWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The program lives on in the tray: closing only hides the window, so the tray can show
+        /// it again. Application.Shutdown still closes it.
+        /// </summary>
+        private void OnClosing(object sender, CancelEventArgs e)
+        {
+            var locator = Application.Current.Resources["ViewModelLocator"] as ViewModelLocator;
+            if (locator == null)
+                return;
+
+            e.Cancel = true;
+            locator.AppManager.HideCurrentWindow();
         }
     }
 }
