@@ -23,11 +23,16 @@ namespace Core.Tests
         public HostsTests()
         {
             Directory.CreateDirectory(Path.Combine(_buckets, Bucket));
+            _hosts = new CoreHostsServer(FreePort(), _buckets);
+        }
+
+        public static int FreePort()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            _hosts = new CoreHostsServer(port, _buckets);
+            return port;
         }
 
         private void PointHostsAtStandIn()
@@ -67,6 +72,7 @@ namespace Core.Tests
 
                 Program.Until(() => installer != null);
                 Assert.Equal("newer setup", File.ReadAllText(installer));
+                File.Delete(installer);
                 program.HistoryLoaded();
                 var downloader = program.Get<IAppDownloader>();
                 Assert.False(downloader.IsLatestVersion(new Version(1, 9, 9)));

@@ -41,6 +41,41 @@ namespace Core.Tests
         }
 
         [Fact]
+        public void C2_TodaysOrbsFollowTheSensorsLivePropertiesAndRecordArrivals()
+        {
+            using (var program = new Program())
+            using (var sensor = new SensorStandIn())
+            {
+                var orbs = program.Get<IOrbsManager>();
+                var values = new List<SensorPropertyInfo>();
+                var battery = -1;
+                DateTime? synced = null;
+                orbs.SensorPropertyValueChanged += (sender, info) => { lock (values) values.Add(info); };
+                orbs.BatteryValueChanged += (sender, percent) => battery = percent;
+                orbs.LastSyncedTimeChanged += (sender, date) => synced = date;
+                orbs.RegisterSensor();
+
+                sensor.Raise("propertyUpdateHandler", "TotalSteps", 4321);
+                sensor.Raise("propertyUpdateHandler", "TotalGoodPostureHours", -1);
+                sensor.Raise("propertyUpdateHandler", "BatteryCharge", 0.874);
+                sensor.Raise("propertyUpdateHandler", "StepsUntilLastFullHour", 4000);
+                sensor.Raise("propertyUpdateHandler", "LastSynced", DateTime.Today.AddHours(8));
+                Assert.Equal(SensorProperty.StepsCount, values[0].SensorProperty);
+                Assert.Equal(4321, values[0].Value);
+                Assert.Equal(0, values[1].Value);
+                Assert.Equal(87, battery);
+                Assert.Equal(87, orbs.BatteryValue);
+                Assert.Equal(4000, orbs.TodayOrbs.StepsUntilLastFullHour);
+                Assert.Equal(DateTime.Today.AddHours(8), synced);
+
+                orbs.StopTodayOrbs();
+                sensor.Raise("recArrivalHandler");
+                Program.Until(() => orbs.TodayOrbs.PostureOrb.PostureLevelType == PostureLevelType.NoData
+                    && orbs.TodayOrbs.ActivityOrb.ActivityLevelType == ActivityLevelType.NoData && program.Monitor.HaveAllCallbacksReturned);
+            }
+        }
+
+        [Fact]
         public void C3_HistoryPagesByDayWithLevelsAgainstEachDaysGoals()
         {
             using (var program = new Program())
@@ -54,9 +89,15 @@ namespace Core.Tests
                 acts.Add(Program.Act(threeDaysAgo.AddHours(9).AddMinutes(5), "C_BGSEC", 3000));
                 acts.Add(Program.Act(threeDaysAgo.AddHours(10).AddMinutes(5), "C_STEPS", 6000));
                 program.Ingest(acts.ToArray());
+                var twoDaysAgo = DateTime.Today.AddDays(-2);
+                TalleRix.Core.LBSensorManager.GetInstance().ClientDataSource.UpdateDailyGoal(twoDaysAgo.Year, twoDaysAgo.Month, twoDaysAgo.Day, 8 * 3600, 20000);
+                Program.Until(() => program.Sensor.RequestGoals().Any());
 
+                // As on a reconnect: the goals read by the first Init rate the days loaded again.
                 var orbs = program.Get<IOrbsManager>();
                 orbs.Init();
+                program.HistoryLoaded();
+                orbs.RefreshAllData();
                 program.HistoryLoaded();
                 Assert.True(orbs.IsPreviousOrbAvailable);
                 Assert.False(orbs.IsNextOrbAvailable);
@@ -65,14 +106,16 @@ namespace Core.Tests
                 Assert.Equal(yesterday, day.Date);
                 Assert.True(day.PostureOrb.Date == yesterday && !day.PostureOrb.IsTodayOrb);
                 Assert.Equal(4, day.PostureOrb.GoodPostureHours);
-                Assert.Equal(PostureLevelType.Remarkable, day.PostureOrb.PostureLevelType);
+                Assert.Equal(8, day.PostureOrb.GoalPostureHours);
+                Assert.Equal(PostureLevelType.Good, day.PostureOrb.PostureLevelType);
                 Assert.Equal(12000, day.ActivityOrb.StepsCount);
-                Assert.Equal(ActivityLevelType.SuperActive, day.ActivityOrb.ActivityLevelType);
-                Assert.Equal(100, day.PostureOrb.GoalPercentage);
+                Assert.Equal(ActivityLevelType.Active, day.ActivityOrb.ActivityLevelType);
+                Assert.Equal(50, day.PostureOrb.GoalPercentage);
                 Assert.True(orbs.IsNextOrbAvailable);
 
                 day = orbs.GetPreviousOrbsGroup();
                 Assert.Equal(threeDaysAgo, day.Date);
+                Assert.Equal(4, day.PostureOrb.GoalPostureHours);
                 Assert.Equal(PostureLevelType.Slouchy, day.PostureOrb.PostureLevelType);
                 Assert.Equal(ActivityLevelType.Active, day.ActivityOrb.ActivityLevelType);
                 Assert.False(orbs.IsPreviousOrbAvailable);

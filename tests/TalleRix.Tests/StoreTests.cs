@@ -21,8 +21,8 @@ namespace TalleRix.Tests
             {
                 Assert.True(File.Exists(Path.Combine(store.Folder, "TalleRix.ActStorage")));
                 Assert.True(File.Exists(Path.Combine(store.Folder, "TalleRix.AggregateStorage")));
-                Assert.Equal(4, store.Count(store.ActConnection, "select count(*) from sqlite_master where type='table' and name in ('act','diag','params','version')"));
-                Assert.Equal(3, store.Count(store.AggregateConnection, "select count(*) from sqlite_master where type='table' and name in ('aggregate','goals','version')"));
+                Assert.Equal(4, Store.Count(store.ActConnection, "select count(*) from sqlite_master where type='table' and name in ('act','diag','params','version')"));
+                Assert.Equal(3, Store.Count(store.AggregateConnection, "select count(*) from sqlite_master where type='table' and name in ('aggregate','goals','version')"));
                 Store.Until(() => LBActDatabaseManager.Instance.FetchParameter(LBParamsDatabase.KeyLastSeenSensorId) != null);
                 Assert.Equal(store.Owner, LBActDatabaseManager.Instance.FetchParameter(LBParamsDatabase.KeyLastSeenOwner));
                 Assert.Equal("sensor-1", LBActDatabaseManager.Instance.FetchParameter(LBParamsDatabase.KeyLastSeenSensorId));
@@ -35,14 +35,15 @@ namespace TalleRix.Tests
             using (var store = new Store())
             {
                 int slot = Store.Slot(10, 5);
-                store.Ingest(Store.Act(slot, "SG", 60), Store.Act(slot, "C_STEPS", 120), Store.Act(slot + 300, "SG", 40));
+                store.Ingest(Store.Act(slot, "SG", 60), Store.Act(slot, "C_STEPS", 120), Store.Act(slot + 300, "SG", 40), Store.Act(slot + 600, "XX", 5));
                 store.Ingest(Store.Act(slot, "SG", 60));
 
-                Assert.Equal(3, store.Count(store.ActConnection, "select count(*) from act where sensorid = 'sensor-1'"));
-                Store.Until(() => store.Count(store.AggregateConnection, "select count(*) from aggregate") == 2);
-                Assert.Equal(60, store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + slot));
-                Assert.Equal(120, store.Count(store.AggregateConnection, "select total_steps from aggregate where tlocal = " + slot));
-                Assert.Equal(40, store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + (slot + 300)));
+                // Every new act is kept, but one whose code has no column makes no aggregate row.
+                Assert.Equal(4, Store.Count(store.ActConnection, "select count(*) from act where sensorid = 'sensor-1'"));
+                Store.Until(() => Store.Count(store.AggregateConnection, "select count(*) from aggregate") == 2);
+                Assert.Equal(60, Store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + slot));
+                Assert.Equal(120, Store.Count(store.AggregateConnection, "select total_steps from aggregate where tlocal = " + slot));
+                Assert.Equal(40, Store.Count(store.AggregateConnection, "select sit_good from aggregate where tlocal = " + (slot + 300)));
             }
         }
 
@@ -83,7 +84,7 @@ namespace TalleRix.Tests
                     Store.Act(Store.Slot(10, 10), "C_CALS", 5), Store.Act(Store.Slot(10, 10), "C_BGSEC", 600),
                     Store.Act(Store.Slot(14, 5), "SG", 70), Store.Act(Store.Slot(14, 5), "C_STEPS", 200),
                     Store.Act(Store.Slot(14, 5), "C_CALS", 20), Store.Act(Store.Slot(14, 5), "C_BGSEC", 200));
-                Store.Until(() => store.Count(store.AggregateConnection, "select count(*) from aggregate") == 3);
+                Store.Until(() => Store.Count(store.AggregateConnection, "select count(*) from aggregate") == 3);
                 var client = store.Client;
                 var answers = new Answers();
 
@@ -95,6 +96,7 @@ namespace TalleRix.Tests
 
                 var upto = (LinkedList<LBAggregateData>)answers[client.RequestDailyDataUptoLastFullHour(answers, 2024, 3, 5, 14)];
                 Assert.Equal(150, upto.Single().TotalSteps);
+                Assert.Null(answers[client.RequestDailyDataUptoLastFullHour(answers, 2024, 3, 5, 0)]);
 
                 var day = ((LinkedList<LBAggregateData>)answers[client.RequestRangeData(answers, new DateTime(2024, 3, 5), new DateTime(2024, 3, 6))]).Single();
                 Assert.Equal(350, day.TotalSteps);
@@ -112,6 +114,27 @@ namespace TalleRix.Tests
                 Assert.Equal(2000, dayPosture.Item1.TotalGoodPostureTime);
 
                 Assert.Equal(new DateTime(2024, 3, 5, 10, 5, 0), (DateTime)answers[client.RequestOldestActivityTime(answers)]);
+            }
+        }
+
+        [Fact]
+        public void AFailedWriteIsRolledBackAndLaterWritesStillLand()
+        {
+            using (var store = new Store())
+            {
+                // A derived total is no column of the aggregate table, so its insert fails.
+                var bad = new LBAggregateData();
+                bad[LBAggregateDatabase.AggColumnTimestamp] = Store.Slot(8, 5);
+                bad.TotalAdjustedCalories = 1;
+                bool? written = null;
+                LBAggregateDatabaseManager.Instance.InsertAggregateData(new LinkedList<LBAggregateData>(new[] { bad }), ok => written = ok);
+                Store.Until(() => written.HasValue);
+                Assert.False(written.Value);
+
+                store.Ingest(Store.Act(Store.Slot(9, 5), "SG", 10));
+                Store.Until(() => Store.Count(store.AggregateConnection, "select count(*) from aggregate") == 1);
+                store.Close();
+                Assert.Equal(1, Store.CountInFile(Path.Combine(store.Folder, "TalleRix.AggregateStorage"), "select count(*) from aggregate"));
             }
         }
 
