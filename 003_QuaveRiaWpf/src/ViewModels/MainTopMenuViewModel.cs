@@ -240,6 +240,7 @@ namespace QuaveRia.Wpf.ViewModels
 						DongleMenuText = string.Empty;
 						SensorIconPath = "../Resources/Images/icon-connected.png";
 						_coachVibrationsManager.RegisterToSensor(() => _analytics.Identify());
+						_coachManager.RegisterToSensor(duration => Messenger.Default.Send<int, MainTopMenuViewModel>(duration / 60));
 						_orbsManager.RegisterSensor();
 						GetBatteryChargeValue();
 						_sensorManager.GetBuzzerModeFromSensor();
@@ -265,6 +266,7 @@ namespace QuaveRia.Wpf.ViewModels
 						SensorIconPath = "../Resources/Images/icon-notconnected.png";
 						_orbsManager.StopTodayOrbs();
 						_coachVibrationsManager.UnregisterToSensor();
+						_coachManager.UnregisterToSensor();
 
 						// Application.Current is null during shutdown. Invoke blocks until the
 						// sensor is disconnected and stopped on the UI thread, because this

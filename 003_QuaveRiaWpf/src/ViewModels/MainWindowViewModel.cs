@@ -97,6 +97,7 @@ namespace QuaveRia.Wpf.ViewModels
                     {
                         _isDonglePoweredOn = true;
                         Messenger.Default.Send<SensorConnectionStateType, MainTopMenuViewModel>(SensorConnectionStateType.SensorDisconnected);
+                        Messenger.Default.Send<AutoReconnectSensorMessage, MainTopMenuViewModel>(new AutoReconnectSensorMessage());
                     }
                 }
                 else

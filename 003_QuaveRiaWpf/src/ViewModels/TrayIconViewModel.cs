@@ -14,6 +14,7 @@ using QuaveRia.Core.Contracts;
 using log4net;
 using GalaSoft.MvvmLight.Messaging;
 using QuaveRia.Wpf.ViewModels.Onboarding;
+using QuaveRia.Wpf.Properties;
 
 namespace QuaveRia.Wpf.ViewModels
 {
@@ -207,8 +208,13 @@ namespace QuaveRia.Wpf.ViewModels
         {
             get
             {
-                return _signoutCommand ?? (_signoutCommand = new RelayCommand(() =>
+                return _signoutCommand ?? (_signoutCommand = new RelayCommand(() => _sensorManager.ClientDataSourceTerminate(() =>
                 {
+                    // As the top menu's sign-out: the stored user is cleared once the data source
+                    // has terminated.
+                    Settings.Default.CurrentUserData = string.Empty;
+                    Settings.Default.IsOnboardingComplete = false;
+                    Settings.Default.Save();
                     // Messenger sends are synchronous, so each step's handlers finish before the
                     // next message goes out. The animations reset first, then the sensor is
                     // dropped, then the app switches to onboarding, and only then is onboarding
@@ -219,7 +225,7 @@ namespace QuaveRia.Wpf.ViewModels
                     Messenger.Default.Send<SensorConnectionStateType, MainTopMenuViewModel>(SensorConnectionStateType.SensorDisconnected);
                     Messenger.Default.Send<AppManagerMessageType, AppManager>(AppManagerMessageType.SwitchToOnbloarding);
                     Messenger.Default.Send<NewOnboardingNavigation, NewOnboardingViewModel>(new NewOnboardingNavigation() { OnboardingNavigationType = NewOnboardingNavigationType.Initial, TransitionType = TransitionType.SlideReverse });
-                }));
+                })));
             }
         }
 

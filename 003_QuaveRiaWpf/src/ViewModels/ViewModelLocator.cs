@@ -193,14 +193,13 @@ namespace QuaveRia.Wpf.ViewModels
         }
 
         /// <summary>
-        /// Asks for the concrete CoachManager type, while registration was done under
-        /// ICoachManager.
+        /// The CoachManager registered under ICoachManager.
         /// </summary>
         public CoachManager CoachManager
         {
             get
             {
-                return SimpleIoc.Default.GetInstance<CoachManager>();
+                return (CoachManager)SimpleIoc.Default.GetInstance<ICoachManager>();
             }
         }
 

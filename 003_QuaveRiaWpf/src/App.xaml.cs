@@ -1,0 +1,44 @@
+using System.Windows;
+using GalaSoft.MvvmLight.Messaging;
+using GalaSoft.MvvmLight.Threading;
+using H.NotifyIcon;
+using QuaveRia.Core.Impls;
+using QuaveRia.Wpf.ViewModels;
+
+// log4net reads its configuration from the app's config file on the first GetLogger call.
+[assembly: log4net.Config.XmlConfigurator]
+
+namespace QuaveRia.Wpf
+{
+    /// <summary>
+    /// Starts the tray program: windows only hide, and only an explicit Shutdown ends it.
+    /// </summary>
+    public partial class App : Application
+    {
+        private ViewModelLocator Locator
+        {
+            get { return (ViewModelLocator)Resources["ViewModelLocator"]; }
+        }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            DispatcherHelper.Initialize();
+            Locator.Analytics.Init();
+            ((TaskbarIcon)Resources["TrayIcon"]).ForceCreate();
+            // AppManager registers for its messages when it is built; Start opens onboarding or
+            // the main window.
+            Locator.AppManager.Start();
+        }
+
+        protected override void OnExit(ExitEventArgs e)
+        {
+            // Saves today's orbs (and the current user) to the user settings.
+            Messenger.Default.Send<bool, MainViewModel>(true);
+            Locator.Analytics.Flush();
+            Locator.Analytics.Dispose();
+            TalleRixSensorManager.DisposeInstance();
+            base.OnExit(e);
+        }
+    }
+}
