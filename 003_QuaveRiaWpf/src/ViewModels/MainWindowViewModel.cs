@@ -218,7 +218,7 @@ namespace QuaveRia.Wpf.ViewModels
                     InitAutoconnnectTimer(1, true);
                     InitStopAutoconnnectTimer();
                     break;
-                case StatusCodes.DONGLE_NOT_FOUND:
+                case StatusCodes.Fail:
                     _dialog.ShowMessage(Properties.Resources.InitSensorFailedText, Properties.Resources.InitSensorFailedTitle);
                     Application.Current.Shutdown();
                     break;

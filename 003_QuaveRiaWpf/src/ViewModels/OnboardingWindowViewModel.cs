@@ -74,11 +74,11 @@ namespace QuaveRia.Wpf.ViewModels
                     case LBConstants.StatusCodes.InitSuccess:
                         RegisterDongleState();
                         break;
-                    case LBConstants.StatusCodes.InitFailNotSupportedSensor:
+                    case LBConstants.StatusCodes.InitFailure:
                         _dialog.ShowMessage(Resources.InitSensorFailedText, Resources.InitSensorFailedTitle);
                         Application.Current.Shutdown();
                         break;
-                    case LBConstants.StatusCodes.InitAlreadyInProgress:
+                    case LBConstants.StatusCodes.Fail:
                         _dialog.ShowMessage(Resources.InitSensorFailedText, Resources.InitSensorFailedTitle);
                         Application.Current.Shutdown();
                         break;
