@@ -41,7 +41,9 @@ namespace Example
             var cloud = new CloudServer(FreePort());
             cloud.Start();
             LBCloud.BaseAddress = cloud.BaseAddress + "/";
-            HostSettings.ConnectivityProbeUrl = cloud.BaseAddress + "/";
+            // Core's own hosts are not started: its connectivity probe meets a closed local port, so
+            // the app-update check stays off.
+            HostSettings.ConnectivityProbeUrl = "http://127.0.0.1:" + FreePort() + "/";
 
             var sensor = new PostureSensor("QuaveRia sensor", 0x21) { Owner = Email, BatteryCharge = 0.72 };
             sensor.Records.AddRange(records);
@@ -155,7 +157,12 @@ namespace Example
         {
             Dispatcher dispatcher = null;
             var started = new ManualResetEvent(false);
-            new Thread(() => { dispatcher = Dispatcher.CurrentDispatcher; started.Set(); Dispatcher.Run(); }) { IsBackground = true }.Start();
+            new Thread(() =>
+            {
+                dispatcher = Dispatcher.CurrentDispatcher;
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => started.Set()));
+                Dispatcher.Run();
+            }) { IsBackground = true }.Start();
             started.WaitOne();
             return dispatcher;
         }
@@ -167,9 +174,20 @@ namespace Example
             return result;
         }
 
+        /// <summary>
+        /// Runs on the UI thread and waits (Mono's WindowsBase can deadlock a cross-thread Invoke).
+        /// </summary>
         static void Ui(Action a)
         {
-            _ui.Invoke(DispatcherPriority.Normal, a);
+            Exception error = null;
+            var done = new ManualResetEvent(false);
+            _ui.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
+            {
+                try { a(); } catch (Exception e) { error = e; }
+                done.Set();
+            }));
+            done.WaitOne();
+            if (error != null) throw error;
         }
 
         static T Next<T>(BlockingCollection<T> queue)
