@@ -2,11 +2,9 @@ using System.Windows;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
 using H.NotifyIcon;
+using log4net.Config;
 using QuaveRia.Core.Impls;
 using QuaveRia.Wpf.ViewModels;
-
-// log4net reads its configuration from the app's config file on the first GetLogger call.
-[assembly: log4net.Config.XmlConfigurator]
 
 namespace QuaveRia.Wpf
 {
@@ -15,6 +13,12 @@ namespace QuaveRia.Wpf
     /// </summary>
     public partial class App : Application
     {
+        public App()
+        {
+            // log4net takes its configuration from the app's config file before anything logs.
+            XmlConfigurator.Configure();
+        }
+
         private ViewModelLocator Locator
         {
             get { return (ViewModelLocator)Resources["ViewModelLocator"]; }
@@ -25,7 +29,8 @@ namespace QuaveRia.Wpf
             base.OnStartup(e);
             DispatcherHelper.Initialize();
             Locator.Analytics.Init();
-            ((TaskbarIcon)Resources["TrayIcon"]).ForceCreate();
+            // Shown without the package's efficiency mode, which would slow the process down.
+            ((TaskbarIcon)Resources["TrayIcon"]).ForceCreate(false);
             // AppManager registers for its messages when it is built; Start opens onboarding or
             // the main window.
             Locator.AppManager.Start();
