@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Peldera.BgLib;
 using Peldera.Bluetooth;
 using Peldera.Session;
 using Peldera.Stubs;
@@ -55,6 +56,18 @@ namespace Peldera.Tests {
         }
 
         [Fact]
+        public void PortThatCannotBeOpenedLeavesTheManagerUnusable() {
+            using (var bench = new DeviceBench()) {
+                bench.dongle.Plug();
+                using (Serial.OpenPort(bench.dongle.PortName)) { // held by another program
+                    bench.Start(plug: false);
+                    bench.Until(() => bench.monitor.manager.state == ManagerState.Unusable);
+                    Assert.Contains("unplug and replug", bench.monitorCalls.Last<Error>("MonitorConnectivityChange").localizedDescription);
+                }
+            }
+        }
+
+        [Fact]
         public void P3_ScanDiscoversEachSensorOnceWithSignedRssiAndButtonPress() {
             var a = new StandInSensor("Peldera", 1) { Rssi = -61 };
             var b = new StandInSensor("Other", 2);
@@ -103,13 +116,12 @@ namespace Peldera.Tests {
         [Fact]
         public void P4_SecondStartSkipsGattDiscoveryAndStillNotifies() {
             var sensor = new StandInSensor("Peldera", 1);
-            string cache;
-            using (var first = new DeviceBench(null, sensor)) {
+            string cache = DeviceBench.NewCacheDirectory();
+            using (var first = new DeviceBench(cache, sensor)) {
                 first.Start();
                 var device = first.Open(sensor);
                 first.Do(() => device.Close());
                 first.Until(() => device.state == DeviceState.Closed);
-                cache = first.cacheDirectory;
             }
             Assert.True(File.Exists(Path.Combine(cache, "BluetoothServicesCache.txt")));
             using (var second = new DeviceBench(cache, sensor)) {
@@ -117,6 +129,7 @@ namespace Peldera.Tests {
                 second.Open(sensor);
                 Assert.DoesNotContain(new KeyValuePair<byte, byte>(4, 1), second.dongle.Commands); // read_by_group_type
             }
+            Directory.Delete(cache, true);
         }
 
         [Fact]
@@ -407,6 +420,37 @@ namespace Peldera.Tests {
                 Assert.Equal(new[] { DeviceState.Opening, DeviceState.Closing, DeviceState.Closed }, bench.deviceCalls.Of("DeviceStateChanged").Select(c => (DeviceState)c[1]).ToArray());
                 Assert.False(sensor.IsConnected);
             }
+        }
+
+        [Fact]
+        public void FrameRightAfterAStrayZIsKept() {
+            var calls = new Calls(typeof(DeviceClientObservable));
+            var device = new Device(new Session.Monitor(), new Peripheral { _identifier = "06:05:04:03:02:01" });
+            device.observable.AddObserver(calls.As<IDeviceClient>());
+            var echo = new Packet();
+            echo.Start(1);
+            echo.PutUInt8(30);
+            echo.PutUInt32(5);
+            echo.Complete();
+            device.BulkTransferSuccess(new[] { (byte)'Z' }.Concat(echo.data).ToArray());
+            Assert.Equal(5u, calls.Last<uint>("DeviceEcho"));
+        }
+
+        class Wire : ISerial {
+            public byte[] written;
+            public event EventHandler SerialErrorEventHandler { add { } remove { } }
+            public void SerialWrite(byte[] data) { written = data; }
+        }
+
+        [Fact]
+        public void GatewayPacksSignedArgumentsAndRefusesOthers() {
+            var wire = new Wire();
+            var gateway = new Gateway();
+            gateway.Initialize(null, wire);
+            gateway.SendCommand(1, 2, (sbyte)-1, (short)-2);
+            Assert.Equal(new byte[] { 0, 3, 1, 2, 0xff, 0xfe, 0xff }, wire.written);
+            Assert.Throws<ArgumentException>(() => gateway.SendCommand(3, 0, (object)null));
+            Assert.Throws<ArgumentException>(() => gateway.SendCommand(3, 0, 1.5));
         }
     }
 
