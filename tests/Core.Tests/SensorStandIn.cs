@@ -1,5 +1,8 @@
 using System;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using Peldera.Session;
 using TalleRix.Core;
 
 namespace Core.Tests
@@ -16,7 +19,7 @@ namespace Core.Tests
 
         public SensorStandIn()
         {
-            Sensor = new LBSensor(_manager);
+            Sensor = new LBSensor(_manager) { BluetoothDevice = (IDevice)new NoDevice().GetTransparentProxy() };
             _manager.CurrentSensor = Sensor;
             var judgements = typeof(LBSensorManager).GetField("dataJudgementMgr", BindingFlags.NonPublic | BindingFlags.Instance);
             if (judgements.GetValue(_manager) == null) judgements.SetValue(_manager, new LBHourlyJudgements(_manager));
@@ -32,6 +35,19 @@ namespace Core.Tests
         public void Dispose()
         {
             _manager.CurrentSensor = null;
+        }
+
+        /// <summary>The device behind the sensor: it takes every command and answers none.</summary>
+        private class NoDevice : RealProxy
+        {
+            public NoDevice() : base(typeof(IDevice)) { }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                var type = ((MethodInfo)call.MethodBase).ReturnType;
+                return new ReturnMessage(type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null, null, 0, call.LogicalCallContext, call);
+            }
         }
     }
 }
