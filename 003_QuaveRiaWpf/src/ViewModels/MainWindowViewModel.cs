@@ -96,6 +96,7 @@ namespace QuaveRia.Wpf.ViewModels
                     {
                         _isDonglePoweredOn = true;
                         Messenger.Default.Send<SensorConnectionStateType, MainTopMenuViewModel>(SensorConnectionStateType.SensorDisconnected);
+                        Messenger.Default.Send<AutoReconnectSensorMessage, MainTopMenuViewModel>(new AutoReconnectSensorMessage());
                     }
                 }
                 else
@@ -216,7 +217,7 @@ namespace QuaveRia.Wpf.ViewModels
                     InitAutoconnnectTimer(1, true);
                     InitStopAutoconnnectTimer();
                     break;
-                case StatusCodes.DONGLE_NOT_FOUND:
+                case StatusCodes.Fail:
                     _dialog.ShowMessage(Properties.Resources.InitSensorFailedText, Properties.Resources.InitSensorFailedTitle);
                     Application.Current.Shutdown();
                     break;
