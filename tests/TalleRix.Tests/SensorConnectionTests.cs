@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using System.Threading;
 using TalleRix.Core;
 using Xunit;
@@ -26,6 +27,11 @@ namespace TalleRix.Tests
                 Assert.False(SensorRig.Next(plugged));
                 Assert.Equal(DongleState.PoweredOff, SensorRig.Next(adapter));
                 Assert.Equal(DongleState.PoweredOff, rig.Manager.GetDongleState());
+                // The Bluetooth manager's own dongle monitor hears of the pull on its own WMI event,
+                // maybe after the app did; a port back before then counts as never gone. A user
+                // plugs again later: once that monitor watches for the port again.
+                object dongle = rig.Manager.DeviceMonitor.manager.GetType().GetProperty("dongle").GetValue(rig.Manager.DeviceMonitor.manager);
+                SensorRig.Until(() => SensorRig.Do(() => dongle.GetType().GetField("_serialPortName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dongle) == null));
 
                 SensorRig.Dongle.Plug();
                 Assert.True(SensorRig.Next(plugged));
