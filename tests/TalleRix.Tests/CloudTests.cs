@@ -137,7 +137,8 @@ namespace TalleRix.Tests
                 int slot = Store.Slot(10, 5);
                 session.Ingest(Store.Act(slot, "SG", 60), Store.Act(slot, "C_STEPS", 120), Store.Act(slot + 300, "SG", 40));
 
-                Store.Until(() => session.Param(LBParamsDatabase.KeyLastUploadedActId) == "2");
+                // The upload writes the mark, then the time of the upload.
+                Store.Until(() => session.Param(LBParamsDatabase.KeyLastUploadedActId) == "2" && session.Param(LBParamsDatabase.KeyLastSuccessfulUploadTime) != null);
                 Assert.Equal(new[] { "SG", "C_STEPS" }, session.Server.ActsOf(session.Owner).Select(a => (string)a["act"]));
                 Assert.Equal("sensor-1", (string)session.Server.ActsOf(session.Owner)[0]["sensor_id"]);
                 Assert.NotNull(session.Param(LBParamsDatabase.KeyLastSuccessfulUploadTime));

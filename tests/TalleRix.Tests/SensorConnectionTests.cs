@@ -94,9 +94,7 @@ namespace TalleRix.Tests
         {
             using (var rig = new SensorRig())
             {
-                rig.Connect();
-                var states = new BlockingCollection<State>();
-                rig.Manager.RegisterForDeviceStateNotifications(state => states.Add(state));
+                var states = rig.Connect();
                 SensorRig.Dongle.Remove(rig.Sensor);
                 Assert.Equal(State.Disconnected, SensorRig.Next(states));
 
@@ -116,9 +114,7 @@ namespace TalleRix.Tests
         {
             using (var rig = new SensorRig())
             {
-                rig.Connect();
-                var states = new BlockingCollection<State>();
-                rig.Manager.RegisterForDeviceStateNotifications(state => states.Add(state));
+                var states = rig.Connect();
                 rig.Manager.SignOut();
                 Assert.Equal(State.Closing, SensorRig.Next(states));
                 Assert.Equal(State.Disconnected, SensorRig.Next(states));

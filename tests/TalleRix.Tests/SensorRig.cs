@@ -118,11 +118,18 @@ namespace TalleRix.Tests
             Sensor.Pressed = false;
         }
 
-        public void Connect()
+        /// <summary>
+        /// Returns the sensor's later states: the connect result comes before the Open state.
+        /// </summary>
+        public BlockingCollection<LBSensorProperties.State> Connect()
         {
+            var states = new BlockingCollection<LBSensorProperties.State>();
+            Manager.RegisterForDeviceStateNotifications(state => states.Add(state));
             Sensor.Owner = User;
             Pair();
             Assert.Equal(LBSensor.LBConnectionResult.OkConnected, Next(Results));
+            while (Next(states) != LBSensorProperties.State.Open) { }
+            return states;
         }
 
         /// <summary>
