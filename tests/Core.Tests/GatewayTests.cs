@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using TalleRix.DataModel.ClientData;
 using TalleRix.DataModel.Data;
 using Xunit;
 using static TalleRix.Globals.LBConstants;
@@ -50,8 +52,12 @@ namespace Core.Tests
                 held.Release.Set();
                 Program.Until(() => program.Monitor.HaveAllCallbacksReturned);
                 var free = new HeldHandler(program.Monitor, held: false);
-                program.Sensor.RequestRangeData(DateTime.Now.AddDays(-1), DateTime.Now, free);
-                program.Sensor.RequestQuantitativePostureForToday(free);
+                // The data source's lock is held so that neither answer comes back before both are out.
+                lock (typeof(LBClientDataSource).GetField("accessLock", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+                {
+                    program.Sensor.RequestRangeData(DateTime.Now.AddDays(-1), DateTime.Now, free);
+                    program.Sensor.RequestQuantitativePostureForToday(free);
+                }
                 Program.Until(() => free.Answers.Count == 2 && program.Monitor.HaveAllCallbacksReturned);
                 Assert.Equal(new[] { false, true, false, true }, changes);
             }

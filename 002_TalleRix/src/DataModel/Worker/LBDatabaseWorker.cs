@@ -95,8 +95,25 @@ namespace TalleRix.DataModel.Worker
         {
             LBDatabaseJob job = null;
 
-            while (this.jobs.IsEmpty == false)
+            while (true)
             {
+                // The queue is found empty and the thread let go under the lock that
+                // AddTaskWithResult and Terminate take: a job queued meanwhile starts a new thread
+                // instead of waiting for the next one, and the termination runs exactly once.
+                lock (instanceLock)
+                {
+                    if (this.jobs.IsEmpty)
+                    {
+                        // The termination callback runs only after every queued job has run, so the
+                        // database is still open for them.
+                        if (!this.accepting && this.terminationFunc != null)
+                        {
+                            this.terminationFunc(true);
+                        }
+                        this.worker = null;
+                        return;
+                    }
+                }
                 if (this.jobs.TryDequeue(out job) == true)
                 {
                     if (job.Task != null)
@@ -122,18 +139,6 @@ namespace TalleRix.DataModel.Worker
 
                 job = null;
             }
-
-            // The termination callback runs only after every queued job has run, so the database
-            // is still open for them.
-            if (!this.accepting)
-            {
-                if (this.terminationFunc != null)
-                {
-                    this.terminationFunc(true);
-                }
-            }
-
-            this.worker = null;
         }
     }
 }
