@@ -24,13 +24,16 @@ namespace QuaveRia.Wpf.ViewModels
         public ChangeGoalsViewModel(IOrbsManager orbsManager)
         {
             _orbsManager = orbsManager;
+            // The window is first opened after AppManager's message, so the goals load here too.
+            Init();
+            Messenger.Default.Register<NotificationMessage>(this, message => Init());
+        }
+
+        public void Init()
+        {
+            PostureHoursGoal = _orbsManager.TodayOrbs.PostureOrb.GoalPostureHours;
+            StepsGoal = _orbsManager.TodayOrbs.ActivityOrb.GoalSteps;
             CanInteract = true;
-            Messenger.Default.Register<NotificationMessage>(this, message =>
-            {
-                PostureHoursGoal = _orbsManager.TodayOrbs.PostureOrb.GoalPostureHours;
-                StepsGoal = _orbsManager.TodayOrbs.ActivityOrb.GoalSteps;
-                CanInteract = true;
-            });
         }
 
         public RelayCommand SaveCommand => _saveCommand ?? (_saveCommand = new RelayCommand(() =>

@@ -2,6 +2,7 @@ namespace QuaveRia.Wpf.ViewModels
 {
     using System;
     using System.ComponentModel;
+    using System.Linq;
     using System.Reflection;
     using System.Runtime.CompilerServices;
     using System.Windows;
@@ -59,6 +60,10 @@ namespace QuaveRia.Wpf.ViewModels
                 Messenger.Default.Send<NotificationMessage, LearnWindow>(new NotificationMessage(string.Empty));
                 return;
             }
+
+            // The slides are bound to an Image in the window, which resolves a relative key against
+            // the window's own XAML; from the assembly root, each key names its slide.
+            _images = _images.Select(image => "/" + image).ToArray();
 
             // This writes the field and skips the setter, so no CurrentImage change is raised
             // here.

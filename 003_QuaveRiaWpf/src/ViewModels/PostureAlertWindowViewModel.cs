@@ -22,11 +22,15 @@ namespace QuaveRia.Wpf.ViewModels
         public PostureAlertWindowViewModel(IPostureAlertManager postureAlertManager)
         {
             _postureAlertManager = postureAlertManager;
-            Messenger.Default.Register<NotificationMessage>(this, message =>
-            {
-                _postureAlertManager.GetValuesFromSensor();
-                OnPropertyChanged(string.Empty);
-            });
+            // The window is first opened after AppManager's message, so the sensor is read here too.
+            Init();
+            Messenger.Default.Register<NotificationMessage>(this, message => Init());
+        }
+
+        public void Init()
+        {
+            _postureAlertManager.GetValuesFromSensor();
+            OnPropertyChanged(string.Empty);
         }
 
         public RelayCommand SaveCommand => _saveCommand ?? (_saveCommand = new RelayCommand(() =>

@@ -208,7 +208,7 @@ namespace QuaveRia.Wpf.ViewModels
         {
             get
             {
-                return _signoutCommand ?? (_signoutCommand = new RelayCommand(() => _sensorManager.ClientDataSourceTerminate(() =>
+                return _signoutCommand ?? (_signoutCommand = new RelayCommand(() => TerminateDataSource(() =>
                 {
                     // As the top menu's sign-out: the stored user is cleared once the data source
                     // has terminated.
@@ -227,6 +227,18 @@ namespace QuaveRia.Wpf.ViewModels
                     Messenger.Default.Send<NewOnboardingNavigation, NewOnboardingViewModel>(new NewOnboardingNavigation() { OnboardingNavigationType = NewOnboardingNavigationType.Initial, TransitionType = TransitionType.SlideReverse });
                 })));
             }
+        }
+
+        /// <summary>
+        /// The tray is enabled as the main window shows, before its InitAsync has opened the store.
+        /// With no store open there is nothing to terminate, and the sign-out goes on at once.
+        /// </summary>
+        private void TerminateDataSource(Action dataSourceTerminatedCallback)
+        {
+            if (LBSensorManager.GetInstance().ClientDataSource == null)
+                dataSourceTerminatedCallback();
+            else
+                _sensorManager.ClientDataSourceTerminate(dataSourceTerminatedCallback);
         }
 
         public RelayCommand SetTopMostCommand

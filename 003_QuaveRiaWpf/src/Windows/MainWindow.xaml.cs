@@ -26,6 +26,9 @@ namespace QuaveRia.Wpf.Windows
 
             e.Cancel = true;
             locator.AppManager.HideCurrentWindow();
+            // The tray offers to show the window again; its Show command sets these back.
+            locator.TrayIcon.HideWindowVisibility = Visibility.Collapsed;
+            locator.TrayIcon.ShowWindowVisibility = Visibility.Visible;
         }
     }
 }
