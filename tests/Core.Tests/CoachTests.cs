@@ -88,10 +88,15 @@ namespace Core.Tests
                 Assert.Equal(25, vibrations.SecondsBeforeVibrate);
                 Assert.Equal(25, user.CoachVibrationsDelay);
                 Assert.Equal((int)BuzzerMode.COACHING, program.Rig.Sensor.BuzzerMode);
+                // The coach manager takes the session on as coaching and listens for its end too.
+                var coach = program.Get<ICoachManager>();
+                coach.RegisterToSensor(duration => { });
+                Program.Until(() => coach.IsCoachingSessionActive);
 
                 vibrations.IsCoachVibrationsEnabled = false;
                 vibrations.SendCurrentValuesToSensor();
-                Program.Until(() => { lock (changes) return !changes.Last(); });
+                Program.Until(() => !coach.IsCoachingSessionActive);
+                lock (changes) Assert.Single(changes, on => !on);
                 Assert.False(program.Rig.Sensor.InSession);
             }
         }

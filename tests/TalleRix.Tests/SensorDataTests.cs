@@ -23,14 +23,15 @@ namespace TalleRix.Tests
         {
             using (var rig = new SensorRig())
             {
-                // Yesterday 10:05 to 10:15 local: three slots of four records, three pages.
+                // Yesterday 10:05 to 10:15 local: three slots of three records on three pages of
+                // four, so the later two slots each straddle two pages.
                 DateTime day = DateTime.Today.AddDays(-1);
                 int offset = Convert.ToInt32(LBDataSourceUtils.UtcOffsetSeconds());
                 for (int slot = 1; slot <= 3; slot++)
                 {
                     long t = (long)(day.AddHours(10).AddMinutes(5 * slot) - new DateTime(1970, 1, 1)).TotalSeconds - offset;
                     rig.Sensor.Log(PostureSensor.Record(t, 300, "C_STEPS", 100 * slot), PostureSensor.Record(t, 300, "SG", 60),
-                        PostureSensor.Record(t, 300, "SBS", 40), PostureSensor.Record(t, 300, "C_DIST", 70));
+                        PostureSensor.Record(t, 300, "C_DIST", 70));
                 }
                 var progress = new BlockingCollection<Tuple<Progress, int>>();
                 var arrived = new ManualResetEventSlim();

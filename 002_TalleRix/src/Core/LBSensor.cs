@@ -134,6 +134,7 @@ namespace TalleRix.Core
         private bool observing;
         private bool syncing;
         private int syncedRecords;
+        private LinkedList<JObject> syncRecords = new LinkedList<JObject>();
 
         private FirmwareUpdate firmwareUpdate;
 
@@ -258,9 +259,13 @@ namespace TalleRix.Core
             this.postureChangeHandler -= handler;
         }
 
+        /// <summary>
+        /// Every handler registered hears each session end, once however often it registered.
+        /// </summary>
         public void RegisterForBuzzerSessionUpdate(SessionEndDelegate handler)
         {
-            this.sessionEndHandler = handler;
+            this.sessionEndHandler -= handler;
+            this.sessionEndHandler += handler;
         }
 
         public void RegisterForBuzzerSessionStartUpdate(SessionStartDelegate handler)
@@ -521,21 +526,26 @@ namespace TalleRix.Core
             }
         }
 
+        /// <summary>
+        /// The aggregate keeps the first write of a slot, whose records may fall on two pages, so a
+        /// sync's pages are stored together once its last page is in.
+        /// </summary>
         private void RecordsReceived(Dictionary<string, object> message)
         {
-            LinkedList<JObject> acts = new LinkedList<JObject>();
+            LinkedList<JObject> acts = this.syncRecords;
             foreach (object rec in (object[])message["recs"]) {
                 acts.AddLast(JObject.FromObject(rec));
             }
             int pages = Int(message, "pages");
-            this.syncedRecords += acts.Count;
+            this.syncedRecords = acts.Count;
             if (pages > 0) {
                 SendCommandToSensor("GET_RECS", null);
             } else {
                 this.syncing = false;
             }
 
-            if (acts.Count > 0 && this.dataSource != null) {
+            if (pages == 0 && acts.Count > 0 && this.dataSource != null) {
+                this.syncRecords = new LinkedList<JObject>();
                 this.dataSource.InsertRawActs(acts, stored => RecordsStored(pages));
             } else {
                 RecordsStored(pages);

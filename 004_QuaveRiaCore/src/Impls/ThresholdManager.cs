@@ -1,3 +1,4 @@
+using System.Globalization;
 using TalleRix.Globals;
 using QuaveRia.Core.Contracts;
 
@@ -60,16 +61,16 @@ namespace QuaveRia.Core.Impls
                 double doubleValue;
                 // Each limit is replaced on its own; a missing key or unparsable value leaves that
                 // one limit unchanged.
-                if (thresholds.ContainsKey(LBConstants.DefaultThresholds.kLBCloudClassificationPostureLowerThreshold) && double.TryParse(thresholds[LBConstants.DefaultThresholds.kLBCloudClassificationPostureLowerThreshold], out doubleValue))
+                if (thresholds.ContainsKey(LBConstants.DefaultThresholds.kLBCloudClassificationPostureLowerThreshold) && double.TryParse(thresholds[LBConstants.DefaultThresholds.kLBCloudClassificationPostureLowerThreshold], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out doubleValue))
                     PostureLowerThreshold = doubleValue;
 
-                if (thresholds.ContainsKey(LBConstants.DefaultThresholds.kLBCloudClassificationPostureUpperThreshold) && double.TryParse(thresholds[LBConstants.DefaultThresholds.kLBCloudClassificationPostureUpperThreshold], out doubleValue))
+                if (thresholds.ContainsKey(LBConstants.DefaultThresholds.kLBCloudClassificationPostureUpperThreshold) && double.TryParse(thresholds[LBConstants.DefaultThresholds.kLBCloudClassificationPostureUpperThreshold], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out doubleValue))
                     PostureUpperThreshold = doubleValue;
 
-                if (thresholds.ContainsKey(LBConstants.DefaultThresholds.kLBCloudClassificationMovementLowerThreshold) && double.TryParse(thresholds[LBConstants.DefaultThresholds.kLBCloudClassificationMovementLowerThreshold], out doubleValue))
+                if (thresholds.ContainsKey(LBConstants.DefaultThresholds.kLBCloudClassificationMovementLowerThreshold) && double.TryParse(thresholds[LBConstants.DefaultThresholds.kLBCloudClassificationMovementLowerThreshold], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out doubleValue))
                     StepsLowerThreshold = doubleValue;
 
-                if (thresholds.ContainsKey(LBConstants.DefaultThresholds.kLBCloudClassificationMovementUpperThreshold) && double.TryParse(thresholds[LBConstants.DefaultThresholds.kLBCloudClassificationMovementUpperThreshold], out doubleValue))
+                if (thresholds.ContainsKey(LBConstants.DefaultThresholds.kLBCloudClassificationMovementUpperThreshold) && double.TryParse(thresholds[LBConstants.DefaultThresholds.kLBCloudClassificationMovementUpperThreshold], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out doubleValue))
                     StepsUpperThreshold = doubleValue;
             });
         }
