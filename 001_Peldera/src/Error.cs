@@ -14,9 +14,7 @@ namespace Peldera
         int _code;
         Dictionary<string, string> _userInfo;
 
-        public string domain { get { return _domain; } }
         public int code { get { return _code; } }
-        public Dictionary<string, string> userInfo { get { return _userInfo; } }
 
         public string localizedDescription
         {

@@ -6,7 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Web.Script.Serialization;
 using Peldera.Session;
 
@@ -161,12 +160,6 @@ namespace Peldera.Stubs
 
         // The base stand-in queues frames for the host under its link lock and sends them when no
         // other transfer is in flight; reports the sensor makes on its own take the same way.
-        static readonly MethodInfo _reply = typeof(StandInSensor).GetMethod("Reply", BindingFlags.NonPublic | BindingFlags.Instance);
-        static readonly MethodInfo _sendToClient = typeof(StandInSensor).GetMethod("SendToClient", BindingFlags.NonPublic | BindingFlags.Instance);
-        static readonly PropertyInfo _sync = typeof(StandInSensor).GetProperty("Sync", BindingFlags.NonPublic | BindingFlags.Instance);
-
-        object Sync { get { return _sync.GetValue(this); } }
-
         void Report(Dictionary<string, object> message)
         {
             var frame = new Packet();
@@ -176,8 +169,8 @@ namespace Peldera.Stubs
             lock (Sync)
             {
                 if (!IsConnected) return;
-                _reply.Invoke(this, new object[] { frame });
-                _sendToClient.Invoke(this, null);
+                Reply(frame);
+                SendToClient();
             }
         }
 

@@ -87,7 +87,7 @@ namespace Peldera.Stubs
             BuildGatt(ping);
         }
 
-        object Sync { get { return (object)_dongle?._lock ?? this; } }
+        protected object Sync { get { return (object)_dongle?._lock ?? this; } }
 
         /// <summary>
         /// Adds a sensing record (time since 2000 in seconds, raw axes) to the sensor's log.
@@ -310,12 +310,12 @@ namespace Peldera.Stubs
             SendToClient();
         }
 
-        void Reply(Packet frame)
+        protected void Reply(Packet frame)
         {
             _clientQueue.AddRange(frame.data);
         }
 
-        void SendToClient()
+        protected void SendToClient()
         {
             if (_clientInFlight != null || _clientQueue.Count == 0 || !IsConnected) return;
             int length = Math.Min(_clientQueue.Count, Constants.BULK_TRANSFER_MAX_CHUNKS * ChunkLength);

@@ -13,7 +13,7 @@ namespace Segment
 
         public static void Initialize(string writeKey)
         {
-            Client = new Client(writeKey);
+            Client = new Client();
         }
 
         public static void Dispose()
@@ -27,13 +27,6 @@ namespace Segment
     {
         private readonly object _lock = new object();
         private readonly List<Message> _messages = new List<Message>();
-
-        public Client(string writeKey)
-        {
-            WriteKey = writeKey;
-        }
-
-        public string WriteKey { get; private set; }
 
         /// <summary>Number of messages already flushed.</summary>
         public int Flushed { get; private set; }

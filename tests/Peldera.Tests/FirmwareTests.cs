@@ -70,12 +70,12 @@ namespace Peldera.Tests {
 
         [Theory]
         // checksum byte off by one
-        [InlineData(":020000040000fa\n:0420000001020304d3\n")]
+        [InlineData(":020000040000fa\n:0420000001020304d3\n", "Unexpected Checksum")]
         // data below the base program area
-        [InlineData(":020000040000fa\n:0410000001020304e2\n")]
-        public void ReadRejectsBadImages(string hex) {
+        [InlineData(":020000040000fa\n:0410000001020304e2\n", "Unexpected address range")]
+        public void ReadRejectsBadImages(string hex, string message) {
             Firmware firmware = Firmware.Loader.FirmwareInfoFor(Firmware.Type.Base);
-            Assert.ThrowsAny<Exception>(() => Firmware.Loader.Read(firmware, hex));
+            Assert.Equal(message, Assert.Throws<Exception>(() => Firmware.Loader.Read(firmware, hex)).Message);
         }
     }
 }

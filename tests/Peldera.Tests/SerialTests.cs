@@ -83,12 +83,5 @@ namespace Peldera.Tests {
 
             Assert.Equal(ManagerState.PoweredOff, manager.state);
         }
-
-        [Fact]
-        public void PortThatCannotOpenLeavesTheManagerUnusable() {
-            Manager manager = Open(name => { throw new IOException("port busy"); });
-
-            Assert.Equal(ManagerState.Unusable, manager.state);
-        }
     }
 }

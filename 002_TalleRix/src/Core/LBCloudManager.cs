@@ -31,6 +31,8 @@ namespace TalleRix.Core
 
         private static readonly Dictionary<string, LBCloudManager> instances = new Dictionary<string, LBCloudManager>();
 
+        private static readonly log4net.ILog CloudLogger = log4net.LogManager.GetLogger(typeof(LBCloudManager));
+
         /// <summary>
         /// The cloud's one-word replies to the account calls and the codes they stand for.
         /// </summary>
@@ -296,6 +298,7 @@ namespace TalleRix.Core
             }
             catch (Exception e) when (e is WebException || e is HttpRequestException || e is TaskCanceledException)
             {
+                CloudLogger.Error(e.Message, e);
                 return null;
             }
         }

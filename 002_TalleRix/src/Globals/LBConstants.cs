@@ -13,11 +13,11 @@ namespace TalleRix.Globals
             SUCCESS = InitSuccess,
             kLBStatusSuccess = InitSuccess,
             InitFailure,
+            InitFailNotSupportedSensor = InitFailure,
             Fail,
+            InitAlreadyInProgress = Fail,
+            DONGLE_NOT_FOUND = Fail,
             AlreadyInit,
-            InitAlreadyInProgress,
-            InitFailNotSupportedSensor,
-            DONGLE_NOT_FOUND,
             NoInternetError,
 
             // account, profile and image calls of the kit cloud

@@ -217,7 +217,7 @@ namespace QuaveRia.Wpf.ViewModels
                     InitAutoconnnectTimer(1, true);
                     InitStopAutoconnnectTimer();
                     break;
-                case StatusCodes.Fail:
+                case StatusCodes.DONGLE_NOT_FOUND:
                     _dialog.ShowMessage(Properties.Resources.InitSensorFailedText, Properties.Resources.InitSensorFailedTitle);
                     Application.Current.Shutdown();
                     break;

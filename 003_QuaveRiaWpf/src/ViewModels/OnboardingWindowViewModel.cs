@@ -74,11 +74,11 @@ namespace QuaveRia.Wpf.ViewModels
                     case LBConstants.StatusCodes.InitSuccess:
                         RegisterDongleState();
                         break;
-                    case LBConstants.StatusCodes.InitFailure:
+                    case LBConstants.StatusCodes.InitFailNotSupportedSensor:
                         _dialog.ShowMessage(Resources.InitSensorFailedText, Resources.InitSensorFailedTitle);
                         Application.Current.Shutdown();
                         break;
-                    case LBConstants.StatusCodes.Fail:
+                    case LBConstants.StatusCodes.InitAlreadyInProgress:
                         _dialog.ShowMessage(Resources.InitSensorFailedText, Resources.InitSensorFailedTitle);
                         Application.Current.Shutdown();
                         break;
