@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Threading;
 using TalleRix.Core;
 using Xunit;
 using Result = TalleRix.Core.LBSensor.LBConnectionResult;
@@ -66,9 +68,18 @@ namespace TalleRix.Tests
         {
             using (var rig = new SensorRig())
             {
+                // Once the dongle is asked to connect, the dispatcher (where Peldera opens the
+                // device and the claim goes out) waits for the link and the sensor leaves.
+                rig.Manager.RegisterForDeviceStateNotifications(state =>
+                {
+                    if (state == State.Opening)
+                        Dispatcher.CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() =>
+                        {
+                            SensorRig.Until(() => rig.Sensor.IsConnected);
+                            SensorRig.Dongle.Remove(rig.Sensor);
+                        }));
+                });
                 rig.Pair();
-                SensorRig.Until(() => rig.Sensor.IsConnected);
-                SensorRig.Dongle.Remove(rig.Sensor);
                 Assert.Equal(Result.ConnectionFailed, SensorRig.Next(rig.Results));
                 Assert.Null(rig.Current);
             }
