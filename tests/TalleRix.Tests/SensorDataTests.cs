@@ -5,7 +5,10 @@ using System.Linq;
 using System.Threading;
 using Peldera.Stubs;
 using TalleRix.Core;
+using TalleRix.DataModel.Core;
 using TalleRix.DataModel.Data;
+using TalleRix.DataModel.DataSource;
+using TalleRix.DataModel.Manager;
 using TalleRix.DataModel.Utils;
 using TalleRix.Globals;
 using Xunit;
@@ -35,13 +38,30 @@ namespace TalleRix.Tests
                 }
                 var progress = new BlockingCollection<Tuple<Progress, int>>();
                 var arrived = new ManualResetEventSlim();
+                LinkedList<LBAggregateData> hours = null;
                 var properties = new ConcurrentDictionary<string, object>();
                 rig.Manager.RegisterSensorAutoConnectHandler(result =>
                 {
                     if (result == Result.OkConnected)
                     {
-                        rig.Current.RegisterForDataSyncProgressUpdate((p, pages) => progress.Add(Tuple.Create(p, pages)));
-                        rig.Current.RegisterForRecArrivalNotification(() => arrived.Set());
+                        rig.Current.RegisterForDataSyncProgressUpdate((p, pages) =>
+                        {
+                            // Older summaries keep the aggregate worker busy, as a cloud recovery
+                            // does, while the last page comes in.
+                            if (pages == 1)
+                            {
+                                LBAggregateDatabaseManager.Instance.InsertAggregateData(new LinkedList<LBAggregateData>(Enumerable.Range(1, 5000).Select(i =>
+                                    new LBAggregateData { [LBAggregateDatabase.AggColumnTimestamp] = Store.Slot(0, 0) + 300 * i })));
+                            }
+                            progress.Add(Tuple.Create(p, pages));
+                        });
+                        // The totals are read the moment the program hears the records arrived.
+                        rig.Current.RegisterForRecArrivalNotification(() =>
+                        {
+                            hours = LBAggregateDatabaseManager.Instance.FetchHourlyAggregatedRows(LBDataSourceUtils.GetFirstBlockTimeOfDay(day.Year, day.Month, day.Day),
+                                LBDataSourceUtils.GetLastBlockTimeOfDay(day.Year, day.Month, day.Day), LBDataSource.postureColumns.Concat(LBDataSource.stepsColumns).ToArray());
+                            arrived.Set();
+                        });
                         rig.Current.SubscribeForSensorPropertyUpdateNotifications((name, value) => properties[(string)name] = value);
                     }
                     rig.Results.Add(result);
@@ -56,9 +76,6 @@ namespace TalleRix.Tests
                 Assert.True(rig.Current.SensorProperties.FlashEmpty);
                 Assert.True(properties.ContainsKey(LBSensorProperties.PropertyName.LastSynced));
 
-                var answers = new Answers();
-                LinkedList<LBAggregateData> hours = null;
-                SensorRig.Until(() => (hours = (LinkedList<LBAggregateData>)answers[rig.Manager.ClientDataSource.RequestDailyHourlyData(answers, day.Year, day.Month, day.Day)]).Count > 0);
                 LBAggregateData hour = hours.Single();
                 Assert.Equal(600, hour.TotalSteps);
                 Assert.Equal(210, hour.TotalDistance);

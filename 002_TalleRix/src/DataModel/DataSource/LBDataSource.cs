@@ -804,13 +804,25 @@ namespace TalleRix.DataModel.DataSource
                     actData.AddLast(record);
                 }
                 LinkedList<LBAggregateData> pivotEvent = LBDataSourceUtils.PivotActData(arr, currentSensorID);
+                // Both writes are queued at once; the callback waits until the aggregate write is
+                // done too, as the callers read the aggregate next.
+                ManualResetEvent aggregateDone = new ManualResetEvent(aggregateManager == null);
                 if(actManager!=null)
                 {
-                    actManager.InsertActData(actData, callback);
+                    actManager.InsertActData(actData, (bool success) => {
+                        aggregateDone.WaitOne();
+                        if (callback != null)
+                        {
+                            callback(success);
+                        }
+                    });
                 }
                 if(aggregateManager!=null)
                 {
-                    aggregateManager.InsertAggregateData(pivotEvent, null);
+                    if (!aggregateManager.InsertAggregateData(pivotEvent, (bool success) => aggregateDone.Set()))
+                    {
+                        aggregateDone.Set();
+                    }
                 }
             }
         }

@@ -364,8 +364,7 @@ namespace TalleRix.DataModel.Manager
 
             if (aggregateDB != null && aggregateDB.DBConnection != null) // run routine to store sets in the local database
             {
-                aggregateWorker.AddTaskWithResult(this.InsertAggregateDataDelegate, callback, new object[] { aggregateDB.DBConnection, data });
-                success = true;
+                success = aggregateWorker.AddTaskWithResult(this.InsertAggregateDataDelegate, callback, new object[] { aggregateDB.DBConnection, data });
             }
 
             return (success);
