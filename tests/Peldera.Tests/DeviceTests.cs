@@ -364,9 +364,11 @@ namespace Peldera.Tests {
                 bench.Do(() => {
                     device.executor.Submit(new EchoTask(device, log));
                     device.executor.Submit(new BlockTask(device, "block", d => log.Add("block")) { priority = 5 });
+                    device.executor.Submit(new BlockTask(device, "failing", d => { log.Add("failing"); throw new InvalidOperationException(); }) { priority = -1 });
+                    device.executor.Submit(new BlockTask(device, "after", d => log.Add("after")) { priority = -2 });
                 });
                 bench.Until(() => device.executor.IsIdle());
-                Assert.Equal(new[] { "echo start", "block", "echo resume", "echo step 7" }, log);
+                Assert.Equal(new[] { "echo start", "block", "echo resume", "echo step 7", "failing", "after" }, log);
             }
         }
 

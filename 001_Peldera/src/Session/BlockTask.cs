@@ -27,10 +27,13 @@ namespace Peldera.Session {
         }
 
         public void Start() {
-            // If the block throws, Completed is never called, so the executor is not told this
+            // Completed is called even if the block throws, so the executor is told this
             // task finished.
-            _block(_device);
-            _device.executor.Completed(this);
+            try {
+                _block(_device);
+            } finally {
+                _device.executor.Completed(this);
+            }
         }
 
         public void Suspending() {
