@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -269,18 +270,25 @@ namespace Peldera.Tests {
             var sensor = new StandInSensor("Peldera", 1);
             for (short i = 0; i < 20; ++i) sensor.LogSensing(800000000 + i, i, (short)-i, 2048);
             sensor.LogDiagnostic(800000000, 1, new byte[] { 0, 0, 0, 2, 0x2f, 0xaf, 0x08, 0x00 });
+            var battery = new Packet();
+            battery.PutFloat16(3.5f);
+            battery.PutBool(true);
+            sensor.LogDiagnostic(800000001, 2, battery.data);
             using (var bench = new DeviceBench(null, sensor)) {
+                bench.Do(() => Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE"));
                 bench.Start();
                 bench.Open(sensor);
-                bench.Until(() => bench.deviceCalls.Of("DeviceDiagnostic").Length == 1);
+                bench.Until(() => bench.deviceCalls.Of("DeviceDiagnostic").Length == 2);
                 Assert.Equal(new[] { 18, 2 }, bench.deviceCalls.Of("DeviceSensingUpload").Select(c => ((Sensing[])c[1]).Length));
                 var sensing = bench.deviceCalls.Of("DeviceSensing").Select(c => (Sensing)c[1]).ToArray();
                 Assert.Equal(20, sensing.Length);
                 Assert.Equal(-19, sensing[19].y);
                 Assert.Equal(800000019, sensing[19].time, 3);
-                var diagnostic = bench.deviceCalls.Last<Diagnostic>("DeviceDiagnostic");
-                Assert.Contains("\"_type\": \"reset\"", diagnostic.json);
-                Assert.Contains("\"cause\":2", diagnostic.json);
+                var diagnostics = bench.deviceCalls.Of("DeviceDiagnostic").Select(c => ((Diagnostic)c[1]).json).ToArray();
+                Assert.Contains("\"_type\": \"reset\"", diagnostics[0]);
+                Assert.Contains("\"cause\":2", diagnostics[0]);
+                // The decimal point stays a point whatever the culture.
+                Assert.Contains("\"voltage\":3.5, \"charging\":true", diagnostics[1]);
                 bench.Until(() => sensor.UploadedPages == 3);
                 Assert.Empty(sensor.SensingRecords);
                 Assert.Empty(sensor.DiagnosticRecords);

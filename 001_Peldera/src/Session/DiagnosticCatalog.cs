@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace Peldera.Session {
@@ -207,12 +208,12 @@ namespace Peldera.Session {
 
         /// <summary>
         /// Escapes a string as a JSON string literal and adds the surrounding quotes. The order
-        /// matters. An existing "\/" first gets a backslash added. A lone '/' then becomes "\/".
-        /// Backslashes in general are not escaped.
+        /// matters. Every backslash first gets a backslash added. A '/' then becomes "\/".
+        /// Remaining control characters become \u escapes.
         /// </summary>
         private static String ToJsonString(String s) {
             StringBuilder json = new StringBuilder(s);
-            json.Replace(@"\/", @"\\/");
+            json.Replace(@"\", @"\\");
             json.Replace(@"""", @"\""");
             json.Replace(@"/", @"\/");
             json.Replace("\b", @"\b");
@@ -220,6 +221,13 @@ namespace Peldera.Session {
             json.Replace("\n", @"\n");
             json.Replace("\r", @"\r");
             json.Replace("\t", @"\t");
+            for (int i = json.Length - 1; i >= 0; i--) {
+                char c = json[i];
+                if (c < ' ') {
+                    json.Remove(i, 1);
+                    json.Insert(i, String.Format("\\u{0:x4}", (int)c));
+                }
+            }
             return String.Format("\"{0}\"", json);
         }
 
@@ -318,19 +326,19 @@ namespace Peldera.Session {
                     }
                     case ArgInfoType.FLOAT16_TYPE: {
                         float v = packet.GetFloat16();
-                        // The values are formatted with the current culture, so in some locales a
-                        // comma decimal separator makes invalid JSON.
-                        json.AppendFormat("{0}", v);
+                        // The values are formatted with the invariant culture, so the decimal
+                        // separator is always a dot.
+                        json.AppendFormat(CultureInfo.InvariantCulture, "{0}", v);
                         break;
                     }
                     case ArgInfoType.FLOAT32_TYPE: {
                         float v = packet.GetFloat32();
-                        json.AppendFormat("{0}", v);
+                        json.AppendFormat(CultureInfo.InvariantCulture, "{0}", v);
                         break;
                     }
                     case ArgInfoType.FLOAT64_TYPE: {
                         double v = packet.GetFloat64();
-                        json.AppendFormat("{0}", v);
+                        json.AppendFormat(CultureInfo.InvariantCulture, "{0}", v);
                         break;
                     }
                     case ArgInfoType.TIME4_TYPE: {
@@ -376,7 +384,7 @@ namespace Peldera.Session {
                             if (meanfromsq > 0) {
                                 sd = Math.Sqrt(meanfromsq);
                             }
-                            json.AppendFormat(@"{{""call_count"":{0}, ""min_time"":{1}, ""max_time"":{2}, ""mean"":{3}, ""standard_deviation"":{4}}}", calls, min, max, mean, sd);
+                            json.AppendFormat(CultureInfo.InvariantCulture, @"{{""call_count"":{0}, ""min_time"":{1}, ""max_time"":{2}, ""mean"":{3}, ""standard_deviation"":{4}}}", calls, min, max, mean, sd);
                         }
                         break;
                     }
