@@ -160,6 +160,7 @@ namespace Peldera.Session
                     "c:\\dev\\Peldera\\win-devicelib\\PelderaSession\\Executor.cs", 227);
                 _currentTask.state = TaskState.Suspended;
                 _currentTask.Suspend();
+                _observable.GetNotifier().ExecutorSuspended(this, _currentTask);
                 // Move it to the head of the pending tasks to give it a chance to run.
                 _pendingTasks.Insert(0, _currentTask);
                 _currentTask = null;
