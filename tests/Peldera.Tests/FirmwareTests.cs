@@ -73,6 +73,8 @@ namespace Peldera.Tests {
         [InlineData(":020000040000fa\n:0420000001020304d3\n", "Unexpected Checksum")]
         // data below the base program area
         [InlineData(":020000040000fa\n:0410000001020304e2\n", "Unexpected address range")]
+        // data from 0x2000 to just past 0x12000: over 64 KiB, beyond the base program area
+        [InlineData(":020000040000fa\n:01200000558a\n:020000040001f9\n:01200000558a\n", "Unexpected address range")]
         public void ReadRejectsBadImages(string hex, string message) {
             Firmware firmware = Firmware.Loader.FirmwareInfoFor(Firmware.Type.Base);
             Assert.Equal(message, Assert.Throws<Exception>(() => Firmware.Loader.Read(firmware, hex)).Message);

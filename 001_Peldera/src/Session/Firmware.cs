@@ -98,12 +98,12 @@ namespace Peldera.Session {
 
             /// <summary>
             /// The image must start on a 4 KiB boundary and lie wholly inside the program area.
-            /// Example: Base allows 0x2000..0x10000. The length is cast to 16 bits, so an image of
-            /// 64 KiB or more wraps and could pass.
+            /// Example: Base allows 0x2000..0x10000. The full length of the image is used in the
+            /// comparison.
             /// </summary>
             private static Boolean CheckAddressSectorRange(Firmware firmware) {
                 uint address = firmware.address;
-                UInt16 length = (UInt16)firmware.data.Length;
+                uint length = (uint)firmware.data.Length;
                 if (address % 0x1000 != 0) { return false; }
                 if (address < firmware.programAddress) { return false; }
                 if (address + length > firmware.programAddress + firmware.programLength) { return false; }
