@@ -22,6 +22,7 @@ namespace Peldera.Session
 		protected double _timeout;
 		protected Timer _timer;
 		protected uint _unique;
+		protected readonly object _timerLock = new object();
 
 		public double priority { get { return _priority; } set { _priority = value; } }
 		public uint order { get { return _order; } set { _order = value; } }
@@ -80,18 +81,21 @@ namespace Peldera.Session
 				SequentialTask.LoggingCategory,
 				string.Format("{0} start timer {1}", GetType().Name, _timeout)
 				);
-			if (null == _timer)
+			lock (_timerLock)
 			{
-				// The interval is fixed when the timer is created. A changed _timeout only takes
-				// effect once RedLight has dropped the timer.
-				_timer = new Timer(_timeout * 1000.0);
-				_timer.Elapsed += new ElapsedEventHandler(SequenceTimedOut);
+				if (null == _timer)
+				{
+					// The interval is fixed when the timer is created. A changed _timeout only takes
+					// effect once RedLight has dropped the timer.
+					_timer = new Timer(_timeout * 1000.0);
+					_timer.Elapsed += new ElapsedEventHandler(SequenceTimedOut);
+				}
+				// Disabling and then re-enabling restarts the countdown from the full interval. With
+				// AutoReset off, the timer fires at most once per start.
+				_timer.Enabled = false;
+				_timer.AutoReset = false;
+				_timer.Enabled = true;
 			}
-			// Disabling and then re-enabling restarts the countdown from the full interval. With
-			// AutoReset off, the timer fires at most once per start.
-			_timer.Enabled = false;
-			_timer.AutoReset = false;
-			_timer.Enabled = true;
 		}
 
 		void GreenLight()
@@ -107,13 +111,16 @@ namespace Peldera.Session
 
 		void RedLight()
 		{
-			if (null != _timer)
+			lock (_timerLock)
 			{
-				_timer.Enabled = false;
-				_timer.Dispose();
-				_timer = null;
+				if (null != _timer)
+				{
+					_timer.Enabled = false;
+					_timer.Dispose();
+					_timer = null;
+				}
+				_device.observable.RemoveObserver(this);
 			}
-			_device.observable.RemoveObserver(this);
 		}
 
 		protected virtual void Begin()
@@ -135,14 +142,20 @@ namespace Peldera.Session
 
 		void SequenceTimedOut(object source, ElapsedEventArgs e)
 		{
-			Logging.Log(
-				SequentialTask.LoggingCategory, Logging.Level.Warning,
-				string.Format("{0} sequence timed out", GetType().Name));
-			// Elapsed is raised on a thread-pool thread. The task stops observing before TimedOut
-			// runs and before the executor is told.
-			RedLight();
-			TimedOut();
-			_device.executor.Completed(this);
+			lock (_timerLock)
+			{
+				// An elapse from a dropped or since restarted timer is stale and ignored.
+				if (source != _timer || _timer.Enabled)
+					return;
+				Logging.Log(
+					SequentialTask.LoggingCategory, Logging.Level.Warning,
+					string.Format("{0} sequence timed out", GetType().Name));
+				// Elapsed is raised on a thread-pool thread. The task stops observing before TimedOut
+				// runs and before the executor is told.
+				RedLight();
+				TimedOut();
+				_device.executor.Completed(this);
+			}
 		}
 
 		protected void Completed()
@@ -199,8 +212,13 @@ namespace Peldera.Session
 				{
 					// Each accepted echo resets the timer, so the timeout measures silence since
 					// the last answer, not total run time.
-					StartTimer();
-					Step((byte)value);
+					lock (_timerLock)
+					{
+						if (null == _timer)
+							return;
+						StartTimer();
+						Step((byte)value);
+					}
 				}
 				else
 				{
