@@ -203,6 +203,16 @@ namespace TalleRix.Tests
                 var goals = JArray.Parse(session.Server.Document(session.Owner + "#goals"));
                 Assert.Equal(new[] { 5000.0, 8000.0 }, goals.Select(g => (double)g["steps"]));
                 Assert.Equal(7200, (double)goals[1]["posture"]);
+
+                // Another device changes the older goal; today's local goal, newer than any in the
+                // cloud, goes up with the merge.
+                Store.Until(() => session.Param(LBParamsDatabase.KeyDirtyLocalGoals) == "0");
+                int synced = int.Parse(session.Param(LBParamsDatabase.KeyLastGoalSync));
+                Store.Until(() => CloudServer.Now > synced);
+                session.Server.StoreDocument(session.Owner + "#goals", "[{\"tlocal\":" + day + ",\"t\":" + (day + 120) + ",\"posture\":3600,\"steps\":6000}]");
+                session.Manager.ClientDataSource.UpdateCurrentGoals(7200, 9000);
+                Store.Until(() => JArray.Parse(session.Server.Document(session.Owner + "#goals")).Any(g => (double)g["steps"] == 9000));
+                Assert.Equal(new[] { 6000.0, 9000.0 }, JArray.Parse(session.Server.Document(session.Owner + "#goals")).Select(g => (double)g["steps"]));
             }
         }
 

@@ -1251,6 +1251,7 @@ namespace TalleRix.DataModel.DataSource
                             {
                                 mergedGoals.AddLast(itOwnGoals.Value);
                                 itOwnGoals = itOwnGoals.Next;
+                                dirtyData = true;
                             }
 
                             aggregateManager.InsertGoalData(mergedGoals, null);
