@@ -392,8 +392,8 @@ namespace QuaveRia.Wpf.Helpers.Converters
                     break;
             }
 
-            // The size is returned as a boxed int, not a double.
-            return fontSize;
+            // The size is returned as a double so it can feed a double-typed font-size property.
+            return (double) fontSize;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
@@ -447,7 +447,7 @@ namespace QuaveRia.Wpf.Helpers.Converters
                     break;
             }
 
-            return fontSize;
+            return (double) fontSize;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
