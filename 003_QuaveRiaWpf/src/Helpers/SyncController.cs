@@ -67,7 +67,11 @@ namespace QuaveRia.Wpf.Helpers
                 _orbWindowLoaded = b;
                 if (_readyToAnimate)
                 {
-                    SyncDoneAnimation();
+                    if (b && AreTodayOrbsDisplayed)
+                    {
+                        _readyToAnimate = false;
+                        SyncDoneAnimation();
+                    }
                 }
                 else if (_startSpinningWhenOrbWindowLoaded)
                 {
