@@ -65,10 +65,10 @@ namespace QuaveRia.Wpf.ViewModels
             // the window's own XAML; from the assembly root, each key names its slide.
             _images = _images.Select(image => "/" + image).ToArray();
 
-            // This writes the field and skips the setter, so no CurrentImage change is raised
-            // here.
-            _currentImage = _images[0];
             _currentImageNumber = 0;
+            // This goes through the setter, so a CurrentImage change is raised when the slide
+            // differs.
+            CurrentImage = _images[0];
             // First-slide layout: Previous is collapsed with zero width and Next takes the full
             // 252. The two-button layout splits the same 252 as 122 + 130.
             PreviousButtonWidth = 0;
