@@ -73,12 +73,13 @@ namespace QuaveRia.Wpf.ViewModels
             {
                 // Fires once, 500 ms after the notification, on a thread-pool thread. The callback
                 // disposes the timer on its first run, so the one-hour period never repeats.
-                _coachingSessionStoppedTimer = new Timer(state =>
+                Timer timer = null;
+                _coachingSessionStoppedTimer = timer = new Timer(state =>
                 {
                     _dialog.ShowMessage(Resources.FirmwareUpdateInProgressText, Resources.FirmwareUpdateInProgressTitle);
 
-                    _coachingSessionStoppedTimer.Dispose();
-                    _coachingSessionStoppedTimer = null;
+                    timer.Dispose();
+                    Interlocked.CompareExchange(ref _coachingSessionStoppedTimer, null, timer);
                 }, null, new TimeSpan(0,0,0,0,500), new TimeSpan(1, 0, 0));
             };
 
