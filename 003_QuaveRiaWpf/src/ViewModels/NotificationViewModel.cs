@@ -61,6 +61,7 @@ namespace QuaveRia.Wpf.ViewModels
 
                         WaitingBarVisibility = Visibility.Visible;
                         int remainingTime = (tuple.Item1 - 2) < 0 ? 0 : tuple.Item1 - 2;
+                        _lastNotificationReceivedDate = DateTime.Now.AddSeconds(remainingTime);
                         WaitingBarDuration = new Duration(new TimeSpan(0, 0, remainingTime));
                         StartWaitingBar = true;
                         break;
