@@ -329,7 +329,7 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
         {
             // All three values are set on the manager before SendCurrentValuesToSensor. The
             // threshold and its buffer both take the chosen seconds.
-            _coachVibrationsManager.IsCoachVibrationsEnabled = false;
+            _coachVibrationsManager.IsCoachVibrationsEnabled = true;
             _coachVibrationsManager.SecondsBeforeVibrate = SecondsBeforeVibrate;
             _coachVibrationsManager.SecondsBeforeVibrateBuffer = SecondsBeforeVibrate;
             _coachVibrationsManager.SendCurrentValuesToSensor();
