@@ -3,6 +3,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -98,9 +99,9 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
             FirstName = info.GetFname();
             LastName = info.GetLname();
             DateTime birthday;
-            // Parsing uses the current culture. If the string cannot be parsed, BirthDate keeps
+            // Parsing uses the invariant culture (month/day/year). If the string cannot be parsed, BirthDate keeps
             // whatever value it already had instead of being cleared.
-            if (DateTime.TryParse(info.GetBirthDate(), out birthday))
+            if (DateTime.TryParse(info.GetBirthDate(), CultureInfo.InvariantCulture, DateTimeStyles.None, out birthday))
             {
                 BirthDate = birthday;
             }
