@@ -67,8 +67,9 @@ namespace QuaveRia.Wpf.ViewModels
                                     break;
                             }
                         });
-                        // Added on every Link message; without a Close in between, the handler is
-                        // attached more than once.
+                        // Re-attached on every Link message; the handler is removed first so it is
+                        // attached only once.
+                        _sensorManager.DongleStateChanged -= SensorManagerOnDongleStateChanged;
                         _sensorManager.DongleStateChanged += SensorManagerOnDongleStateChanged;
                         // Handle the current state now; the event reports only later changes.
                         ProcessDongleConnected(_sensorManager.IsDongleConnected);
@@ -100,7 +101,8 @@ namespace QuaveRia.Wpf.ViewModels
         /// </summary>
         private void SensorManagerOnDongleStateChanged(object sender, bool isDongleConnected)
         {
-            _bufferTimer = new Timer((state) =>
+            Timer timer = null;
+            timer = new Timer((state) =>
                                             {
                                                 // Application.Current is null during shutdown, so UI
                                                 // work is skipped then. Invoke moves the switch onto
@@ -113,15 +115,17 @@ namespace QuaveRia.Wpf.ViewModels
                                                         ProcessDongleConnected(
                                                             isDongleConnected));
                                                 }
-                                                if (_bufferTimer != null)
-                                                {
-                                                    _bufferTimer.Dispose();
-                                                    _bufferTimer = null;
-                                                }
+                                                timer.Dispose();
+                                                Interlocked.CompareExchange(ref _bufferTimer, null, timer);
                                             },
                                        null,
                                        TimeSpan.FromSeconds(1),
                                        TimeSpan.FromHours(1));
+            var previousTimer = Interlocked.Exchange(ref _bufferTimer, timer);
+            if (previousTimer != null)
+            {
+                previousTimer.Dispose();
+            }
         }
 
         private void ProcessDongleConnected(bool isDongleConnected)
