@@ -109,9 +109,8 @@ namespace QuaveRia.Core.Impls
             }
             DateTime birthdate;
             var age = 0;
-            // OwnerMetadata is dereferenced here without the null check GetUserInfoDictionary
-            // makes.
-            if (DateTime.TryParse(user.OwnerMetadata.GetBirthDate(), out birthdate))
+            // Without OwnerMetadata the age stays 0, as GetUserInfoDictionary also allows for.
+            if (user.OwnerMetadata != null && DateTime.TryParse(user.OwnerMetadata.GetBirthDate(), out birthdate))
             {
                 age = CalculateAge.FromDateTime(birthdate);
             }
@@ -228,7 +227,7 @@ namespace QuaveRia.Core.Impls
 
                 DateTime birthdate;
                 var age = 0;
-                if (DateTime.TryParse(currentUser.OwnerMetadata.GetBirthDate(), out birthdate))
+                if (currentUser?.OwnerMetadata != null && DateTime.TryParse(currentUser.OwnerMetadata.GetBirthDate(), out birthdate))
                 {
                     age = CalculateAge.FromDateTime(birthdate);
                 }
