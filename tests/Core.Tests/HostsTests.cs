@@ -173,6 +173,14 @@ namespace Core.Tests
                 bool? linked = null;
                 program.Get<IMyfitnesspalManager>().IsEmailConnectedToMfp("runner@example.com", value => linked = value);
                 Assert.False(linked);
+
+                // Online, but with the link service out of reach, the answer still comes.
+                PointHostsAtStandIn();
+                HostSettings.MfpCheckLinkUrl = "http://localhost:9/?email={0}";
+                linked = null;
+                program.Get<IMyfitnesspalManager>().IsEmailConnectedToMfp("runner@example.com", value => linked = value);
+                Program.Until(() => linked.HasValue);
+                Assert.False(linked);
             }
         }
     }

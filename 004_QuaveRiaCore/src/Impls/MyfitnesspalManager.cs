@@ -87,7 +87,7 @@ namespace QuaveRia.Core.Impls
 
         /// <summary>
         /// Being offline or a synchronous start failure delivers an empty string. An async download
-        /// error is only logged, and the action never runs.
+        /// error is logged and also delivers an empty string.
         /// </summary>
         private void GetStringFromWebService(string url, Action<string> downloadCompletedAction)
         {
@@ -112,6 +112,10 @@ namespace QuaveRia.Core.Impls
                         if (args.Error != null)
                         {
                             _log.ErrorFormat("Cannot Reach MyFitnessPal Endpoint. (err:{0})", args.Error);
+                            if (downloadCompletedAction != null)
+                            {
+                                downloadCompletedAction(string.Empty);
+                            }
                             return;
                         }
 
