@@ -405,7 +405,9 @@ namespace QuaveRia.Core.Impls
             CurrentOrbs = TodayOrbs;
             // Today is the newest key, so from today there is never a next day, and there is a
             // previous day only if one was loaded.
-            DateTime? previousDate = DateTimeHelper.FindNearestBefore(CurrentOrbs.Date, _orbs.Keys);
+            DateTime? previousDate;
+            lock (LockedObject)
+                previousDate = DateTimeHelper.FindNearestBefore(CurrentOrbs.Date, _orbs.Keys);
             IsNextOrbAvailable = false;
             IsPreviousOrbAvailable = (previousDate.HasValue);
             _log.DebugFormat("IsPreviousOrbAvailable({0}) [GetTodayOrbsGroup:previousDate.HasValue]", IsPreviousOrbAvailable);
@@ -415,7 +417,10 @@ namespace QuaveRia.Core.Impls
         public OrbsGroup GetNextOrbsGroup()
         {
             //Get next date
-            DateTime? nextDate = DateTimeHelper.FindNearestAfter(CurrentOrbs.Date, _orbs.Keys);
+            Dictionary<DateTime, OrbsGroup> orbs;
+            lock (LockedObject)
+                orbs = new Dictionary<DateTime, OrbsGroup>(_orbs);
+            DateTime? nextDate = DateTimeHelper.FindNearestAfter(CurrentOrbs.Date, orbs.Keys);
             _log.DebugFormat("GetNextOrbsGroup current:{0} next:{1}", CurrentOrbs.Date.ToShortDateString(), nextDate.HasValue ? nextDate.Value.ToShortDateString() : "n/a");
 
             if (!nextDate.HasValue)
@@ -423,10 +428,9 @@ namespace QuaveRia.Core.Impls
                 IsNextOrbAvailable = false;
                 return null;
             }
-            // The key comes from _orbs.Keys, so this lookup finds an existing entry unless the
-            // dictionary changed in between.
-            CurrentOrbs = _orbs[nextDate.Value];
-            IsNextOrbAvailable = DateTimeHelper.FindNearestAfter(nextDate.Value, _orbs.Keys).HasValue;
+            // The key comes from the copy's keys, so this lookup finds its entry.
+            CurrentOrbs = orbs[nextDate.Value];
+            IsNextOrbAvailable = DateTimeHelper.FindNearestAfter(nextDate.Value, orbs.Keys).HasValue;
             IsPreviousOrbAvailable = true;
             _log.DebugFormat("IsPreviousOrbAvailable(True) [GetNextOrbsGroup]");
             return CurrentOrbs;
@@ -435,7 +439,10 @@ namespace QuaveRia.Core.Impls
         public OrbsGroup GetPreviousOrbsGroup()
         {
             //Get previous date
-            DateTime? previousDate = DateTimeHelper.FindNearestBefore(CurrentOrbs.Date, _orbs.Keys);
+            Dictionary<DateTime, OrbsGroup> orbs;
+            lock (LockedObject)
+                orbs = new Dictionary<DateTime, OrbsGroup>(_orbs);
+            DateTime? previousDate = DateTimeHelper.FindNearestBefore(CurrentOrbs.Date, orbs.Keys);
             _log.DebugFormat("GetPreviousOrbsGroup current:{0} previous:{1}",
                              CurrentOrbs.Date.ToShortDateString(),
                              previousDate.HasValue ? previousDate.Value.ToShortDateString() : "n/a");
@@ -448,10 +455,10 @@ namespace QuaveRia.Core.Impls
                 return null;
             }
 
-            CurrentOrbs = _orbs[previousDate.Value];
+            CurrentOrbs = orbs[previousDate.Value];
             IsNextOrbAvailable = true;
 
-            IsPreviousOrbAvailable = DateTimeHelper.FindNearestBefore(previousDate.Value, _orbs.Keys).HasValue;
+            IsPreviousOrbAvailable = DateTimeHelper.FindNearestBefore(previousDate.Value, orbs.Keys).HasValue;
             _log.DebugFormat("IsPreviousOrbAvailable({0}) [GetPreviousOrbsGroup:FindNearestBefore()]", IsPreviousOrbAvailable);
 
             return CurrentOrbs;
@@ -706,11 +713,11 @@ namespace QuaveRia.Core.Impls
                     var state = (LBSensorProperties.State)propertyValue;
                     switch (state)
                     {
-                        // While the device is worn, property notifications are dropped. When it is
-                        // gone, they are subscribed again. The state event is still raised in both
+                        // Property notifications stay subscribed in both states, so later state
+                        // changes still arrive. The state event is still raised in both
                         // cases.
                         case LBSensorProperties.State.Wearing:
-                            UnregisterSensor();
+                            RegisterSensor();
                             break;
 
                         case LBSensorProperties.State.Gone:
