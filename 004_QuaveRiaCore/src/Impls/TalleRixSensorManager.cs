@@ -116,8 +116,8 @@ namespace QuaveRia.Core.Impls
         {
             // Guards against repeated calls from several places in the app. The flag is set before
             // the await, so a second call made while the first is still in flight also gets
-            // AlreadyInit. It stays set after a failed Init, so a later retry returns AlreadyInit
-            // and does not call Init again.
+            // AlreadyInit. It is cleared again when Init throws, so a later retry calls Init
+            // again.
             if (_isInitDone)
             {
                 // Don't call Init multiple times. This method can be called multiple times from our code base.
@@ -139,6 +139,8 @@ namespace QuaveRia.Core.Impls
             catch (Exception e)
             {
                 _log.Error("SensorManager.Init failed:", e);
+                TalleRixSensorManager._sensorManager.PropertyChanged -= SensorManagerPropertyChanged;
+                _isInitDone = false;
                 return LBConstants.StatusCodes.Fail;
             }
 
