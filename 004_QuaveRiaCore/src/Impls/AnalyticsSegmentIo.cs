@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using TalleRix.Core;
@@ -110,7 +111,7 @@ namespace QuaveRia.Core.Impls
             DateTime birthdate;
             var age = 0;
             // Without OwnerMetadata the age stays 0, as GetUserInfoDictionary also allows for.
-            if (user.OwnerMetadata != null && DateTime.TryParse(user.OwnerMetadata.GetBirthDate(), out birthdate))
+            if (user.OwnerMetadata != null && DateTime.TryParse(user.OwnerMetadata.GetBirthDate(), CultureInfo.InvariantCulture, DateTimeStyles.None, out birthdate))
             {
                 age = CalculateAge.FromDateTime(birthdate);
             }
@@ -227,7 +228,7 @@ namespace QuaveRia.Core.Impls
 
                 DateTime birthdate;
                 var age = 0;
-                if (currentUser?.OwnerMetadata != null && DateTime.TryParse(currentUser.OwnerMetadata.GetBirthDate(), out birthdate))
+                if (currentUser?.OwnerMetadata != null && DateTime.TryParse(currentUser.OwnerMetadata.GetBirthDate(), CultureInfo.InvariantCulture, DateTimeStyles.None, out birthdate))
                 {
                     age = CalculateAge.FromDateTime(birthdate);
                 }

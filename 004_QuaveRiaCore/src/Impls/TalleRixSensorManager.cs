@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -503,7 +504,7 @@ namespace QuaveRia.Core.Impls
             // The age is only refreshed when the birth date string parses. Otherwise any age
             // already held in the metadata is sent unchanged. The age is set on the caller's
             // object even when no sensor is connected.
-            if (DateTime.TryParse(lbOwnerMetadata.GetBirthDate(), out birthdate))
+            if (DateTime.TryParse(lbOwnerMetadata.GetBirthDate(), CultureInfo.InvariantCulture, DateTimeStyles.None, out birthdate))
             {
                 lbOwnerMetadata.SetAge(CalculateAge.FromDateTime(birthdate));
             }
