@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -116,8 +117,8 @@ namespace QuaveRia.Core.Impls
         {
             // Guards against repeated calls from several places in the app. The flag is set before
             // the await, so a second call made while the first is still in flight also gets
-            // AlreadyInit. It stays set after a failed Init, so a later retry returns AlreadyInit
-            // and does not call Init again.
+            // AlreadyInit. It is cleared again when Init throws, so a later retry calls Init
+            // again.
             if (_isInitDone)
             {
                 // Don't call Init multiple times. This method can be called multiple times from our code base.
@@ -139,6 +140,8 @@ namespace QuaveRia.Core.Impls
             catch (Exception e)
             {
                 _log.Error("SensorManager.Init failed:", e);
+                TalleRixSensorManager._sensorManager.PropertyChanged -= SensorManagerPropertyChanged;
+                _isInitDone = false;
                 return LBConstants.StatusCodes.Fail;
             }
 
@@ -501,7 +504,7 @@ namespace QuaveRia.Core.Impls
             // The age is only refreshed when the birth date string parses. Otherwise any age
             // already held in the metadata is sent unchanged. The age is set on the caller's
             // object even when no sensor is connected.
-            if (DateTime.TryParse(lbOwnerMetadata.GetBirthDate(), out birthdate))
+            if (DateTime.TryParse(lbOwnerMetadata.GetBirthDate(), CultureInfo.InvariantCulture, DateTimeStyles.None, out birthdate))
             {
                 lbOwnerMetadata.SetAge(CalculateAge.FromDateTime(birthdate));
             }
