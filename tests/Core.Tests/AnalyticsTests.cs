@@ -13,7 +13,7 @@ namespace Core.Tests
     public class AnalyticsTests
     {
         [Fact]
-        public void C12_IdentifyTrackPageAndScreenReachTheServiceUnderTheirDescriptionNamesAfterInit()
+        public void IdentifyTrackPageAndScreenReachTheServiceUnderTheirDescriptionNamesAfterInit()
         {
             using (var program = new Program(openStore: false))
             {

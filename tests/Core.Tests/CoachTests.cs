@@ -16,7 +16,7 @@ namespace Core.Tests
     public class CoachTests
     {
         [Fact]
-        public void C6_ACoachingSessionStartedOnTheSensorGetsTextsEveryIntervalPostureSwitchesAndAnEnd()
+        public void ACoachingSessionStartedOnTheSensorGetsTextsEveryIntervalPostureSwitchesAndAnEnd()
         {
             using (var program = new Program(openStore: false))
             {
@@ -60,7 +60,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C8_CoachVibrationsOnOffAndDelayAreSentToTheSensorAndReadBack()
+        public void CoachVibrationsOnOffAndDelayAreSentToTheSensorAndReadBack()
         {
             using (var program = new Program(openStore: false))
             {
@@ -102,7 +102,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C9_PostureAlertSettingsAreSentToTheSensorAndReadBack()
+        public void PostureAlertSettingsAreSentToTheSensorAndReadBack()
         {
             using (var program = new Program(openStore: false))
             {

@@ -10,7 +10,7 @@ namespace Core.Tests
     public class CoachTextTests
     {
         [Fact]
-        public void C7_CoachTextsArePickedAtRandomAndNeverTheSameTwiceRunning()
+        public void CoachTextsArePickedAtRandomAndNeverTheSameTwiceRunning()
         {
             using (var program = new Program(openStore: false))
             {

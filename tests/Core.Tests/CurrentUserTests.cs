@@ -7,7 +7,7 @@ namespace Core.Tests
     public class CurrentUserTests
     {
         [Fact]
-        public void C15_CurrentUserIsSerializedAndReadBack()
+        public void CurrentUserIsSerializedAndReadBack()
         {
             using (var program = new Program(openStore: false))
             {

@@ -13,7 +13,7 @@ namespace Core.Tests
     public class GatewayTests
     {
         [Fact]
-        public void C1_InitAnswersDataRequestsAndTerminateWaitsForOutstandingCallbacks()
+        public void InitAnswersDataRequestsAndTerminateWaitsForOutstandingCallbacks()
         {
             using (var program = new Program())
             {
@@ -38,7 +38,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C14_MonitorCountsOutstandingRequestsAndReportsAllReturned()
+        public void MonitorCountsOutstandingRequestsAndReportsAllReturned()
         {
             using (var program = new Program())
             {

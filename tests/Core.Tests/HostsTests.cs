@@ -56,7 +56,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C11_ANewerVersionInTheBucketIsFoundAndDownloadedForInstall()
+        public void ANewerVersionInTheBucketIsFoundAndDownloadedForInstall()
         {
             using (var program = new Program())
             {
@@ -136,7 +136,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C13_MyFitnessPalLinkIsCheckedAndRevoked()
+        public void MyFitnessPalLinkIsCheckedAndRevoked()
         {
             using (var program = new Program(openStore: false))
             {

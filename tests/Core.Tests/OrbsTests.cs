@@ -14,7 +14,7 @@ namespace Core.Tests
     public class OrbsTests
     {
         [Fact]
-        public void C2_TodaysOrbsGetTheTotalsUpToTheLastFullHourFromTheRecords()
+        public void TodaysOrbsGetTheTotalsUpToTheLastFullHourFromTheRecords()
         {
             if (DateTime.Now.Hour == 0) return; // no full hour yet today
             using (var program = new Program())
@@ -43,7 +43,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C2_TodaysOrbsFollowTheSensorsLivePropertiesAndRecordArrivals()
+        public void TodaysOrbsFollowTheSensorsLivePropertiesAndRecordArrivals()
         {
             using (var program = new Program(openStore: false))
             {
@@ -80,7 +80,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C3_HistoryPagesByDayWithLevelsAgainstEachDaysGoals()
+        public void HistoryPagesByDayWithLevelsAgainstEachDaysGoals()
         {
             using (var program = new Program())
             {
@@ -133,7 +133,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C4_HourlyFeedRatesEachHourOfTheCurrentDay()
+        public void HourlyFeedRatesEachHourOfTheCurrentDay()
         {
             using (var program = new Program())
             {
@@ -156,7 +156,7 @@ namespace Core.Tests
         }
 
         [Fact]
-        public void C5_GoalsAreReadFromTheStoreAndCustomGoalsWrittenBack()
+        public void GoalsAreReadFromTheStoreAndCustomGoalsWrittenBack()
         {
             using (var program = new Program())
             {

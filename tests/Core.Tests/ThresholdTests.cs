@@ -10,7 +10,7 @@ namespace Core.Tests
     public class ThresholdTests
     {
         [Fact]
-        public void C10_ThresholdsFromTheCloudReplaceTheDefaultsWhateverTheCulture()
+        public void ThresholdsFromTheCloudReplaceTheDefaultsWhateverTheCulture()
         {
             CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");

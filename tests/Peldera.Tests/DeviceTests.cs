@@ -17,7 +17,7 @@ namespace Peldera.Tests {
     [Collection("stand-in dongle")]
     public class DeviceTests {
         [Fact]
-        public void P1_DonglePluggedAndPulled() {
+        public void DonglePluggedAndPulled() {
             using (var bench = new DeviceBench()) {
                 var dongleCalls = new Calls(typeof(IDongleClient));
                 var dongle = bench.Do(() => {
@@ -42,7 +42,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P2_ConnectivityStateAndErrorReachTheClient() {
+        public void ConnectivityStateAndErrorReachTheClient() {
             using (var bench = new DeviceBench()) {
                 bench.Start();
                 bench.Until(() => bench.monitorCalls.Of("MonitorConnectivityChange").Any(c => c[1] == null));
@@ -69,7 +69,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P3_ScanDiscoversEachSensorOnceWithSignedRssiAndButtonPress() {
+        public void ScanDiscoversEachSensorOnceWithSignedRssiAndButtonPress() {
             var a = new StandInSensor("Peldera", 1) { Rssi = -61 };
             var b = new StandInSensor("Other", 2);
             using (var bench = new DeviceBench(null, a, b)) {
@@ -91,7 +91,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P5_OpenRunsTheHelloHandshake() {
+        public void OpenRunsTheHelloHandshake() {
             var sensor = new StandInSensor("Peldera", 1);
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
@@ -115,7 +115,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P4_SecondStartSkipsGattDiscoveryAndStillNotifies() {
+        public void SecondStartSkipsGattDiscoveryAndStillNotifies() {
             var sensor = new StandInSensor("Peldera", 1);
             string cache = DeviceBench.NewCacheDirectory();
             using (var first = new DeviceBench(cache, sensor)) {
@@ -134,7 +134,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P6_CloseAndDeviceDisconnectEndClosed() {
+        public void CloseAndDeviceDisconnectEndClosed() {
             var sensor = new StandInSensor("Peldera", 1);
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
@@ -153,7 +153,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P7_ReadPropertiesAnswersEachCallback() {
+        public void ReadPropertiesAnswersEachCallback() {
             var sensor = new StandInSensor("Peldera", 1) { SensingTime = 123456, Logging = 3, PluginInactive = 4, TouchInactive = 1 };
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
@@ -185,7 +185,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P8_SettingsWrittenAreReadBack() {
+        public void SettingsWrittenAreReadBack() {
             var sensor = new StandInSensor("Peldera", 1);
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
@@ -221,7 +221,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P9_SelfTestsResetCauseEchoAndRadioTest() {
+        public void SelfTestsResetCauseEchoAndRadioTest() {
             var sensor = new StandInSensor("Peldera", 1);
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
@@ -240,7 +240,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P10_MotorLedRestartAndStorageModeReachTheDevice() {
+        public void MotorLedRestartAndStorageModeReachTheDevice() {
             var sensor = new StandInSensor("Peldera", 1);
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
@@ -266,7 +266,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P11_LoggedPagesUploadAsSensingAndDiagnosticsAndAreAcknowledged() {
+        public void LoggedPagesUploadAsSensingAndDiagnosticsAndAreAcknowledged() {
             var sensor = new StandInSensor("Peldera", 1);
             for (short i = 0; i < 20; ++i) sensor.LogSensing(800000000 + i, i, (short)-i, 2048);
             sensor.LogDiagnostic(800000000, 1, new byte[] { 0, 0, 0, 2, 0x2f, 0xaf, 0x08, 0x00 });
@@ -296,7 +296,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P12_JsonCommandGetsItsReply() {
+        public void JsonCommandGetsItsReply() {
             var sensor = new StandInSensor("Peldera", 1);
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
@@ -313,7 +313,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P13_OutOfDateFirmwareIsTransferredVerifiedAndCommitted() {
+        public void OutOfDateFirmwareIsTransferredVerifiedAndCommitted() {
             var sensor = new StandInSensor("Peldera", 1);
             sensor.Metadatas[0].revision = 0;
             using (var bench = new DeviceBench(null, sensor)) {
@@ -337,7 +337,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P15_RssiAndRadarPongOnceOpen() {
+        public void RssiAndRadarPongOnceOpen() {
             var sensor = new StandInSensor("Peldera", 1);
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
@@ -363,7 +363,7 @@ namespace Peldera.Tests {
         }
 
         [Fact]
-        public void P16_TasksRunInOrderThroughTheExecutor() {
+        public void TasksRunInOrderThroughTheExecutor() {
             var sensor = new StandInSensor("Peldera", 1);
             using (var bench = new DeviceBench(null, sensor)) {
                 bench.Start();
