@@ -17,6 +17,7 @@ using QuaveRia.Wpf.Enums;
 using QuaveRia.Wpf.Helpers;
 using QuaveRia.Wpf.Properties;
 using log4net;
+using QuaveRia.Core.Helpers;
 
 namespace QuaveRia.Wpf.ViewModels
 {
@@ -296,7 +297,7 @@ namespace QuaveRia.Wpf.ViewModels
             {
                 // With no stored entry for this email, the defaults are 4 posture hours and 10000
                 // steps.
-                return new Tuple<int, int>(4, 10000);
+                return new Tuple<int, int>(CoreConstants.DefaultPostureGoal, CoreConstants.DefaultStepsGoal);
             }
 
             return goalsByUser[email];

@@ -8,6 +8,7 @@ using QuaveRia.Core.Models;
 using System.Threading;
 using log4net;
 using System.Reflection;
+using QuaveRia.Core.Helpers;
 
 namespace QuaveRia.Core.Impls
 {
@@ -144,7 +145,7 @@ namespace QuaveRia.Core.Impls
                     {
                         CoachingPostureNotification.Invoke(this, coachMessage);
                     }
-                }, null, 7000, 7000);
+                }, null, CoreConstants.CoachSamePostureSentenceDelayMs, CoreConstants.CoachSamePostureSentenceDelayMs);
         }
 
         private void SessionEndDelegate(int sessionDuration, int tgood)
@@ -187,7 +188,7 @@ namespace QuaveRia.Core.Impls
 
             if (_switchTextTimer != null)
             {
-                _switchTextTimer.Change(7000, 7000);
+                _switchTextTimer.Change(CoreConstants.CoachSamePostureSentenceDelayMs, CoreConstants.CoachSamePostureSentenceDelayMs);
             }
 
             if (CoachingPostureNotification == null)

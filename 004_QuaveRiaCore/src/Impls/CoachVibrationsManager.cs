@@ -5,6 +5,7 @@ using TalleRix.Core;
 using QuaveRia.Core.Contracts;
 using QuaveRia.Core.Enums;
 using log4net;
+using QuaveRia.Core.Helpers;
 
 namespace QuaveRia.Core.Impls
 {
@@ -154,7 +155,7 @@ namespace QuaveRia.Core.Impls
 
         private void ProcessCoachVibrationsMode()
         {
-            _sensorManager.SetBuzzerSessionLengthOnSensor(32000);
+            _sensorManager.SetBuzzerSessionLengthOnSensor(CoreConstants.CoachingVibrationTValue);
             _sensorManager.SetPostureAlertFromSensor(false);
             _sensorManager.SetBuzzerModeOnSensor(LBSensor.BuzzerMode.COACHING);
         }

@@ -267,7 +267,7 @@ namespace QuaveRia.Core.Impls
                                                   // The firmware-updating flag is cleared and 100% is
                                                   // reported, so the bar does not stall just short of
                                                   // the end.
-                                                  if (progress < 97)
+                                                  if (progress < CoreConstants.MaxPercentFirmwareBeforeHidingNotification)
                                                   {
                                                       if (NotificationMessageChanged != null)
                                                           NotificationMessageChanged(this, new Tuple<string, int, NotificationMessageType>(
@@ -531,7 +531,7 @@ namespace QuaveRia.Core.Impls
         {
             var goal = _goals == null ? null : _goals.FirstOrDefault(p => p.Date.Date <= date.Date);
             // With no goal on or before the date, the default is 4 posture hours and 10000 steps.
-            return goal == null ? new Tuple<int, int>(4, 10000) : new Tuple<int, int>(goal.GoodPostureSecondsGoal / 3600, goal.StepsGoal);
+            return goal == null ? new Tuple<int, int>(CoreConstants.DefaultPostureGoal, CoreConstants.DefaultStepsGoal) : new Tuple<int, int>(goal.GoodPostureSecondsGoal / 3600, goal.StepsGoal);
         }
 
         public void onRangeDataResults(int id, LinkedList<LBAggregateData> data)

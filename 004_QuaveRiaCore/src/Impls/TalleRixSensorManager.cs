@@ -1030,7 +1030,7 @@ namespace QuaveRia.Core.Impls
                 {
                     // Enabling vibrations starts a buzzer session with a fixed length of 32000
                     // instead of a length from settings.
-                    _sensorManager.CurrentSensor.StartBuzzerSession(32000, sessionStartDelegate);
+                    _sensorManager.CurrentSensor.StartBuzzerSession(CoreConstants.CoachingVibrationTValue, sessionStartDelegate);
                 }
                 else
                 {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using TalleRix.Globals;
 using QuaveRia.Core.Contracts;
+using QuaveRia.Core.Helpers;
 
 namespace QuaveRia.Core.Impls
 {
@@ -40,10 +41,10 @@ namespace QuaveRia.Core.Impls
 
         private void SetDefaultValues()
         {
-            PostureLowerThreshold = 0.4;
-            PostureUpperThreshold = 0.6;
-            StepsLowerThreshold = 500;
-            StepsUpperThreshold = 1500;
+            PostureLowerThreshold = CoreConstants.DefaultPostureLowerThreshold;
+            PostureUpperThreshold = CoreConstants.DefaultPostureUpperThreshold;
+            StepsLowerThreshold = CoreConstants.DefaultStepsLowerThreshold;
+            StepsUpperThreshold = CoreConstants.DefaultStepsUpperThreshold;
         }
 
         public void InitThresholds()
