@@ -276,7 +276,7 @@ namespace QuaveRia.Wpf.Helpers
                     {
                         var delayMs = (int)(DateTime.Now - _startSpinningTime).TotalMilliseconds;
 
-                        if (delayMs >= 2000)
+                        if (delayMs >= AppConstants.ArcSpinningMinimumTimeMs)
                         {
                             // We have awaited more than 2 seconds, let's animate now
                             SyncDoneAnimation();
@@ -284,7 +284,7 @@ namespace QuaveRia.Wpf.Helpers
                         else
                         {
                             // We haven't awaited long enough, let's wait the missing duration and then animate
-                            var minimumSpinDuration = 2000 - delayMs <= 0 ? 1 : 2000 - delayMs;
+                            var minimumSpinDuration = AppConstants.ArcSpinningMinimumTimeMs - delayMs <= 0 ? 1 : AppConstants.ArcSpinningMinimumTimeMs - delayMs;
 
                             // Keeps the spinner up for at least 2 seconds from the start of
                             // syncing; data arriving after 500 ms waits another 1500 ms. The
@@ -438,7 +438,7 @@ namespace QuaveRia.Wpf.Helpers
             // 1530 ms and 150% takes 5100 ms.
             int fullAnimationDuration = (int)(3400d * (percent / 100.0)); //So the animation looks full speed to end
 
-            int increment = (orbType == OrbType.Posture) ? 1 : 7;
+            int increment = (orbType == OrbType.Posture) ? AppConstants.IncrementCountUpAnimationGoodPostureHours : AppConstants.IncrementCountUpAnimationSteps;
             // Counting covers only the gap between the shown and the synced value. Posture counts
             // by 1 and steps by 7.
             int iterationsDuration = (orbType == OrbType.Posture) ? value - _orbsManager.TodayOrbs.PostureOrb.GoodPostureHours : value - _orbsManager.TodayOrbs.ActivityOrb.StepsCount;
@@ -451,9 +451,9 @@ namespace QuaveRia.Wpf.Helpers
             // Ticks shorter than 100 ms become 100 ms ticks with a larger increment, so the total
             // stays near fullAnimationDuration. For example, 1500 new steps at 45% give 1530 ms
             // and 215 ticks of 7 ms, which becomes 16 ticks of 100 ms adding 93 steps each.
-            if (stepDuration < 100)
+            if (stepDuration < AppConstants.MinimumDelayBetweenTicksCountUpAnimation)
             {
-                stepDuration = 100;
+                stepDuration = AppConstants.MinimumDelayBetweenTicksCountUpAnimation;
                 ticksNumber = (int)Math.Ceiling((double)fullAnimationDuration / stepDuration);
                 // With a 0% goal the duration is 0, so ticks and increment both become 0. The
                 // first tick at 100 ms then meets cpt >= ticksNumber and sets the target.

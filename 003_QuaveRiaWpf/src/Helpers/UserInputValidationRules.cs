@@ -26,8 +26,8 @@ namespace QuaveRia.Wpf.Helpers
             result = result.Replace(myRI1.IsMetric ? "kg" : "lb", string.Empty);
 
             // Ranges are 25 to 500 for kilograms and 50 to 999 for pounds, both inclusive.
-            double min = myRI1.IsMetric ? 25 : 50;
-            double max = myRI1.IsMetric ? 500 : 999;
+            double min = myRI1.IsMetric ? AppConstants.WeightMetricMin : AppConstants.WeightImperialMin;
+            double max = myRI1.IsMetric ? AppConstants.WeightMetricMax : AppConstants.WeightImperialMax;
             if (string.IsNullOrWhiteSpace(result))
                 return new System.Windows.Controls.ValidationResult(false, string.Format("Please enter a weight in the range: {0} - {1}.", min, max));
 
@@ -60,8 +60,8 @@ namespace QuaveRia.Wpf.Helpers
             result = result.Replace("years", string.Empty);
 
             // Accepted ages run from 5 to 100, inclusive.
-            int min = 5;
-            int max = 100;
+            int min = AppConstants.AgeMin;
+            int max = AppConstants.AgeMax;
             if (string.IsNullOrWhiteSpace(result))
                 return new ValidationResult(false, string.Format("Please enter an age in the range: {0} - {1}.", min, max));
 

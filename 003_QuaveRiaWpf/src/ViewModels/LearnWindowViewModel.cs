@@ -168,8 +168,8 @@ namespace QuaveRia.Wpf.ViewModels
                         PreviousButtonVisibility = Visibility.Collapsed;
                         NextButtonVisibility = Visibility.Visible;
                     } else {
-                        PreviousButtonWidth = 122;
-                        NextButtonWidth = 130;
+                        PreviousButtonWidth = AppConstants.LearnPreviousButtonWidth;
+                        NextButtonWidth = AppConstants.LearnNextButtonWidth;
                         PreviousButtonVisibility = Visibility.Visible;
                         NextButtonVisibility = Visibility.Visible;
                     }
@@ -194,8 +194,8 @@ namespace QuaveRia.Wpf.ViewModels
                     }
                     // This runs on every Next, including the closing press. With a single slide,
                     // that shows the two-button layout on slide 0.
-                    PreviousButtonWidth = 122;
-                    NextButtonWidth = 130;
+                    PreviousButtonWidth = AppConstants.LearnPreviousButtonWidth;
+                    NextButtonWidth = AppConstants.LearnNextButtonWidth;
                     PreviousButtonVisibility = Visibility.Visible;
                     NextButtonVisibility = Visibility.Visible;
                 }));

@@ -161,12 +161,12 @@ namespace QuaveRia.Wpf.ViewModels
 				BatteryPercent = batteryPercent;
 				// 20% is the threshold. 19 shows low battery and 20 shows connected, and each
 				// reading overwrites the connection state.
-				if (batteryPercent < 20)
+				if (batteryPercent < AppConstants.BatteryLowerValueThreshold)
 				{
 					SensorConnectionState = SensorConnectionStateType.SensorLowBattery;
 					SensorIconPath = "../Resources/Images/icon-lowbattery.png";
 				}
-				else if (batteryPercent >= 20)
+				else if (batteryPercent >= AppConstants.BatteryLowerValueThreshold)
 				{
 					SensorConnectionState = SensorConnectionStateType.SensorConnected;
 					SensorIconPath = "../Resources/Images/icon-connected.png";

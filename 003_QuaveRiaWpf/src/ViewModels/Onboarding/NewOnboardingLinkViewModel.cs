@@ -400,7 +400,7 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
                     _sensorConnectionTimeout = null;
                 }
 
-            }, null, new TimeSpan(0, 0, 20), new TimeSpan(0, 0, 20));
+            }, null, new TimeSpan(0, 0, AppConstants.SensorConnectionTimeoutSeconds), new TimeSpan(0, 0, AppConstants.SensorConnectionTimeoutSeconds));
         }
 
         void SensorAutoConnectCallback(LBSensor.LBConnectionResult connectionResult)
@@ -539,7 +539,7 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
                         _sensorResetTimeout.Dispose();
                         _sensorResetTimeout = null;
                     }
-                }, null, new TimeSpan(0, 0, 60), new TimeSpan(0, 0, 60));
+                }, null, new TimeSpan(0, 0, AppConstants.SensorResetTimeoutSeconds), new TimeSpan(0, 0, AppConstants.SensorResetTimeoutSeconds));
                 // The flag must be set before the erase starts, because the sensor may report
                 // Connected while it is being reset. StartListening clears it again.
                 _isSensorReseting = true;
