@@ -192,7 +192,7 @@ this.disposed = true;
             // Caps a single transfer at 14 chunks; with 20-byte chunks that is 280 bytes. This
             // must run after Configure, which sets the default chunk length, and any reported mtu
             // replaces that default first.
-            _maxLength = 14 * _chunkLength;
+            _maxLength = Constants.BULK_TRANSFER_MAX_CHUNKS * _chunkLength;
         }
 
         public void DeviceOpened()

@@ -463,7 +463,7 @@ namespace Peldera.Session
                 return;
             }
 
-            if ((_version.capabilities & 1u) == 0)
+            if ((_version.capabilities & Constants.CAPABILITY_UPDATE) == 0)
             {
                 Logging.Log(LoggingCategory, Logging.Level.Information, "device firmware does not support over the air updates");
                 return;
@@ -477,7 +477,7 @@ namespace Peldera.Session
 
                 // Only a strictly lower device revision counts as out of date. An encrypted image
                 // the boot loader cannot take is never flagged.
-                if (_baseFirmware.encrypted && (_version.capabilities & 65536u) == 0)
+                if (_baseFirmware.encrypted && (_version.capabilities & Constants.CAPABILITY_DECRYPT) == 0)
                     Logging.Log(LoggingCategory, Logging.Level.Warning, "device boot loader does not support encryption, however the latest base firmware is encrypted");
                 else
                     _baseOutOfDate = _baseMetadata.revision < revision;
@@ -489,7 +489,7 @@ namespace Peldera.Session
 
                 Logging.Log(LoggingCategory, Logging.Level.Information, String.Format("device plugin firmware is revision {0}, latest plugin firmware is revision {1}", _pluginMetadata.revision, revision));
 
-                if (_pluginFirmware.encrypted && (_version.capabilities & 65536u) == 0)
+                if (_pluginFirmware.encrypted && (_version.capabilities & Constants.CAPABILITY_DECRYPT) == 0)
                     Logging.Log(LoggingCategory, Logging.Level.Warning, "device boot loader does not support encryption, however the latest plugin firmware is encrypted");
                 else
                     _pluginOutOfDate = _pluginMetadata.revision < revision;
@@ -891,9 +891,9 @@ namespace Peldera.Session
                 var storageState = new StorageState();
                 storageState.type = packet.GetUInt8();
                 var flags = packet.GetUInt8();
-                storageState.isDataSeries = (flags & 1) != 0;
-                storageState.flushOnIdle = (flags & 2) != 0;
-                storageState.upload = (flags & 4) != 0;
+                storageState.isDataSeries = (flags & Constants.STORAGE_AREA_IS_DATA_SERIES) != 0;
+                storageState.flushOnIdle = (flags & Constants.STORAGE_AREA_FLUSH_ON_IDLE) != 0;
+                storageState.upload = (flags & Constants.STORAGE_AREA_UPLOAD) != 0;
                 storageState.priority = packet.GetUInt8();
                 storageState.startPage = packet.GetUInt16();
                 storageState.pageCount = packet.GetUInt16();
@@ -1023,9 +1023,9 @@ namespace Peldera.Session
             var flags = packet.GetUInt8();
             var communication = new Dictionary<string, bool>
             {
-                { "upload", (flags & 1) != 0 },
-                { "plugin", (flags & 2) != 0 },
-                { "active", (flags & 4) != 0 },
+                { "upload", (flags & Constants.COMMUNICATION_UPLOAD) != 0 },
+                { "plugin", (flags & Constants.COMMUNICATION_PLUGIN) != 0 },
+                { "active", (flags & Constants.COMMUNICATION_ACTIVE) != 0 },
             };
 
             Logging.Log(TxLoggingCategory, Logging.Level.Debug, String.Format("rxGetCommunication {0}", communication));
@@ -1161,9 +1161,9 @@ namespace Peldera.Session
             var flags = packet.GetUInt8();
             var inactive = new Dictionary<string, bool>
             {
-                { "user", (flags & 1) != 0 },
-                { "mode", (flags & 2) != 0 },
-                { "low battery", (flags & 4) != 0 },
+                { "user", (flags & Constants.INACTIVE_BY_USER) != 0 },
+                { "mode", (flags & Constants.INACTIVE_BY_MODE) != 0 },
+                { "low battery", (flags & Constants.INACTIVE_BY_LOW_BATTERY) != 0 },
             };
             return inactive;
         }
@@ -1889,9 +1889,9 @@ namespace Peldera.Session
 
             byte flags = 0;
             bool value;
-            if (communication.TryGetValue("upload", out value)) if (value) flags |= 1;
-            if (communication.TryGetValue("plugin", out value)) if (value) flags |= 2;
-            if (communication.TryGetValue("active", out value)) if (value) flags |= 4;
+            if (communication.TryGetValue("upload", out value)) if (value) flags |= Constants.COMMUNICATION_UPLOAD;
+            if (communication.TryGetValue("plugin", out value)) if (value) flags |= Constants.COMMUNICATION_PLUGIN;
+            if (communication.TryGetValue("active", out value)) if (value) flags |= Constants.COMMUNICATION_ACTIVE;
 
             Packet packet = new Packet();
             packet.Start(tx_setProperty);
@@ -1992,7 +1992,7 @@ namespace Peldera.Session
 
             Packet packet = new Packet();
             packet.Start(tx_mode);
-            packet.PutUInt8(1);
+            packet.PutUInt8((byte)main_mode_t.main_mode_storage);
             packet.PutUInt8((byte)'m');
             packet.PutUInt8((byte)'o');
             packet.PutUInt8((byte)'d');
@@ -2102,9 +2102,9 @@ namespace Peldera.Session
         {
             byte flags = 0;
             bool value = false;
-            if (inactive.TryGetValue("user", out value)) if (value) flags |= 1;
-            if (inactive.TryGetValue("mode", out value)) if (value) flags |= 2;
-            if (inactive.TryGetValue("low battery", out value)) if (value) flags |= 4;
+            if (inactive.TryGetValue("user", out value)) if (value) flags |= Constants.INACTIVE_BY_USER;
+            if (inactive.TryGetValue("mode", out value)) if (value) flags |= Constants.INACTIVE_BY_MODE;
+            if (inactive.TryGetValue("low battery", out value)) if (value) flags |= Constants.INACTIVE_BY_LOW_BATTERY;
 
             Packet packet = new Packet();
             packet.Start(tx_setProperty);

@@ -529,7 +529,7 @@ namespace Peldera.Session {
         }
 
         public Firmware() {
-            _eepromPageSize = 256;
+            _eepromPageSize = Constants.EEPROM_PAGE_SIZE;
             _symbols = new Dictionary<string, uint>();
         }
 

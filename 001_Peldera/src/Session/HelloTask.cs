@@ -42,7 +42,7 @@ namespace Peldera.Session
             // Communication flags are all cleared first so the device sends nothing else while the
             // handshake reads its properties.
             this._device.TxSetCommunication(new Dictionary<string, bool>() { { "upload", false }, { "plugin", false }, { "active", false } });
-            this._device.TxGetProperty(new byte[] { 1, 5, 16, 2, 3, 14, 15 });
+            this._device.TxGetProperty(new byte[] { Constants.PROPERTY_VERSION, Constants.PROPERTY_HARDWARE_ID, Constants.PROPERTY_SOFT_ID, Constants.PROPERTY_RTC, Constants.PROPERTY_QUIET, Constants.PROPERTY_PLUGIN_INACTIVE, Constants.PROPERTY_TOUCH_INACTIVE });
             // Step GetVersion runs only after the property replies queued above, so the version
             // check sees them.
             TxStep((byte)HelloStep.GetVersion);
@@ -159,20 +159,20 @@ namespace Peldera.Session
                         // for 23 and 22, and 0 asks for 7 and 9.
                         if ((device._version.capabilities & 4) != 0)
                         {
-                            properties.Add(23);
+                            properties.Add(Constants.PROPERTY_BATTERY_STATE_V2);
                         }
                         else
                         {
-                            properties.Add(7);
+                            properties.Add(Constants.PROPERTY_BATTERY_STATE);
                         }
                         
                         if ((device._version.capabilities & 2) != 0)
                         {
-                            properties.Add(22);
+                            properties.Add(Constants.PROPERTY_UPDATE_METADATA_V2);
                         }
                         else
                         {
-                            properties.Add(9);
+                            properties.Add(Constants.PROPERTY_UPDATE_METADATA);
                         }
                         
                         this._device.TxGetProperty(properties.ToArray());

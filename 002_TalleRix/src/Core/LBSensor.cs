@@ -368,7 +368,7 @@ namespace TalleRix.Core
             // Capability bit 2 of the version selects the V2 battery property, as in the hello.
             OnDevice(device => {
                 Peldera.Session.Version version = device.version;
-                device.TxGetProperty(new byte[] { (byte)(version != null && (version.capabilities & 4) != 0 ? 23 : 7) });
+                device.TxGetProperty(new byte[] { (byte)(version != null && (version.capabilities & 4) != 0 ? Constants.PROPERTY_BATTERY_STATE_V2 : Constants.PROPERTY_BATTERY_STATE) });
             });
         }
 
