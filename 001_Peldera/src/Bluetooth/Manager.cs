@@ -256,16 +256,16 @@ namespace Peldera.Bluetooth
 
             var peripheral = (Peripheral)iPeripheral;
 
-            ushort connection_interval = 12;
-            ushort latency = 800;
+            ushort connection_interval_min = 12;
+            ushort connection_interval_max = 800;
             ushort timeout = 200;
-            ushort maxEvents = 0;
+            ushort latency = 0;
 
             Logging.Log(LoggingCategory, Logging.Level.Debug, "connecting...");
             // Completion arrives later through ble_evt_connection_status, which marks the
             // peripheral connected; a refused or timed out attempt is reported as a failure.
             _connectRequests.Enqueue(peripheral);
-            _bgApi.ble_cmd_gap_connect_direct(peripheral._address, peripheral._addressType, connection_interval, latency, timeout, maxEvents);
+            _bgApi.ble_cmd_gap_connect_direct(peripheral._address, peripheral._addressType, connection_interval_min, connection_interval_max, timeout, latency);
         }
 
         public void Disconnect(IPeripheral iPeripheral)

@@ -641,15 +641,15 @@ namespace Peldera.Session
             // Set before discovery so the discovery callback reaches this object.
             _peripheral.client = this;
 
-            HashSet<Uuid> uuls = new HashSet<Uuid>();
+            HashSet<Uuid> uuids = new HashSet<Uuid>();
 
             foreach (var service in _services)
-                uuls.UnionWith(service.uuids);
+                uuids.UnionWith(service.uuids);
 
             try
             {
                 // Discovery is limited to the UUIDs of the three services.
-                _peripheral.DiscoverServices(uuls.ToArray());
+                _peripheral.DiscoverServices(uuids.ToArray());
                 Logging.Log(PeripheralLoggingCategory, Logging.Level.Debug, String.Format("peripheral:{0} DiscoverServices", peripheral));
             }
             catch (Exception e)
@@ -1315,7 +1315,7 @@ namespace Peldera.Session
         void RxUploadSensing(Packet packet)
         {
             var version = packet.GetUInt8();
-            var device = packet.GetTimeInterval();
+            var deviceTime = packet.GetTimeInterval();
             packet.Skip(6);
 
             var sensingArray = new List<Sensing>();
@@ -1346,7 +1346,7 @@ namespace Peldera.Session
         void RxUploadDiagnostics(Packet packet)
         {
             var version = packet.GetUInt8();
-            var device = packet.GetTimeInterval();
+            var deviceTime = packet.GetTimeInterval();
             packet.Skip(6);
 
             var diagnosticArray = new List<Diagnostic>();

@@ -380,9 +380,9 @@ namespace Peldera.Session {
                             // Variance is E[x²] − mean². Example: calls 2, total 6, total_sq 20
                             // gives mean 3, variance 1, sd 1. Rounding can make this negative; sd
                             // then stays 0 instead of becoming NaN.
-                            double meanfromsq = (total_sq / f_calls) - meansq;
-                            if (meanfromsq > 0) {
-                                sd = Math.Sqrt(meanfromsq);
+                            double variance = (total_sq / f_calls) - meansq;
+                            if (variance > 0) {
+                                sd = Math.Sqrt(variance);
                             }
                             json.AppendFormat(CultureInfo.InvariantCulture, @"{{""call_count"":{0}, ""min_time"":{1}, ""max_time"":{2}, ""mean"":{3}, ""standard_deviation"":{4}}}", calls, min, max, mean, sd);
                         }

@@ -186,20 +186,19 @@ namespace Peldera.Session {
                 List<byte> data = new List<byte>(firmware.data);
                 int count = data.Count();
                 UInt32 address = firmware.address;
-                // The two bytes are placed low-then-high into the record data. Read takes data[0]
-                // as the high byte.
-                byte hi = (byte)(address >> 16);
-                byte lo = (byte)(address >> 24);
-                hex.Append(Line(HexExtendedLinearAddressRecord, 0, new byte[] { lo, hi }));
+                // The upper 16 bits of the address go high byte first, as Read takes them.
+                byte hi = (byte)(address >> 24);
+                byte lo = (byte)(address >> 16);
+                hex.Append(Line(HexExtendedLinearAddressRecord, 0, new byte[] { hi, lo }));
                 int p = 0;
                 while (p < count) {
                     int n = BYTES_PER_LINE;
                     if (p + n > count) {
                         n = count - p;
                     }
-                    UInt16 lineHi = (UInt16)(address + p);
+                    UInt16 lineAddress = (UInt16)(address + p);
                     byte[] lineData = data.GetRange(p, n).ToArray();
-                    hex.Append(Line(HexDataRecord, lineHi, lineData));
+                    hex.Append(Line(HexDataRecord, lineAddress, lineData));
                     p += n;
                 }
                 hex.Append(Line(HexEndOfFileRecord, 0, new byte[] { }));
@@ -326,9 +325,8 @@ namespace Peldera.Session {
                 // build the packed firmware data
                 byte[] data = new byte[length];
                 foreach (HexRecord record in records) {
-                    uint asoff = record.address;
-                    uint aboff = asoff - firmware.address;
-                    Array.Copy(record.data, 0, data, aboff, record.data.Length);
+                    uint offset = record.address - firmware.address;
+                    Array.Copy(record.data, 0, data, offset, record.data.Length);
                 }
                 firmware.data = data;
 

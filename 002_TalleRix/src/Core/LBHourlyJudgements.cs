@@ -110,7 +110,7 @@ namespace TalleRix.Core
             int stepCurrentHr = 0;
             double stepRate = 0;
             double lv_stepsLowerThreshold, lv_stepsUpperThreshold;
-            bool dataUsable;
+            bool dataStale;
 
             if (!isSensorWorn)
             {
@@ -124,7 +124,7 @@ namespace TalleRix.Core
 
             if (sensorMgr.CurrentSensor.SensorProperties.HasStepsUntilLastFullHour)
             {
-                dataUsable = false;
+                dataStale = false;
 
                 // Stored steps from an earlier hour trigger a fresh GET_LIVE read on a background
                 // thread, and then no rate is computed on this call.
@@ -132,7 +132,7 @@ namespace TalleRix.Core
                     LBKitUtil.GetNowInSeconds() / 3600)
                 {
                     // old data!  launch badge read...
-                    dataUsable = true;
+                    dataStale = true;
                     ThreadStart myThreadStart =
                         delegate
                     {
@@ -151,7 +151,7 @@ namespace TalleRix.Core
                     return HourlyJudgementConstant.NO_DATA;
                 }
 
-                if (!dataUsable)
+                if (!dataStale)
                 {
                     // step count per hour (partial past hours)
                     stepCurrentHr = liveSteps -

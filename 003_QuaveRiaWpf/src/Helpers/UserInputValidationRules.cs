@@ -20,14 +20,14 @@ namespace QuaveRia.Wpf.Helpers
 
             // Needs a specific culture name such as "en-US". RegionInfo rejects the invariant
             // culture and neutral names.
-            RegionInfo myRI1 = new RegionInfo(cultureInfo.Name);
+            RegionInfo regionInfo = new RegionInfo(cultureInfo.Name);
             // Only the suffix of the active system is removed. "72kg" becomes "72" under a metric
             // region, while "72kg" under a non-metric region stays and fails to parse.
-            result = result.Replace(myRI1.IsMetric ? "kg" : "lb", string.Empty);
+            result = result.Replace(regionInfo.IsMetric ? "kg" : "lb", string.Empty);
 
             // Ranges are 25 to 500 for kilograms and 50 to 999 for pounds, both inclusive.
-            double min = myRI1.IsMetric ? AppConstants.WeightMetricMin : AppConstants.WeightImperialMin;
-            double max = myRI1.IsMetric ? AppConstants.WeightMetricMax : AppConstants.WeightImperialMax;
+            double min = regionInfo.IsMetric ? AppConstants.WeightMetricMin : AppConstants.WeightImperialMin;
+            double max = regionInfo.IsMetric ? AppConstants.WeightMetricMax : AppConstants.WeightImperialMax;
             if (string.IsNullOrWhiteSpace(result))
                 return new System.Windows.Controls.ValidationResult(false, string.Format("Please enter a weight in the range: {0} - {1}.", min, max));
 

@@ -132,7 +132,7 @@ namespace QuaveRia.Core.Contracts
         void SetBuzzerSessionLengthOnSensor(int durationInSeconds);
         void ChangePassword(string username, string oldPassword, string newPassword, LBCloudManager.ChangePasswordDelegate changePasswordDelegate);
         void GetPostureAlertFromSensor(LBSensor.PostureAlertIsEnabledDelegate postureAlertIsEnabledDelegate);
-        void SetPostureAlertFromSensor(bool isEnabled);
+        void SetPostureAlertOnSensor(bool isEnabled);
         void GetPostureAlertLengthFromSensor(LBSensor.PostureAlertGetLengthDelegate postureAlertGetLengthDelegate);
         /// <summary>
         /// The alert length is in seconds.
@@ -156,7 +156,7 @@ namespace QuaveRia.Core.Contracts
         /// The callback is optional. Its name ties it to the values being stored in the cloud.
         /// </summary>
         void SetCustomGoals(int postureGoal, int stepsGoal, Action valuesInTheCloudCallback = null);
-        void GetCoachVibrationsLengthFromSensor(LBSensor.CoachVibrationsGetLengthDelegate postureAlertGetLengthDelegate);
+        void GetCoachVibrationsLengthFromSensor(LBSensor.CoachVibrationsGetLengthDelegate coachVibrationsGetLengthDelegate);
         /// <summary>
         /// The vibration delay is in seconds.
         /// </summary>

@@ -156,7 +156,7 @@ namespace QuaveRia.Core.Impls
         private void ProcessCoachVibrationsMode()
         {
             _sensorManager.SetBuzzerSessionLengthOnSensor(CoreConstants.CoachingVibrationTValue);
-            _sensorManager.SetPostureAlertFromSensor(false);
+            _sensorManager.SetPostureAlertOnSensor(false);
             _sensorManager.SetBuzzerModeOnSensor(LBSensor.BuzzerMode.COACHING);
         }
 

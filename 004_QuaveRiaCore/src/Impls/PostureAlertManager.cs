@@ -31,7 +31,7 @@ namespace QuaveRia.Core.Impls
 
         public void SendCurrentValuesToSensor()
         {
-            _sensorManager.SetPostureAlertFromSensor(IsPostureAlertEnabled);
+            _sensorManager.SetPostureAlertOnSensor(IsPostureAlertEnabled);
             
             if (IsPostureAlertEnabled == false)
                 return;

@@ -895,7 +895,7 @@ namespace QuaveRia.Core.Impls
             }
         }
 
-        public void SetPostureAlertFromSensor(bool isEnabled)
+        public void SetPostureAlertOnSensor(bool isEnabled)
         {
             if (_sensorManager.CurrentSensor != null)
             {
@@ -903,7 +903,7 @@ namespace QuaveRia.Core.Impls
             }
             else
             {
-                _log.Warn("SetPostureAlertFromSensor called but CurrentSensor was NULL!");
+                _log.Warn("SetPostureAlertOnSensor called but CurrentSensor was NULL!");
             }
         }
 
@@ -998,11 +998,11 @@ namespace QuaveRia.Core.Impls
             _sensorManager.UnregisterFromDeviceStateNotification();
         }
 
-        public void GetCoachVibrationsLengthFromSensor(LBSensor.CoachVibrationsGetLengthDelegate postureAlertGetLengthDelegate)
+        public void GetCoachVibrationsLengthFromSensor(LBSensor.CoachVibrationsGetLengthDelegate coachVibrationsGetLengthDelegate)
         {
             if (_sensorManager.CurrentSensor != null)
             {
-                _sensorManager.CurrentSensor.GetCoachVibrationsLengthFromSensor(postureAlertGetLengthDelegate);
+                _sensorManager.CurrentSensor.GetCoachVibrationsLengthFromSensor(coachVibrationsGetLengthDelegate);
             }
             else
             {

@@ -730,8 +730,8 @@ namespace TalleRix.DataModel.DataSource
             if (aggregateManager != null)
             {
                 int timeStart = LBDataSourceUtils.GetFirstBlockTimeOfDay(year, month, dom);                
-                int tLocal = Convert.ToInt32(actManager.FetchParameter(LBParamsDatabase.KeyLastGoalSync));
-                if(LBDataSourceUtils.ToUnixTimestamp(DateTime.UtcNow)-tLocal>CloudGoalMergeInterval)
+                int lastGoalSync = Convert.ToInt32(actManager.FetchParameter(LBParamsDatabase.KeyLastGoalSync));
+                if(LBDataSourceUtils.ToUnixTimestamp(DateTime.UtcNow)-lastGoalSync>CloudGoalMergeInterval)
                 {
                     MergeGoalsAsync();
                 }
@@ -969,15 +969,15 @@ namespace TalleRix.DataModel.DataSource
                 endpointArgs.Add("app_id", "APP_ID_PLACEHOLDER");
                 endpointArgs.Add("attach", "0");
                 endpointArgs.Add("max_rows", DownloadBatchSize.ToString());
-                int downloader = await CloudDownloadAsync("download_act_before",endpointArgs,"smallest_tlocal");
+                int nextTLocal = await CloudDownloadAsync("download_act_before",endpointArgs,"smallest_tlocal");
 
                 if(cloudActRecoveryTimer!=null)
                 {
-                    if (downloader < 0)
+                    if (nextTLocal < 0)
                     {
                         if (onDataRecoveryCompletion != null)
                         {
-                            onDataRecoveryCompletion(downloader == -1);
+                            onDataRecoveryCompletion(nextTLocal == -1);
                         }
                         cloudActRecoveryTimer.Dispose();
                         cloudActRecoveryTimer = null;
@@ -985,7 +985,7 @@ namespace TalleRix.DataModel.DataSource
                     else
                     {
                         cloudActRecoveryTimer.Change(CloudRecoveryInterval, Timeout.Infinite);
-                        info.TLocal = downloader;
+                        info.TLocal = nextTLocal;
                     }
                 }
 
@@ -1027,18 +1027,18 @@ namespace TalleRix.DataModel.DataSource
                 endpointArgs.Add("app_id", "APP_ID_PLACEHOLDER");
                 endpointArgs.Add("attach", "0");
                 endpointArgs.Add("max_rows", DownloadBatchSize.ToString());
-                int downloader = await CloudDownloadAsync("download_act_upl_since", endpointArgs, "largest_tlocal");
+                int nextTLocal = await CloudDownloadAsync("download_act_upl_since", endpointArgs, "largest_tlocal");
 
                 if(cloudActSyncTimer!=null)
                 {
-                if (downloader <=0 )
+                if (nextTLocal <=0 )
                 {
                     cloudActSyncTimer.Dispose();
                     cloudActSyncTimer = null;
                 }
                 else
                 {
-                    info.TLocal = downloader;
+                    info.TLocal = nextTLocal;
                     cloudActSyncTimer.Change(CloudRecoveryInterval, Timeout.Infinite);
                 }
                 }

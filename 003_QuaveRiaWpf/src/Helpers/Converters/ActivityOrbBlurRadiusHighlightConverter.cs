@@ -196,11 +196,11 @@ namespace QuaveRia.Wpf.Helpers.Converters
             if (!(value is ActivityLevelType))
                 return value;
 
-            var postureLevelType = (ActivityLevelType) value;
+            var activityLevelType = (ActivityLevelType) value;
 
             string text;
 
-            switch (postureLevelType)
+            switch (activityLevelType)
             {
                 case ActivityLevelType.NoData:
                     text = "No Data";
@@ -251,10 +251,10 @@ namespace QuaveRia.Wpf.Helpers.Converters
             if (!(value is ActivityLevelType))
                 return value;
 
-            var postureLevelType = (ActivityLevelType) value;
+            var activityLevelType = (ActivityLevelType) value;
 
             int blur;
-            switch (postureLevelType)
+            switch (activityLevelType)
             {
                 case ActivityLevelType.NoData:
                     blur = 1; // OFF
@@ -308,10 +308,10 @@ namespace QuaveRia.Wpf.Helpers.Converters
             if (!(value is ActivityLevelType))
                 return value;
 
-            var postureLevelType = (ActivityLevelType) value;
+            var activityLevelType = (ActivityLevelType) value;
 
             int blur;
-            switch (postureLevelType)
+            switch (activityLevelType)
             {
                 case ActivityLevelType.NoData:
                     blur = 2; // LOW

@@ -30,9 +30,9 @@ namespace QuaveRia.Wpf.Helpers.Converters
 
             // The flag is true when the culture's short time pattern uses "H", meaning a 24-hour
             // clock. That path gives the "h" suffix form, and the false path gives the am/pm form.
-            var pm = culture.DateTimeFormat.ShortTimePattern.Contains("H");
+            var uses24HourClock = culture.DateTimeFormat.ShortTimePattern.Contains("H");
 
-            if (!pm)
+            if (!uses24HourClock)
             {   
                 // In 12-hour style, hour 13 in en-US gives "1 - 2p". The trailing space in "h "
                 // keeps the one-letter custom format from being read as a standard format

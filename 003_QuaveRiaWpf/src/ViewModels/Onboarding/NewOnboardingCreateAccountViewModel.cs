@@ -237,14 +237,14 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
             return true;
         }
 
-        private void CreateAccountCallback(LBConstants.StatusCodes num)
+        private void CreateAccountCallback(LBConstants.StatusCodes statusCode)
         {
-            _log.InfoFormat("CreateAccountCallback Email:{0} Return code:{1}", Email, num);
+            _log.InfoFormat("CreateAccountCallback Email:{0} Return code:{1}", Email, statusCode);
 
             CanInteract = true;
             LoadingVisibility = Visibility.Hidden;
 
-            switch (num)
+            switch (statusCode)
             {
                 case LBConstants.StatusCodes.eAccountCreated:
 
@@ -293,7 +293,7 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
                          Properties.Resources.NoInternetErrorTitle);
                     break;
                 default:
-                    _dialog.ShowMessage(string.Format("Unknown code: {0}", num));
+                    _dialog.ShowMessage(string.Format("Unknown code: {0}", statusCode));
                     break;
             }
         }
