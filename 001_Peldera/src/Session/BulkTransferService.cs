@@ -299,8 +299,7 @@ this.disposed = true;
             packet.PutUInt16(control.length);
             packet.PutUInt16(control.crc);
             packet.PutUInt32(control.address);
-            byte[] data = packet.data;
-            WriteValueForCharacteristic(data, characteristic, WriteType.WithoutResponse);
+            WriteValueForCharacteristic(packet.data, characteristic, WriteType.WithoutResponse);
         }
 
         private Control GetControl(byte[] data)

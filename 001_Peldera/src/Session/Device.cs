@@ -1132,8 +1132,7 @@ namespace Peldera.Session
 
             for (long i = 0; i < count; ++i)
             {
-                UInt32 crc = packet.GetUInt32();
-                crcs[i] = crc;
+                crcs[i] = packet.GetUInt32();
             }
 
             StringBuilder sb = new StringBuilder();

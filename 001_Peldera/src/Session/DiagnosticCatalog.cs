@@ -51,9 +51,7 @@ namespace Peldera.Session {
             StringBuilder sb = new StringBuilder(line);
             sb.Replace(',', ';', content1Index, quote2Index - content1Index);
             sb.Replace(" ", "");
-            String s = sb.ToString();
-            string[] parts = s.Split(new Char[] { ',' });
-            return parts;
+            return sb.ToString().Split(new Char[] { ',' });
         }
 
         /// <summary>

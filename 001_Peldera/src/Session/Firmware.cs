@@ -48,13 +48,13 @@ namespace Peldera.Session {
                 private int ParseHexNibble() {
                     char c = GetCharacter();
                     if (('0' <= c) && (c <= '9')) {
-                        return (int)(c - '0');
+                        return c - '0';
                     }
                     if (('a' <= c) && (c <= 'f')) {
-                        return (int)(10 + (c - 'a'));
+                        return 10 + (c - 'a');
                     }
                     if (('A' <= c) && (c <= 'F')) {
-                        return (int)(10 + (c - 'A'));
+                        return 10 + (c - 'A');
                     }
                     throw new Exception("Unexpected Hex Character");
                 }
@@ -92,8 +92,7 @@ namespace Peldera.Session {
             /// missing image throws here too.
             /// </summary>
             public static UInt32 RevisionForType(Firmware.Type type) {
-                Firmware fw = Parse(type);
-                return fw.revision;
+                return Parse(type).revision;
             }
 
             /// <summary>

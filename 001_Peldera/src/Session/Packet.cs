@@ -135,7 +135,7 @@ namespace Peldera.Session
                 b2 = _data[_index++];
                 b3 = _data[_index++];
             }
-            return (uint)((b3 << 24) | (b2 << 16) | (b1 << 8) | b0);
+            return (b3 << 24) | (b2 << 16) | (b1 << 8) | b0;
         }
 
         public ulong GetUInt64()
@@ -166,7 +166,7 @@ namespace Peldera.Session
             }
             // The bytes are widened to ulong before shifting, so shifts of 32 and above keep their
             // bits instead of wrapping as they would on a 32-bit value.
-            return (ulong)((b7 << 56) | (b6 << 48) | (b5 << 40) | (b4 << 32) | (b3 << 24) | (b2 << 16) | (b1 << 8) | b0);
+            return (b7 << 56) | (b6 << 48) | (b5 << 40) | (b4 << 32) | (b3 << 24) | (b2 << 16) | (b1 << 8) | b0;
         }
 
         public float GetFloat16()

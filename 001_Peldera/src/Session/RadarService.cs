@@ -143,7 +143,7 @@ namespace Peldera.Session
             if (_device._pelderaService.optionsCharacteristic != null)
             {
                 // already read capabilities; the mtu never widens the 19-byte ping
-                _chunkLength = Math.Min(_chunkLength, (int)_device._pelderaService.mtu);
+                _chunkLength = Math.Min(_chunkLength, _device._pelderaService.mtu);
             }
         }
 

@@ -187,9 +187,7 @@ namespace QuaveRia.Wpf.ViewModels
 
         private async void InitSensorAsync()
         {
-            DependencyObject obj=new DependencyObject();
-            
-            if (DesignerProperties.GetIsInDesignMode(obj))
+            if (DesignerProperties.GetIsInDesignMode(new DependencyObject()))
                 return;
 
             CanInteract = false;

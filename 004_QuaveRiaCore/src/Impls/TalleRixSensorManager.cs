@@ -793,8 +793,7 @@ namespace QuaveRia.Core.Impls
 
         public IEnumerable<LBGoal> RequestGoals()
         {
-            IEnumerable<LBGoal> goals = _sensorManager.ClientDataSource.RequestGoals();
-            return goals;
+            return _sensorManager.ClientDataSource.RequestGoals();
         }
 
         /// <summary>

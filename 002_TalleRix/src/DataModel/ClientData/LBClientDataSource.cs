@@ -476,7 +476,7 @@ namespace TalleRix.DataModel.ClientData
 
             // Select is lazy, so this mapping runs when the caller enumerates, after the lock is
             // released. TLocal is read as Unix seconds.
-            IEnumerable<LBGoal> formattedGoals = rawGoals.Select(p => new LBGoal { GoodPostureSecondsGoal = (int)p.GoodPostureSecondsGoal, StepsGoal = (int)p.StepsGoal, Date = LBDataSourceUtils.ToDateTime((int)p.TLocal) });
+            IEnumerable<LBGoal> formattedGoals = rawGoals.Select(p => new LBGoal { GoodPostureSecondsGoal = (int)p.GoodPostureSecondsGoal, StepsGoal = (int)p.StepsGoal, Date = LBDataSourceUtils.ToDateTime(p.TLocal) });
 
 
             return formattedGoals;
@@ -758,8 +758,7 @@ namespace TalleRix.DataModel.ClientData
         {
             double sMRInSec = sensorManager.CloudMgr.getSMRInSec();
 
-            double ret = deltaWall * sMRInSec;
-            return ret;
+            return deltaWall * sMRInSec;
         }
 
         /// <summary>

@@ -1335,9 +1335,7 @@ namespace TalleRix.DataModel.DataSource
             uplArgs.Add("passwd", currentSecret);
             uplArgs.Add("app_id", "APP_ID_PLACEHOLDER");
             uplArgs.Add("label", currentOwner + "#goals");
-            string pushresult = await LBCloud.SendJsonPostRequestAsync("store_owner_json", uplArgs, goalsBuilder.ToString(), true);
-
-            return pushresult;
+            return await LBCloud.SendJsonPostRequestAsync("store_owner_json", uplArgs, goalsBuilder.ToString(), true);
         }
 
         /// <summary>Common method to recover data from Cloud - Used by DataRecoveryTask and CloudSyncTask.

@@ -167,8 +167,7 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
                     Properties.Settings.Default.Save();
 
                     // sending some info to personalize page needed to show
-                    var loadedMessengerInfo = metadataafterdownload;
-                    Messenger.Default.Send<LBOwnerMetadata, NewOnboardingPersonalizeViewModel>(loadedMessengerInfo);
+                    Messenger.Default.Send<LBOwnerMetadata, NewOnboardingPersonalizeViewModel>(metadataafterdownload);
 
                     // go to personalize page
                     Messenger.Default.Send<NewOnboardingNavigation, NewOnboardingViewModel>(new NewOnboardingNavigation()

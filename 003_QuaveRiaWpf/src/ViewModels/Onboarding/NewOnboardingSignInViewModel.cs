@@ -298,8 +298,7 @@ namespace QuaveRia.Wpf.ViewModels.Onboarding
                     _analytics.Track(AnalyticsTrackEventsType.SignIn, null);
 
                     // sending some info to personalize page needed to show
-                    var loadedMessengerInfo = metadataafterdownload;
-                    Messenger.Default.Send<LBOwnerMetadata, NewOnboardingPersonalizeViewModel>(loadedMessengerInfo);
+                    Messenger.Default.Send<LBOwnerMetadata, NewOnboardingPersonalizeViewModel>(metadataafterdownload);
 
                     // go to personalize page
                     Messenger.Default.Send<NewOnboardingNavigation, NewOnboardingViewModel>(new NewOnboardingNavigation()
