@@ -26,15 +26,18 @@ namespace Peldera.Tests {
             var first = new Task("first", 10, log);
             var low = new Task("low", 1, log);
             var high = new Task("high", 5, log);
+            var peer = new Task("peer", 10, log);
             executor.Submit(first);
             executor.Submit(low);
             executor.Submit(high);
+            executor.Submit(peer);
 
             executor.Completed(first);
+            executor.Completed(peer);
             executor.Completed(high);
             executor.Completed(low);
 
-            Assert.Equal(new[] { "first start", "high start", "low start" }, log);
+            Assert.Equal(new[] { "first start", "peer start", "high start", "low start" }, log);
             Assert.True(executor.IsIdle());
         }
 

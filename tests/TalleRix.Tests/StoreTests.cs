@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using TalleRix.Core;
 using TalleRix.DataModel.ClientData;
 using TalleRix.DataModel.Core;
@@ -114,6 +116,17 @@ namespace TalleRix.Tests
                 Assert.Equal(2000, dayPosture.Item1.TotalGoodPostureTime);
 
                 Assert.Equal(new DateTime(2024, 3, 5, 10, 5, 0), (DateTime)answers[client.RequestOldestActivityTime(answers)]);
+
+                // A read while a batch of summaries is being written sees all of the batch or none.
+                bool? written = null;
+                LBAggregateDatabaseManager.Instance.InsertAggregateData(new LinkedList<LBAggregateData>(Enumerable.Range(1, 3000).Select(i =>
+                    new LBAggregateData { [LBAggregateDatabase.AggColumnTLocal] = Store.Slot(0, 0) - 300 * i })), ok => written = ok);
+                var seen = new HashSet<int>();
+                while (!written.HasValue)
+                {
+                    seen.Add(LBAggregateDatabaseManager.Instance.FetchDailyAggregatedRows(Store.Slot(0, 0) - 300 * 3000, Store.Slot(0, 0) - 1, new[] { "total_steps" }).Sum(d => d.NSlots));
+                }
+                Assert.Subset(new HashSet<int> { 0, 3000 }, seen);
             }
         }
 
@@ -135,6 +148,38 @@ namespace TalleRix.Tests
                 Store.Until(() => Store.Count(store.AggregateConnection, "select count(*) from aggregate") == 1);
                 store.Close();
                 Assert.Equal(1, Store.CountInFile(Path.Combine(store.Folder, "TalleRix.AggregateStorage"), "select count(*) from aggregate"));
+            }
+        }
+
+        [Fact]
+        public void SigningInAgainWhileTheOldStoreDrainsKeepsTheNewStoreOpen()
+        {
+            using (var store = new Store())
+            {
+                // The old workers are held on the callbacks of their last jobs while the data
+                // source is torn down and the owner signs in again.
+                var held = new ManualResetEvent(false);
+                LBActDatabaseManager oldAct = LBActDatabaseManager.Instance;
+                LBAggregateDatabaseManager oldAggregate = LBAggregateDatabaseManager.Instance;
+                oldAct.UpsertParameter("held", "1", ok => held.WaitOne());
+                oldAggregate.InsertDailyGoalData(Store.Slot(0, 0), 7200, 8000, ok => held.WaitOne());
+                store.Client.Terminate();
+                FieldInfo dataSource = typeof(LBDataSource).GetField("dataSource", BindingFlags.NonPublic | BindingFlags.Static);
+                Store.Until(() => dataSource.GetValue(null) == null);
+                store.Manager.InitDataSource(store.Owner, "secret", "sensor-1");
+                LBActDatabaseManager act = LBActDatabaseManager.Instance;
+                LBAggregateDatabaseManager aggregate = LBAggregateDatabaseManager.Instance;
+
+                held.Set();
+                FieldInfo actWorker = typeof(LBActDatabaseManager).GetField("actWorker", BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo aggregateWorker = typeof(LBAggregateDatabaseManager).GetField("aggregateWorker", BindingFlags.NonPublic | BindingFlags.Instance);
+                Store.Until(() => actWorker.GetValue(oldAct) == null && aggregateWorker.GetValue(oldAggregate) == null);
+
+                Assert.Same(act, LBActDatabaseManager.Instance);
+                Assert.Same(aggregate, LBAggregateDatabaseManager.Instance);
+                store.Ingest(Store.Act(Store.Slot(9, 5), "SG", 10));
+                Assert.Equal(store.Owner, act.FetchParameter(LBParamsDatabase.KeyLastSeenOwner));
+                Assert.Equal(1, aggregate.FetchDailyAggregatedRows(Store.Slot(0, 5), Store.Slot(23, 55), new[] { "sit_good" }).Single().NSlots);
             }
         }
 

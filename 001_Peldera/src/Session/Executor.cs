@@ -184,9 +184,9 @@ namespace Peldera.Session
                     // Take a look at the highest priority pending task and see if the 
                     // current task needs to be suspended.
                     ITask highest = _pendingTasks.First();
-                    // OrderedDescending means the current task sorts after the head of the queue,
-                    // so the head outranks it.
-                    if (cmp.Compare(_currentTask, highest) == TaskComparer.OrderedDescending)
+                    // Only a higher priority outranks the current task; the order only breaks
+                    // ties within the queue.
+                    if (highest.priority > _currentTask.priority)
                     {
                         // Must suspend the current task.
                         Logging.Debug(LoggingCategory, 

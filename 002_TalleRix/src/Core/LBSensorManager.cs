@@ -1078,7 +1078,7 @@ namespace TalleRix.Core
 
                         parameters.Add("login", currentSensor.SensorProperties.SensorOwner);
                         parameters.Add("passwd", LBKitUtil.MD5Hash(currentSensor.SensorProperties.SensorPassword));
-                        parameters.Add("app_id", "YOUR_APP_ID");
+                        parameters.Add("app_id", this.applicationId);
                         parameters.Add("app_version", "1.0");
                         parameters.Add("platform", currentSensor.SensorProperties.SensorPlatform);
                         parameters.Add("base_revision", currentSensor.SensorProperties.BaseFirmwareVersion);

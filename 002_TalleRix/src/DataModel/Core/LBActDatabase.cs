@@ -194,10 +194,10 @@ namespace TalleRix.DataModel.Core
 
             try
             {
-                SQLiteCommand selectVersionCommand =
+                using SQLiteCommand selectVersionCommand =
                     new SQLiteCommand(SELECT_VERSION_STRING, this.actDBConnection);
 
-                SQLiteDataReader reader = selectVersionCommand.ExecuteReader();
+                using SQLiteDataReader reader = selectVersionCommand.ExecuteReader();
 
                 if (reader.Read())
                 {

@@ -327,13 +327,13 @@ namespace TalleRix.DataModel.Core {
         }
 
         /// <summary>
-        /// The command and reader are never disposed here. Any error goes to the debug log only.
+        /// Any error goes to the debug log only.
         /// </summary>
         private void Update() {
             String query = @"select major, minor from version limit 1";
             try {
-                SQLiteCommand cmd = new SQLiteCommand(query, aggregateDBConnection);
-                SQLiteDataReader cursor = cmd.ExecuteReader();
+                using SQLiteCommand cmd = new SQLiteCommand(query, aggregateDBConnection);
+                using SQLiteDataReader cursor = cmd.ExecuteReader();
                 if (cursor.Read()) {
                     int major = cursor.GetInt32(0);
                     int minor = cursor.GetInt32(1);

@@ -20,7 +20,9 @@ namespace TalleRix.DataModel.Manager
 {
     /// <summary>
     /// Singleton that owns the act database: writes are queued on one LBDatabaseWorker thread,
-    /// while FetchParameter and FetchUnsynchedActs read directly on the calling thread.
+    /// while FetchParameter and FetchUnsynchedActs read directly on the calling thread. Reads hold
+    /// one permit of readSemaphore so termination can wait for them, and reads and writes lock the
+    /// connection, which is not safe to use from two threads at once.
     /// </summary>
     public class LBActDatabaseManager
     {
@@ -126,15 +128,26 @@ namespace TalleRix.DataModel.Manager
             }
 
             string sql = "select value from params where key=@key";
-            SQLiteCommand command = new SQLiteCommand(sql, actDB.DBConnection);
-            command.Parameters.AddWithValue("@key", key);
-            
-            SQLiteDataReader reader = command.ExecuteReader();
-            if (reader.Read())
+            readSemaphore.WaitOne();
+            try
             {
-                if(!reader.IsDBNull(0)) { 
-                    result = reader.GetString(0);
+                lock (actDB.DBConnection)
+                {
+                    using SQLiteCommand command = new SQLiteCommand(sql, actDB.DBConnection);
+                    command.Parameters.AddWithValue("@key", key);
+
+                    using SQLiteDataReader reader = command.ExecuteReader();
+                    if (reader.Read())
+                    {
+                        if(!reader.IsDBNull(0)) { 
+                            result = reader.GetString(0);
+                        }
+                    }
                 }
+            }
+            finally
+            {
+                readSemaphore.Release();
             }
             return (result);
         }
@@ -185,15 +198,26 @@ namespace TalleRix.DataModel.Manager
                 // Ordering by _id ascending with a limit returns the oldest unsent rows first, so
                 // repeated calls page forward once the cursor advances.
                 string sql = "select * from act where _id > @id order by _id asc limit @limit";
-                SQLiteCommand command = new SQLiteCommand(sql, actDB.DBConnection);
-                command.Parameters.AddWithValue("@id", id); 
-                command.Parameters.AddWithValue("@limit", maxRecords); 
-
-                SQLiteDataReader reader = command.ExecuteReader();
-                result = new LinkedList<LBActData>();
-                while(reader.Read())
+                readSemaphore.WaitOne();
+                try
                 {
-                    result.AddLast(new LBActData(reader));
+                    lock (actDB.DBConnection)
+                    {
+                        using SQLiteCommand command = new SQLiteCommand(sql, actDB.DBConnection);
+                        command.Parameters.AddWithValue("@id", id); 
+                        command.Parameters.AddWithValue("@limit", maxRecords); 
+
+                        using SQLiteDataReader reader = command.ExecuteReader();
+                        result = new LinkedList<LBActData>();
+                        while(reader.Read())
+                        {
+                            result.AddLast(new LBActData(reader));
+                        }
+                    }
+                }
+                finally
+                {
+                    readSemaphore.Release();
                 }
             }
 
@@ -212,10 +236,13 @@ namespace TalleRix.DataModel.Manager
             // "insert or replace" makes repeated writes of a key overwrite its value instead of
             // failing on a duplicate.
             string sql = "insert or replace into params (key, value) values (@key, @value)";
-            SQLiteCommand command = new SQLiteCommand(sql, conn);
-            command.Parameters.AddWithValue("@key", key);
-            command.Parameters.AddWithValue("@value", value);
-            command.ExecuteNonQuery();
+            lock (conn)
+            {
+                SQLiteCommand command = new SQLiteCommand(sql, conn);
+                command.Parameters.AddWithValue("@key", key);
+                command.Parameters.AddWithValue("@value", value);
+                command.ExecuteNonQuery();
+            }
             return true;
         }
 
@@ -228,27 +255,30 @@ namespace TalleRix.DataModel.Manager
             SQLiteConnection conn = (SQLiteConnection)args[0];
             LinkedList<LBActData> data = (LinkedList<LBActData>)args[1];
 
-            // Disposing the transaction rolls it back if a statement fails before the commit.
-            using SQLiteTransaction dbTransaction = conn.BeginTransaction();
-
-            foreach (LBActData row in data)
+            lock (conn)
             {
-                // The hash is computed here and also written back onto the caller's row object.
-                row.Md5Act = LBKitUtil.MD5Hash(row.Json);
+                // Disposing the transaction rolls it back if a statement fails before the commit.
+                using SQLiteTransaction dbTransaction = conn.BeginTransaction();
 
-                // "insert or ignore" skips any row that would break a unique constraint, so
-                // resending the same readings does not add duplicates.
-                String Sql = "insert or ignore into act (sensorid, time_stamp, json, md5act) " +
-                    "values (@sensorid, @timestamp, @json, @md5act)";
-                SQLiteCommand command = new SQLiteCommand(Sql, conn);
-                command.Parameters.AddWithValue("@sensorid", row.SensorID);
-                command.Parameters.AddWithValue("@timestamp", row.Timestamp);
-                command.Parameters.AddWithValue("@json", row.Json);
-                command.Parameters.AddWithValue("@md5act", row.Md5Act);
-                command.ExecuteNonQuery();
+                foreach (LBActData row in data)
+                {
+                    // The hash is computed here and also written back onto the caller's row object.
+                    row.Md5Act = LBKitUtil.MD5Hash(row.Json);
+
+                    // "insert or ignore" skips any row that would break a unique constraint, so
+                    // resending the same readings does not add duplicates.
+                    String Sql = "insert or ignore into act (sensorid, time_stamp, json, md5act) " +
+                        "values (@sensorid, @timestamp, @json, @md5act)";
+                    SQLiteCommand command = new SQLiteCommand(Sql, conn);
+                    command.Parameters.AddWithValue("@sensorid", row.SensorID);
+                    command.Parameters.AddWithValue("@timestamp", row.Timestamp);
+                    command.Parameters.AddWithValue("@json", row.Json);
+                    command.Parameters.AddWithValue("@md5act", row.Md5Act);
+                    command.ExecuteNonQuery();
+                }
+
+                dbTransaction.Commit();
             }
-
-            dbTransaction.Commit();
 
             return true;
         }
@@ -266,18 +296,22 @@ namespace TalleRix.DataModel.Manager
                 }
 
                 // Begin delete code
-                if (actDB != null)
+                // Terminate has cleared the singleton already. A manager built since then shares
+                // this database object and reopens it in its own Initialize, so it is left open
+                // for that manager.
+                lock (singletonLock)
                 {
-                    actDB.Terminate();
-                    actDB = null;
+                    if (actDB != null && actManager == null)
+                    {
+                        actDB.Terminate();
+                    }
                 }
+                actDB = null;
 
                 // Assign worker to null
                 actWorker = null;
 
                 currentOwner = "none";
-                // Clears the singleton without taking singletonLock.
-                actManager = null;
 
                 // All permits are handed back so the named semaphore returns to its full count.
                 readSemaphore.Release(MaxPermits);

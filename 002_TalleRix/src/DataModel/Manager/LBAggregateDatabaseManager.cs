@@ -24,7 +24,8 @@ namespace TalleRix.DataModel.Manager
     /// <summary>
     /// Singleton that owns the aggregate database, holding hourly and daily summary data and daily
     /// goals. Writes go through one worker thread; reads hold one permit of readSemaphore so
-    /// termination can wait for them.
+    /// termination can wait for them. Reads and writes lock the connection, which is not safe to
+    /// use from two threads at once.
     /// </summary>
     public class LBAggregateDatabaseManager
     {
@@ -122,8 +123,7 @@ namespace TalleRix.DataModel.Manager
             if (aggregateDB != null && aggregateDB.DBConnection != null)
             {
                 // Each read holds one permit, so TerminationDelegate cannot close the database in
-                // the middle of it. An exception before Release keeps the permit, and termination
-                // would then block.
+                // the middle of it. The permit is released even when the query throws.
                 readSemaphore.WaitOne();
 
                 string sql = @"
@@ -140,16 +140,24 @@ namespace TalleRix.DataModel.Manager
                         tlocal desc
                     limit 1
                 ";
-                SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
-                command.Parameters.AddWithValue("@reference", reference);
-                SQLiteDataReader reader = command.ExecuteReader();
-
-                if (reader.Read())
+                try
                 {
-                    result = new LBGoalData(reader);
-                }
+                    lock (aggregateDB.DBConnection)
+                    {
+                        using SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
+                        command.Parameters.AddWithValue("@reference", reference);
+                        using SQLiteDataReader reader = command.ExecuteReader();
 
-                readSemaphore.Release();
+                        if (reader.Read())
+                        {
+                            result = new LBGoalData(reader);
+                        }
+                    }
+                }
+                finally
+                {
+                    readSemaphore.Release();
+                }
             }
 
             return (result);
@@ -177,19 +185,27 @@ namespace TalleRix.DataModel.Manager
                     order by
                         tlocal asc
                 ";
-                SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
-                command.Parameters.AddWithValue("@start", start);
-                command.Parameters.AddWithValue("@stop", stop);
-                SQLiteDataReader reader = command.ExecuteReader();
-
-                result = new LinkedList<LBGoalData>();
-                while (reader.Read())
+                try
                 {
-                    result.AddLast(new LBGoalData(reader));
+                    lock (aggregateDB.DBConnection)
+                    {
+                        using SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
+                        command.Parameters.AddWithValue("@start", start);
+                        command.Parameters.AddWithValue("@stop", stop);
+                        using SQLiteDataReader reader = command.ExecuteReader();
 
+                        result = new LinkedList<LBGoalData>();
+                        while (reader.Read())
+                        {
+                            result.AddLast(new LBGoalData(reader));
+
+                        }
+                    }
                 }
-
-                readSemaphore.Release();
+                finally
+                {
+                    readSemaphore.Release();
+                }
             }
 
             return result;
@@ -248,18 +264,26 @@ namespace TalleRix.DataModel.Manager
                     order by
                         tlocal asc
                 ";
-                SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
-                command.Parameters.AddWithValue("@start", start);
-                command.Parameters.AddWithValue("@stop", end);
-                SQLiteDataReader reader = command.ExecuteReader();
-
-                result = new LinkedList<LBAggregateData>();
-                while (reader.Read())
+                try
                 {
-                    result.AddLast(new LBAggregateData(reader));
-                }
+                    lock (aggregateDB.DBConnection)
+                    {
+                        using SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
+                        command.Parameters.AddWithValue("@start", start);
+                        command.Parameters.AddWithValue("@stop", end);
+                        using SQLiteDataReader reader = command.ExecuteReader();
 
-                readSemaphore.Release();
+                        result = new LinkedList<LBAggregateData>();
+                        while (reader.Read())
+                        {
+                            result.AddLast(new LBAggregateData(reader));
+                        }
+                    }
+                }
+                finally
+                {
+                    readSemaphore.Release();
+                }
             }
 
             return (result);
@@ -306,18 +330,26 @@ namespace TalleRix.DataModel.Manager
                     order by
                         tlocal asc
                 ";
-                SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
-                command.Parameters.AddWithValue("@start", start);
-                command.Parameters.AddWithValue("@stop", end);
-                SQLiteDataReader reader = command.ExecuteReader();
-
-                result = new LinkedList<LBAggregateData>();
-                while (reader.Read())
+                try
                 {
-                    result.AddLast(new LBAggregateData(reader));
-                }
+                    lock (aggregateDB.DBConnection)
+                    {
+                        using SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
+                        command.Parameters.AddWithValue("@start", start);
+                        command.Parameters.AddWithValue("@stop", end);
+                        using SQLiteDataReader reader = command.ExecuteReader();
 
-                readSemaphore.Release();
+                        result = new LinkedList<LBAggregateData>();
+                        while (reader.Read())
+                        {
+                            result.AddLast(new LBAggregateData(reader));
+                        }
+                    }
+                }
+                finally
+                {
+                    readSemaphore.Release();
+                }
             }
 
             return (result);
@@ -336,21 +368,29 @@ namespace TalleRix.DataModel.Manager
 
                 // Rows with tlocal at or below this constant are left out of the minimum.
                 string sql = "select min(tlocal) as tlocal from aggregate where tlocal > 946684800";
-                SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
-
-                SQLiteDataReader reader = command.ExecuteReader();
-
-                if (reader.Read())
+                try
                 {
-                    // Is there a possibility that the result set is null, resulting in a null exception?
-                    if (!reader.IsDBNull(0))
+                    lock (aggregateDB.DBConnection)
                     {
-                        result = reader.GetInt32(0);
+                        using SQLiteCommand command = new SQLiteCommand(sql, aggregateDB.DBConnection);
+
+                        using SQLiteDataReader reader = command.ExecuteReader();
+
+                        if (reader.Read())
+                        {
+                            // Is there a possibility that the result set is null, resulting in a null exception?
+                            if (!reader.IsDBNull(0))
+                            {
+                                result = reader.GetInt32(0);
+                            }
+                        }
                     }
                 }
-
-                // Hands back the single permit taken above.
-                readSemaphore.Release(1);
+                finally
+                {
+                    // Hands back the single permit taken above.
+                    readSemaphore.Release(1);
+                }
             }
 
             return (result);
@@ -428,29 +468,32 @@ namespace TalleRix.DataModel.Manager
             SQLiteConnection conn = (SQLiteConnection)args[0];
             LinkedList<LBGoalData> goalData = (LinkedList<LBGoalData>)args[1];
 
-            // Disposing the transaction rolls it back if a statement fails before the commit.
-            using SQLiteTransaction dbTransaction = conn.BeginTransaction();
-
-            foreach (LBGoalData goalRow in goalData)
+            lock (conn)
             {
-                string sql = @"
+                // Disposing the transaction rolls it back if a statement fails before the commit.
+                using SQLiteTransaction dbTransaction = conn.BeginTransaction();
+
+                foreach (LBGoalData goalRow in goalData)
+                {
+                    string sql = @"
                     insert or replace into goals
                         (tlocal, t, good_posture_seconds, steps)
                     values
                         (@tlocal, @t, @good_posture_seconds, @steps);
                 ";
 
-                SQLiteCommand command = new SQLiteCommand(sql, conn);
+                    SQLiteCommand command = new SQLiteCommand(sql, conn);
 
-                command.Parameters.AddWithValue("@tlocal", goalRow.TLocal);
-                command.Parameters.AddWithValue("@t", goalRow.T);
-                command.Parameters.AddWithValue("@good_posture_seconds", goalRow.GoodPostureSecondsGoal);
-                command.Parameters.AddWithValue("@steps", goalRow.StepsGoal);
+                    command.Parameters.AddWithValue("@tlocal", goalRow.TLocal);
+                    command.Parameters.AddWithValue("@t", goalRow.T);
+                    command.Parameters.AddWithValue("@good_posture_seconds", goalRow.GoodPostureSecondsGoal);
+                    command.Parameters.AddWithValue("@steps", goalRow.StepsGoal);
 
-                command.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
+                }
+
+                dbTransaction.Commit();
             }
-
-            dbTransaction.Commit();
 
             return true;
         }
@@ -460,40 +503,43 @@ namespace TalleRix.DataModel.Manager
             SQLiteConnection conn = (SQLiteConnection)args[0];
             LinkedList<LBAggregateData> data = (LinkedList<LBAggregateData>)args[1];
 
-            // Disposing the transaction rolls it back if a statement fails before the commit.
-            using SQLiteTransaction dbTransaction = conn.BeginTransaction();
-
-            string Sql = "";
-
-            foreach (LBAggregateData row in data)
+            lock (conn)
             {
-                // A row with no columns is skipped, since the insert would then hold sensorid
-                // alone.
-                if (row.ColumnNames.Length > 0)
+                // Disposing the transaction rolls it back if a statement fails before the commit.
+                using SQLiteTransaction dbTransaction = conn.BeginTransaction();
+
+                string Sql = "";
+
+                foreach (LBAggregateData row in data)
                 {
-                    String[] quotedCols = new String[row.ColumnNames.Length];
-                    String[] paramNames = new String[row.ColumnNames.Length];
-                    for (int i = 0; i < row.ColumnNames.Length; i++)
+                    // A row with no columns is skipped, since the insert would then hold sensorid
+                    // alone.
+                    if (row.ColumnNames.Length > 0)
                     {
-                        quotedCols[i] = QuoteIdentifier(row.ColumnNames[i]);
-                        paramNames[i] = "@p" + i;
-                    }
+                        String[] quotedCols = new String[row.ColumnNames.Length];
+                        String[] paramNames = new String[row.ColumnNames.Length];
+                        for (int i = 0; i < row.ColumnNames.Length; i++)
+                        {
+                            quotedCols[i] = QuoteIdentifier(row.ColumnNames[i]);
+                            paramNames[i] = "@p" + i;
+                        }
 
-                    // "insert or ignore" drops rows that break a unique constraint, so resending
-                    // summaries does not add duplicates.
-                    Sql = "insert or ignore into aggregate (sensorid, " + String.Join(", ", quotedCols) + ")" +
-                        "values (@sensorid, " + String.Join(", ", paramNames) + ");";
-                    SQLiteCommand command = new SQLiteCommand(Sql, conn);
-                    command.Parameters.AddWithValue("@sensorid", row.SensorID);
-                    for (int i = 0; i < row.ColumnNames.Length; i++)
-                    {
-                        command.Parameters.AddWithValue(paramNames[i], row.ColumnValues[i]);
+                        // "insert or ignore" drops rows that break a unique constraint, so resending
+                        // summaries does not add duplicates.
+                        Sql = "insert or ignore into aggregate (sensorid, " + String.Join(", ", quotedCols) + ")" +
+                            "values (@sensorid, " + String.Join(", ", paramNames) + ");";
+                        SQLiteCommand command = new SQLiteCommand(Sql, conn);
+                        command.Parameters.AddWithValue("@sensorid", row.SensorID);
+                        for (int i = 0; i < row.ColumnNames.Length; i++)
+                        {
+                            command.Parameters.AddWithValue(paramNames[i], row.ColumnValues[i]);
+                        }
+                        command.ExecuteNonQuery();
                     }
-                    command.ExecuteNonQuery();
                 }
-            }
 
-            dbTransaction.Commit();
+                dbTransaction.Commit();
+            }
 
             return true;
         }
@@ -520,18 +566,22 @@ namespace TalleRix.DataModel.Manager
                 }
 
                 // Begin delete code
-                if (aggregateDB != null)
+                // Terminate has cleared the singleton already. A manager built since then shares
+                // this database object and reopens it in its own Initialize, so it is left open
+                // for that manager.
+                lock (singletonLock)
                 {
-                    aggregateDB.Terminate();
-                    aggregateDB = null;
+                    if (aggregateDB != null && aggregateManager == null)
+                    {
+                        aggregateDB.Terminate();
+                    }
                 }
+                aggregateDB = null;
 
                 // Assign worker to null
                 aggregateWorker = null;
 
                 currentOwner = "none";
-                // Clears the singleton without taking singletonLock.
-                aggregateManager = null;
 
                 readSemaphore.Release(MaxPermits);
 
